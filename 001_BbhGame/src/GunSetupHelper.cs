@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using BbhGame;
-using BbhGame.BbhGun;
+using static BbhGame.BbhGun;
 
 public class GunSetupHelper : MonoBehaviour {
   public Material[] GunMaterials;

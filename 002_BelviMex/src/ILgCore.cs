@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 
 using BelviMex.CoreClasses;
-using BelviMex.CoreClasses.ServiceHandlers;
 
 namespace BelviMex
 {

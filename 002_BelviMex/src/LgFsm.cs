@@ -83,6 +83,11 @@ namespace BelviMex
             FsmManagerImplementation._ClearAllUpdates(this);
         }
 
+        protected void SwapState<T>() where T : LgFsmStateBase, new()
+        {
+            SwapState(new T());
+        }
+
         public bool IsExitingState()
         {
             return this._bExitState;
@@ -100,6 +105,11 @@ namespace BelviMex
                 }
             }
             return bIsCurrent;
+        }
+
+        public bool IsCurrentState<T>() where T : LgFsmStateBase
+        {
+            return IsCurrentState(typeof(T));
         }
 
         public bool IsCurrentStateInstance(LgFsmStateBase stateInstance)
@@ -222,7 +232,7 @@ namespace BelviMex
             private LgFsmStateBase _NextState;
             private float _Delay;
 
-            public DelaySwapState(LgFsmStateBase nextState, float delay)
+            public DelaySwapState(LgFsmStateBase nextState, float delay = 0f)
             {
                 DebugAssert(nextState != null, "Null state passed to DelaySwapState", 2);
                 this._Delay = delay;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using BelviMex.CoreClasses;
-using LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 
 namespace BelviMex
 {

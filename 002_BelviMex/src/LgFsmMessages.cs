@@ -7,7 +7,6 @@ using BelviMex.CoreClasses;
 using BelviMex.NodeServerManager;
 using Debug = UnityEngine.Debug;
 using Object = System.Object;
-using P31.ThirdParty.SimpleJson;
 
 #pragma warning disable 0109 // new can be used to hide inherited member
 
@@ -19,7 +18,7 @@ namespace BelviMex
 /// Each manager's messages derive from their own abstract base, so a receiver can filter by type
 /// per manager.
 /// </summary>
-public static class LgFsmMessages {
+public static partial class LgFsmMessages {
 	public static class AnimationManagerMessages
 	{
 		public abstract class LgAnimationManagerMessage : LgFsmMessage

@@ -1,6 +1,6 @@
 using UnityEngine;
 using BelviMex.CoreClasses;
-using LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 
 namespace BelviMex
 {

@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using BelviMex.CoreClasses;
-using LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 
 namespace BelviMex
 {
@@ -143,6 +143,19 @@ namespace BelviMex
 			                     "You are trying to SwapState for an fsm and this is not its current state: " +
 			                     	this.ToString());
 			_parentFsm._SwapState(nextState);
+		}
+		
+		protected void SwapState<T>() where T : LgFsmStateBase, new()
+		{
+			SwapState(new T());
+		}
+		
+		/// <summary>
+		/// Holds the frame update handler back by one frame's time (the last frame's length).
+		/// </summary>
+		protected void DelayFrameUpdate()
+		{
+			DelayFrameUpdate(Time.deltaTime);
 		}
 		
 		protected void DelayFrameUpdate(float seconds)

@@ -3,10 +3,7 @@ using System;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.Components;
-using BelviMex.ConcreteComponents;
 
-using AnimationOrTween;
 
 namespace BbhGame
 {

@@ -35,6 +35,15 @@ namespace BbhGame
             return _AllAreas.ToArray();
         }
 
+        /// <summary>
+        /// The five map areas by number, looked up by their sheet ids Area_0001..Area_0005.
+        /// </summary>
+        public static AreaInfo Area1 { get { return GetAreaInfo("Area_0001"); } }
+        public static AreaInfo Area2 { get { return GetAreaInfo("Area_0002"); } }
+        public static AreaInfo Area3 { get { return GetAreaInfo("Area_0003"); } }
+        public static AreaInfo Area4 { get { return GetAreaInfo("Area_0004"); } }
+        public static AreaInfo Area5 { get { return GetAreaInfo("Area_0005"); } }
+
         //* Static load from xls *//
 
         public static void Init()

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using BbhFsmMessages;
-using BbhFsmMessages.Server;
-using LgFacebookManager.LgFacebookManagerMessages;
+using static BbhGame.BbhFsmMessages;
+using static BbhGame.BbhFsmMessages.Server;
+using static LgFacebookManager.LgFacebookManagerMessages;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgTypeReferences;
+using static BelviMex.LgFsmMessages;
 using Prime31;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 using System;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BbhGun;
+using static BbhGame.BbhGun;
 
 namespace BbhGame
 {
@@ -130,14 +130,14 @@ namespace BbhGame
 
 				// Aim speed stat: * min * MAX
 				string pad = " [888888][i](";
-				float minAimSpeed = _CurrentGun.GunInfo.GetAimSpeed(_CurrentGun.GunInfo.GetSightUpgradeGunLevelMin());
-				float maxAimSpeed = _CurrentGun.GunInfo.GetAimSpeed(_CurrentGun.GunInfo.GetSightUpgradeGunLevelMax());
+				float minAimSpeed = _CurrentGun.GunInfo.GetAimSpeed(_CurrentGun.GunInfo.GetSightUpgradeGunLevelMin(0));
+				float maxAimSpeed = _CurrentGun.GunInfo.GetAimSpeed(_CurrentGun.GunInfo.GetSightUpgradeGunLevelMax(0));
 				_CurrentGun.maxAimSpeed = maxAimSpeed;
 				_CurrentGun.StatText_AimSpeed = minAimSpeed.ToString() + pad + maxAimSpeed.ToString() + ")";
 
 				// Damage stat
-				int minDamage = _CurrentGun.GunInfo.GetDamage(_CurrentGun.GunInfo.GetBarrelUpgradeGunLevelMin());
-				int maxDamage = _CurrentGun.GunInfo.GetDamage(_CurrentGun.GunInfo.GetBarrelUpgradeGunLevelMax());
+				int minDamage = _CurrentGun.GunInfo.GetDamage(_CurrentGun.GunInfo.GetBarrelUpgradeGunLevelMin(0));
+				int maxDamage = _CurrentGun.GunInfo.GetDamage(_CurrentGun.GunInfo.GetBarrelUpgradeGunLevelMax(0));
 				_CurrentGun.maxDamage = maxDamage;
 				string x = string.Empty;
 				// Shotguns show damage per pellet with an "x<n>" suffix, and only when more than
@@ -150,26 +150,26 @@ namespace BbhGame
 				_CurrentGun.StatText_Damage = LgString.NumberToStringWithCommas(minDamage) + x + pad + LgString.NumberToStringWithCommas(maxDamage) + x + ")";
 
 				// Fire Rate stat
-				float minFireRate = _CurrentGun.GunInfo.GetFireRate(_CurrentGun.GunInfo.GetTriggerUpgradeGunLevelMin());
-				float maxFireRate = _CurrentGun.GunInfo.GetFireRate(_CurrentGun.GunInfo.GetTriggerUpgradeGunLevelMax());
+				float minFireRate = _CurrentGun.GunInfo.GetFireRate(_CurrentGun.GunInfo.GetTriggerUpgradeGunLevelMin(0));
+				float maxFireRate = _CurrentGun.GunInfo.GetFireRate(_CurrentGun.GunInfo.GetTriggerUpgradeGunLevelMax(0));
 				_CurrentGun.maxFireRate = maxFireRate;
 				_CurrentGun.StatText_FireRate = minFireRate.ToString() + pad + maxFireRate.ToString() + ")";
 
 				// Magazine stat
-				int minMagazine = _CurrentGun.GunInfo.GetMagazine(_CurrentGun.GunInfo.GetMagazineUpgradeGunLevelMin());
-				int maxMagazine = _CurrentGun.GunInfo.GetMagazine(_CurrentGun.GunInfo.GetMagazineUpgradeGunLevelMax());
+				int minMagazine = _CurrentGun.GunInfo.GetMagazine(_CurrentGun.GunInfo.GetMagazineUpgradeGunLevelMin(0));
+				int maxMagazine = _CurrentGun.GunInfo.GetMagazine(_CurrentGun.GunInfo.GetMagazineUpgradeGunLevelMax(0));
 				_CurrentGun.maxMagazine = maxMagazine;
 				_CurrentGun.StatText_Magazine = minMagazine.ToString() + pad + maxMagazine.ToString() + ")";
 
 				// Recoil stat
-				float minRecoil = _CurrentGun.GunInfo.GetRecoil(_CurrentGun.GunInfo.GetStockUpgradeGunLevelMin());
-				float maxRecoil = _CurrentGun.GunInfo.GetRecoil(_CurrentGun.GunInfo.GetStockUpgradeGunLevelMax());
+				float minRecoil = _CurrentGun.GunInfo.GetRecoil(_CurrentGun.GunInfo.GetStockUpgradeGunLevelMin(0));
+				float maxRecoil = _CurrentGun.GunInfo.GetRecoil(_CurrentGun.GunInfo.GetStockUpgradeGunLevelMax(0));
 				_CurrentGun.maxRecoil = maxRecoil;
 				_CurrentGun.StatText_Recoil = minRecoil.ToString() + pad + maxRecoil.ToString() + ")";
 
 				// Reload Speed stat
-				float minReloadSpeed = _CurrentGun.GunInfo.GetReloadSpeed(_CurrentGun.GunInfo.GetActionUpgradeGunLevelMin());
-				float maxReloadSpeed = _CurrentGun.GunInfo.GetReloadSpeed(_CurrentGun.GunInfo.GetActionUpgradeGunLevelMax());
+				float minReloadSpeed = _CurrentGun.GunInfo.GetReloadSpeed(_CurrentGun.GunInfo.GetActionUpgradeGunLevelMin(0));
+				float maxReloadSpeed = _CurrentGun.GunInfo.GetReloadSpeed(_CurrentGun.GunInfo.GetActionUpgradeGunLevelMax(0));
 				_CurrentGun.maxReload = maxReloadSpeed;
 				_CurrentGun.StatText_Reload = minReloadSpeed.ToString() + pad + maxReloadSpeed.ToString() + ")";
 			}

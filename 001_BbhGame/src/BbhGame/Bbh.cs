@@ -7,7 +7,6 @@ using LgFacebookManager;
 
 using BelviMex.AudioManager;
 using BelviMex.NodeServerManager;
-using BbhOpenGraph;
 using BelviMex.MetricsManager;
 using BelviMex.WebplayerManager;
 

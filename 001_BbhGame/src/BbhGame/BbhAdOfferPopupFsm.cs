@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using FyberPlugin;
 using BelviMex;
 using BelviMex.CoreClasses;
 using BbhGame;

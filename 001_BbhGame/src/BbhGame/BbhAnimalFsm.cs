@@ -104,7 +104,7 @@ namespace BbhGame
 			
 			SetName(animal.ToString());
 
-            if (animal.IsMaleTrophyAnimal())
+            if (AnimalData.IsMaleTrophyAnimal(animal))
             {
                 _TrophyInstanceData = TrophyExtendedData.CreateAnimalInstance(animal, Bbh.CurrentPlayer.GetCurrentMapArea().Tier);
             }
@@ -396,7 +396,7 @@ namespace BbhGame
 				parentFsm._CurrentHealth  = parentFsm._StartHealth;
 
                 // Monster bucks may already exist and be damaged. If so, use their last known health.
-                if (parentFsm._AnimalType.IsMonsterTrophy())
+                if (AnimalData.IsMonsterTrophy(parentFsm._AnimalType))
                 {
                     var areaMonsterStatusData = Bbh.AreaFsm.GetAreaMonsterBuckStatus(Bbh.CurrentHunt.HuntInfo.GetAreaInfo().UniqueId);
 
@@ -1114,7 +1114,7 @@ namespace BbhGame
 					if (parentFsm._AnimalInfo.IsTrophyAnimal && Bbh.HuntHudFsm != null)
 					{
 						double bonusTime = 0d;
-                        if (parentFsm._AnimalInfo.Type.IsFemaleTrophy())
+                        if (AnimalData.IsFemaleTrophy(parentFsm._AnimalInfo.Type))
 						{
 							// Female kills use a negative default, so they cost time. Trophy kills
 							// add time.
@@ -1143,13 +1143,13 @@ namespace BbhGame
 						parentFsm._KillReport.WeightScore = Mathf.FloorToInt(parentFsm._KillReport.Weight / 10f);
 						totalScore += parentFsm._KillReport.WeightScore;
 					}
-                    else if (parentFsm._AnimalType.IsFemaleTrophy())
+                    else if (AnimalData.IsFemaleTrophy(parentFsm._AnimalType))
 					{
 						Bbh.CurrentHunt.FemaleKillCount++;
 					}
 					else
 					{
-						LgBaseClass.DebugAssert(!parentFsm._AnimalType.IsAnyTrophyAnimal(), "Implement points for trophy: " + parentFsm._AnimalType);
+						LgBaseClass.DebugAssert(!AnimalData.IsAnyTrophyAnimal(parentFsm._AnimalType), "Implement points for trophy: " + parentFsm._AnimalType);
                         totalScore = Bbh.GameTunables.GetValue<int>("Points_Critter");
 						if (parentFsm._AnimalType.ToString().Contains("Rare"))
 						{

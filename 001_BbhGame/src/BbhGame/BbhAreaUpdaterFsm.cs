@@ -4,8 +4,7 @@ using System.Linq;
 using System.IO;
 
 using BelviMex;
-using BelviMex.LgFsmMessages;
-using BbhFsmMessages.FarmingMessages;
+using static BelviMex.LgFsmMessages;
 using BelviMex.CoreClasses;
 
 namespace BbhGame

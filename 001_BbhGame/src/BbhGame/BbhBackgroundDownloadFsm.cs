@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using BelviMex;
 using BelviMex.AssetManager;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmMessages.BundleManagerMessages;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages.BundleManagerMessages;
 
 namespace BbhGame {
   public class BbhBackgroundDownloadFsm : LgFsm {

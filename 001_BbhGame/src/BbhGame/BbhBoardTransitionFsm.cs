@@ -1,10 +1,8 @@
 using BelviMex;
 using BelviMex.AssetManager;
 using BelviMex.CoreClasses;
-using BelviMex.GuiEngine;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BelviMex.UiEngine;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
 
 namespace BbhGame

@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
 using BelviMex;
-using BelviMex.LgAssetRepositoryThemes;
-using BelviMex.LgFileStorage;
-using BelviMex.LgFSM;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmMessages.LgBuiltInMessages;
-using BelviMex.LgManagers;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using BelviMex.CoreClasses;
-using BelviMex.LgGUI;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;

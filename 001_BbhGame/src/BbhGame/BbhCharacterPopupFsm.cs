@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
 using BelviMex;
-using BelviMex.LgAssetRepositoryThemes;
-using BelviMex.LgFileStorage;
-using BelviMex.LgFSM;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmMessages.LgBuiltInMessages;
-using BelviMex.LgManagers;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using BelviMex.CoreClasses;
-using BelviMex.LgGUI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -445,7 +439,7 @@ namespace BbhGame
 		                                          string messageText,
 		                                          string button1Text = "",
 		                                          string button2Text = "",
-		                                          float showButtonDelay = 0.25f) 
+		                                          float _Delay = 0.25f) 
 		{
 			// If a popup already exists, these arguments are ignored and the existing popup is
 			// returned.
@@ -457,7 +451,7 @@ namespace BbhGame
 					messageText,
 					button1Text,
 					button2Text,
-					showButtonDelay
+					_Delay
 					);
 			}
 			
@@ -469,7 +463,7 @@ namespace BbhGame
 		                                          string[] messageText,
 		                                          string button1Text = "",
 		                                          string button2Text = "",
-		                                          float showButtonDelay = 0.25f) 
+		                                          float _Delay = 0.25f) 
 		{
 			if (Bbh.CharacterPopupFsm == null)
 			{
@@ -479,7 +473,7 @@ namespace BbhGame
 					messageText,
 					button1Text,
 					button2Text,
-					showButtonDelay
+					_Delay
 					);
 			}
 			

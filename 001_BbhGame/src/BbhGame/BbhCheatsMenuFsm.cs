@@ -1,21 +1,21 @@
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages.WebplayerManagerMessages;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages.WebplayerManagerMessages;
 using BelviMex.FirebaseManager;
 using LgFyber;
-using LgFyber.LgFyberManagerMessages;
+using static LgFyber.LgFyberManagerMessages;
 using LgPlayfab;
 using LgFacebookManager;
-using LgFacebookManager.LgFacebookManagerMessages;
+using static LgFacebookManager.LgFacebookManagerMessages;
 using LgPrime31Manager;
-using LgPrime31Manager.LgPrime31ManagerMessages;
+using static LgPrime31Manager.LgPrime31ManagerMessages;
 
 namespace BbhGame
 {
-    using BbhFsmMessages.Server;
-    using BbhFsmMessages.Gui;
-    using BbhFsmMessages.Mediabrix;
+    using static BbhFsmMessages.Server;
+    using static BbhFsmMessages.Gui;
+    using static BbhFsmMessages.Mediabrix;
 
     public class BbhCheatsMenuFsm : LgPersistentFsm
     {
@@ -1242,7 +1242,7 @@ namespace BbhGame
             private void SaveHandler(string obj)
             {
                 string targetString = PlayerData.AccountData.Serialize();
-                LgCompressor.CompressString(targetString, ref targetString);
+                LgCompressor.CompressString(targetString, out targetString);
                 LgBaseClass.LogError("outputting save game: " + targetString);
                 Bbh.Server.ArchiveSave(parentFsm.InstanceId, targetString);
             }
@@ -1271,7 +1271,7 @@ namespace BbhGame
             private void RestoreSaveGame(string serialized)
             {
                 string saveGame = null;
-                LgCompressor.DecompressString(serialized, ref saveGame);
+                LgCompressor.DecompressString(serialized, out saveGame);
                 PlayerData.AccountData = LgJsonNode.CreateFromJsonString<PlayerData.Account>(saveGame, LgJsonNode.Permissions.Default, true);
                 _SaveId = Bbh.Server.SaveGame();
                 base.AddMessageHandler<BbhFsmMessages.Server.SaveComplete>(SaveListener, true);

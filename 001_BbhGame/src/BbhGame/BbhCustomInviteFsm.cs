@@ -491,7 +491,7 @@ namespace BbhGame
                             
                             // Images are requested, not returned. FriendImageCheck picks them up
                             // from the cache once a second.
-                            LgFacebookManager.ILgFacebookManager.FacebookManager.InvitableFriendsImageRequest(this.InstanceId, friendsForImageDownload);
+                            LgFacebookManager.ILgFacebookManager.FacebookManager.InvitableFriendsImageRequest(parentFsm.InstanceId, friendsForImageDownload);
                         }
                         
                         if (friends != null && friends.Count == 0)
@@ -803,7 +803,7 @@ namespace BbhGame
 
                 // The handler is registered after the send call. A reply delivered within that
                 // call would not reach it.
-                LgFacebookManager.ILgFacebookManager.FacebookManager.RequestsSend(InstanceId, parentFsm._SelectedFriends, Message, Title, request.Serialize());
+                LgFacebookManager.ILgFacebookManager.FacebookManager.RequestsSend(parentFsm.InstanceId, parentFsm._SelectedFriends, Message, Title, request.Serialize());
                 AddMessageHandler<LgFacebookManager.LgFacebookManagerMessages.RequestSent>(RequestHandler);
             }
 

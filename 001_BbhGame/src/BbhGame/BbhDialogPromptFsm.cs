@@ -1,8 +1,9 @@
 using System;
 using BelviMex;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex.CoreClasses;
 using UnityEngine;
-using BbhFsmMessages;
+using static BbhGame.BbhFsmMessages;
 
 namespace BbhGame
 {

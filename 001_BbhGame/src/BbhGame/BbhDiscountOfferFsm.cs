@@ -3,9 +3,8 @@ using System;
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BelviMex.UnityObjectClasses;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using BbhGame;
 
 namespace BbhGame

@@ -2,8 +2,8 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex;
 
 namespace BbhGame

@@ -1,8 +1,8 @@
 using System;
 using UnityEngine;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using BelviMex;
 
 namespace BbhGame

@@ -1,5 +1,5 @@
 using UnityEngine;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using BelviMex.CoreClasses;
 
 // Container for different message types used by BbhGame FSM event communication system

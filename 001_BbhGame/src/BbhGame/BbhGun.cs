@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using AssemblyCSharp;
 using BelviMex.CoreClasses;
 
 namespace BbhGame

@@ -4,8 +4,8 @@ using System;
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
 
 #endregion
@@ -1948,7 +1948,7 @@ namespace BbhGame
 
                 parentFsm._SkinsViewGrid.gameObject.SetActive(true);
 
-                List<GunSkinData.GunSkinInfo> skinList = GunSkinData.GetAllSkinsForGun(parentFsm._CurrentGun.GunInfo.GunModel);
+                IList<GunSkinData.GunSkinInfo> skinList = GunSkinData.GetAllSkinsForGun(parentFsm._CurrentGun.GunInfo.GunModel);
                 for (int skinForLoop = 0; skinForLoop < skinList.Count; skinForLoop++)
                 {
                     GunSkinData.GunSkinInfo info = skinList[skinForLoop];

@@ -1,11 +1,9 @@
 using System;
-using BbhFsmMessages.Gui;
-using BbhGuiAnimBank;
-using FyberPlugin;
+using static BbhGame.BbhFsmMessages.Gui;
+using static BbhGame.BbhGuiAnimBank;
+using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgInput;
-using BelviMex.LgGui;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
 
 namespace BbhGame

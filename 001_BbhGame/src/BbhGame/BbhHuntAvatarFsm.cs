@@ -3,11 +3,8 @@ using BelviMex;
 using UnityEngine;
 using System.IO;
 using BelviMex.CoreClasses;
-using BbhGame.TableData;
-using BbhGame.DbcMessages;
-using GunData;
-using BbhGun;
-using BbhFsmMessages.MainMenu;
+using static BbhGame.GunData;
+using static BbhGame.BbhGun;
 
 namespace BbhGame
 {
@@ -119,7 +116,7 @@ namespace BbhGame
 			if ( gun != null)
 			{
 				Bbh.CurrentGun = gun;
-				GunInfo gunInfo = GunData.GunData.GetGunById(gun.UniqueId);
+				GunInfo gunInfo = GunData.GetGunById(gun.UniqueId);
 				if ( gunInfo != null)
 				{
 					_CurrentGunType = gunInfo.GunType;
@@ -134,7 +131,7 @@ namespace BbhGame
 			// If the gun type is neither rifle nor shotgun, gm stays None, the assert fires, and
 			// every mesh is left hidden.
 			GunModel gm = GunModel.None;
-			GunInfo gunInfo = GunData.GunData.GetGunById(gun.UniqueId);
+			GunInfo gunInfo = GunData.GetGunById(gun.UniqueId);
 			switch(gunInfo.GunType)
 			{
 				case GunType.Rifle:

@@ -3,10 +3,7 @@ using System.IO;
 using System;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BbhFsmMessages.MainMenu;
 using UnityEngine;
-using BbhGame.TableData;
-using BbhGame.DbcMessages;
 
 namespace BbhGame
 {

@@ -1,14 +1,10 @@
 using UnityEngine;
+using BelviMex;
 using BelviMex.CoreClasses;
 using BelviMex.AnimationManager;
-using BelviMex.Localization;
 using BelviMex.AssetManager;
-using BelviMex.CoreClasses.StateIdSystem;
-using BelviMex.BundleStuff;
-using BelviMex.FiniteStateMachine;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.FileManager;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 
 using System;
 using System.IO;

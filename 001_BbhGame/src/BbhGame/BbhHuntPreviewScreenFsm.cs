@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using BelviMex;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex.CoreClasses;
 
 namespace BbhGame

@@ -6,8 +6,8 @@ using UnityEngine;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 using MW = LgFyber.LgFyberManagerMessages;
 
 using LgPrime31Manager;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using BelviMex;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex.CoreClasses;
 using System.Collections.Generic;
 using System;

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BbhFsmMessages.Leaderboards;
-using BbhFsmMessages.Server;
+using static BbhGame.BbhFsmMessages.Leaderboards;
+using static BbhGame.BbhFsmMessages.Server;
 using LgFacebookManager;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
 
 namespace BbhGame

@@ -2,10 +2,7 @@ using UnityEngine;
 
 using Type = System.Type;
 using BelviMex;
-using BelviMex.LgEventDispatcher;
-using LgInput;
-using LgAssetManager;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 
 namespace BbhGame
 {
@@ -173,7 +170,7 @@ namespace BbhGame
                 // unlocks nothing.
                 if (Bbh.CurrentPlayer.Segment == BbhMainFsm.Segment_FastPlay)
                 {
-                    if (parentFsm._LevelInfo.PowerupUnlockedFastMode != PowerupData.Powerup.None)
+                    if (parentFsm._LevelInfo.PowerupUnlockedFastMode != PowerupType.None)
                     {
                         BroadcastMessage(BbhFsmMessages.Toast.ShowToast.Create(Bbh.Strings.Lookup("TOAST_EQUIPMENT") + " " + PowerupData.GetPowerupByType(parentFsm._LevelInfo.PowerupUnlockedFastMode).DisplayName));
                         Bbh.CurrentPlayer.PowerupsNew.UnlockPowerup( parentFsm._LevelInfo.PowerupUnlockedFastMode );
@@ -181,7 +178,7 @@ namespace BbhGame
                 }
                 else
                 {
-                    if (parentFsm._LevelInfo.PowerupUnlock != PowerupData.Powerup.None)
+                    if (parentFsm._LevelInfo.PowerupUnlock != PowerupType.None)
                     {
                         BroadcastMessage(BbhFsmMessages.Toast.ShowToast.Create(Bbh.Strings.Lookup("TOAST_EQUIPMENT") + " " + PowerupData.GetPowerupByType(parentFsm._LevelInfo.PowerupUnlock).DisplayName));
                         Bbh.CurrentPlayer.PowerupsNew.UnlockPowerup( parentFsm._LevelInfo.PowerupUnlock );

@@ -4,9 +4,7 @@ using UnityEngine;
 using Type = System.Type;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using LgInput;
-using LgAssetManager;
+using static BelviMex.LgFsmMessages;
 
 namespace BbhGame
 {

@@ -3,13 +3,10 @@ using System.Collections.Generic;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgHelpers;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
 
-using BelviMex.Gui;
-using BbhFsmMessages;
-using BelviMex.Gui.Settings;
+using static BbhGame.BbhFsmMessages;
 
 
 namespace BbhGame {
@@ -97,22 +94,22 @@ namespace BbhGame {
 				AnimationManager.PlayAnimation(LgBaseClass.GameObjectFindChild(prefabClone, "LodgeCamera"), BbhGuiAnimBank.Animations.LodgeCameraAnim1_Slow, false, false);
 				
 				
-				parentFsm._MainPrefab = AssetManager.FindGameObjectByUID((long)1425489443); // "GuiMainBundle.LodgeMenu"
+				parentFsm._MainPrefab = AssetManager.FindGameObjectByUID((int)1425489443); // "GuiMainBundle.LodgeMenu"
 				
-				parentFsm._MainRoot = AssetManager.FindGameObjectByUID((long)1425489445);
+				parentFsm._MainRoot = AssetManager.FindGameObjectByUID((int)1425489445);
 				// The menu starts fully transparent, and AnimatingInState fades it in.
 				parentFsm._MainRoot.GetComponent<AnimatedAlpha>().alpha = 0.0f;
 
-				parentFsm._HuntButton = AssetManager.FindGameObjectByUID((long)1425489446);
-				parentFsm._StatsButton = AssetManager.FindGameObjectByUID((long)1425489447);
+				parentFsm._HuntButton = AssetManager.FindGameObjectByUID((int)1425489446);
+				parentFsm._StatsButton = AssetManager.FindGameObjectByUID((int)1425489447);
 				LgBaseClass.GameObjectFindChild(parentFsm._StatsButton, "Label").GetComponent<UILabel>().text = "STATS";
 				
-				parentFsm._StoreButton = AssetManager.FindGameObjectByUID((long)1425489449);
+				parentFsm._StoreButton = AssetManager.FindGameObjectByUID((int)1425489449);
 
-				parentFsm._SettingsButton = AssetManager.FindGameObjectByUID((long)1434751223);
+				parentFsm._SettingsButton = AssetManager.FindGameObjectByUID((int)1434751223);
 				
 			
-				GameObject holiday = AssetManager.TryFindGameObjectByUID((long)1435783603);
+				GameObject holiday = AssetManager.TryFindGameObjectByUID((int)1435783603);
 				bool flag = Bbh.GameTunables.GetValue("Enable4thJulyEffects", false);
 				
 				// The holiday object is optional, so TryFind is used and a missing object is

@@ -1,11 +1,10 @@
-using BbhFsmMessages;
+using static BbhGame.BbhFsmMessages;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages.WebplayerManagerMessages;
+using static BelviMex.LgFsmMessages.WebplayerManagerMessages;
 using BelviMex.WebplayerManager;
 using UnityEngine;
-using BbhFsmMessages.LeaderboardMessages;
 using BelviMex;
-using BbhFsmMessages.Mediabrix;
+using static BbhGame.BbhFsmMessages.Mediabrix;
 
 namespace BbhGame
 {
@@ -184,7 +183,7 @@ namespace BbhGame
 					DelayFrameUpdate(5);
 					
 					// run this to check if the browser has an ad blocker running
-					Application.ExternalEval(CHECK_ADBLOCK);
+					UnityEngine.Application.ExternalEval(CHECK_ADBLOCK);
 				}
 				
 				private void CheckForMessage()

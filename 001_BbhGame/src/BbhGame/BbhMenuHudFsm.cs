@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using BelviMex;
 using BelviMex.AssetManager;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmHelperStates;
-using LgFacebookManager.ILgFacebookManager;
-using BbhFsmMessages;
-using BbhFsmMessages.Gui;
-using BbhFsmMessages.Server;
-using BbhFsmMessages.PlayerProgress;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
+using static LgFacebookManager.ILgFacebookManager;
+using static BbhGame.BbhFsmMessages;
+using static BbhGame.BbhFsmMessages.Gui;
+using static BbhGame.BbhFsmMessages.Server;
+using static BbhGame.BbhFsmMessages.PlayerProgress;
 
 namespace BbhGame
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmHelperStates;
 using UnityEngine;
 
 namespace BbhGame
@@ -78,7 +78,7 @@ namespace BbhGame
                 // Music
                 if (MainMenuSounds_Core_Sfx.Sfx != null)
                 {
-                    Bbh.SoundPlayer.MenuMusic();
+                    Bbh.SoundPlayer.MenuMusic(true);
                 }
 
                 parentFsm._MenuBg = GameObjectFindChild(BbhMainFsm._UiScreenRoot, "MenuBg");

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 
 using BelviMex;
-using BelviMex.EasySpline;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.XmlDataModel.SerializerObjectPool;
+using static BelviMex.LgFsmMessages;
 
 
 namespace BbhGame

@@ -1,7 +1,7 @@
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
 using UnityEngine;
 using System.Collections.Generic;
 

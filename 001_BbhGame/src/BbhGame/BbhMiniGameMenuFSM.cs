@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BelviMex;
 using BelviMex.AssetManager;
 using BelviMex.CoreClasses;
-using BelviMex.TimerNotificationClasses;
 using UnityEngine;
 
 namespace BbhGame

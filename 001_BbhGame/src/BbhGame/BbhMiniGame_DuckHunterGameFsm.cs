@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BelviMex;
+using BelviMex.CoreClasses;
 using UnityEngine;
 
 namespace BbhGame

@@ -2,13 +2,12 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 
-using Bbh;
+using static BbhGame.Bbh;
 
 using BelviMex;
 using BelviMex.AnimationManager;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.Transitioner;
+using static BelviMex.LgFsmMessages;
 
 namespace BbhGame
 {
@@ -48,7 +47,7 @@ namespace BbhGame
         float _MoveAttenuation;
         float _StartAttenuation;
 
-        private List<AnimationManager.LgAnimationBank.AnimationSettings> _Gnomes_AnimBank = new List<AnimationManager.LgAnimationBank.AnimationSettings>();
+        private List<BelviMex.AnimationManager.LgAnimationBank.AnimationSettings> _Gnomes_AnimBank = new List<BelviMex.AnimationManager.LgAnimationBank.AnimationSettings>();
 
         GameObject _IntroScene;
         GameObject _IntroCameraPosition;

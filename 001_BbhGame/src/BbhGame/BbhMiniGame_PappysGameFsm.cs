@@ -1,9 +1,8 @@
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
 using System.Collections.Generic;
-using BelviMex.AssetUseType;
 
 namespace BbhGame
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using BbhGame;
 using CoreClasses = BelviMex.CoreClasses;
 
@@ -155,7 +155,7 @@ namespace BbhGame
 
         float _ShootAnimDelay = 0.2f;
 
-        List<AudioManager.LgSfxBank.SfxSettings> _TargetsHitSoundBank = new List<AudioManager.LgSfxBank.SfxSettings>();
+        List<BelviMex.AudioManager.LgSfxBank.SfxSettings> _TargetsHitSoundBank = new List<BelviMex.AudioManager.LgSfxBank.SfxSettings>();
 
         #region Initial Construction
         // Initialization

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using BelviMex.AudioManager;
 using BelviMex.AssetManager;
 

@@ -1,7 +1,7 @@
 using UnityEngine;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmHelperStates;
 using System.Collections.Generic;
 
 namespace BbhGame

@@ -5,8 +5,8 @@ using System;
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex.AssetManager;
 
 #endregion Namespace

@@ -6,14 +6,10 @@ using LgFacebookManager;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.FsmMessage;
-using LgFacebookManager.LgFacebookManagerMessages;
-using BelviMex.CoreClasses.MessageTypes;
-using BelviMex.ErrorManager;
-using BelviMex.Gui.LgNodeGraph;
+using static LgFacebookManager.LgFacebookManagerMessages;
 using System.Collections;
 using LgPlayfab;
-using LgPlayfab.LgPlayfabManagerMesages;
+using static LgPlayfab.LgPlayfabManagerMesages;
 
 namespace BbhGame
 {

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgColliders2D;
-using BelviMex.LgData;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgGUI;
-using BelviMex.LgGUI2D;
-using BelviMex.Transitions;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
-using BelviMex.LgInput;
 using Object = UnityEngine.Object;
 
 namespace BbhGame

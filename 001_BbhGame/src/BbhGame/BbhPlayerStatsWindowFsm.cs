@@ -514,7 +514,7 @@ namespace BbhGame
 						
 						// The name prefix sets the order in the grid when it sorts by name: "0_"
 						// for default icons, "1_" for owned ones, "2_" for ones still for sale.
-						if (newIcon.IconInfo.IconType == IconData.IconType.DefaultIcon)
+						if (newIcon.IconInfo.IconType == IconType.DefaultIcon)
 						{
 							newIcon.IconGo.name = "0_";
 						}

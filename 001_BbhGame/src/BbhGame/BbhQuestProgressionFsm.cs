@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 
 namespace BbhGame
 {

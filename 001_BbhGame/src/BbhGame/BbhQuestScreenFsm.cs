@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmStateEvents;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
 using UnityEngine;
 
 namespace BbhGame

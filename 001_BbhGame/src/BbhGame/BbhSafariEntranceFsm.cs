@@ -1,10 +1,9 @@
 using UnityEngine;
 using System;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using BelviMex;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages.Ngui;
+using static BelviMex.LgFsmHelperStates;
 using LitJson;
 
 

@@ -4,17 +4,7 @@ using System.Collections.Generic;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.Fsm;
-using BelviMex.Fsm.LgFsmMessages;
-using BelviMex.Database;
-using BelviMex.DataFiles;
-using BelviMex.DataManager;
-using BelviMex.Resource;
-using BelviMex.Gui;
-using BelviMex.NguiManager;
-using BelviMex.OfflineData;
 
-using LgAnimation;
 
 namespace BbhGame
 {

@@ -1,8 +1,7 @@
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgUnityEvents.LgFsmMessages.BaseClasses;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
 
 namespace BbhGame
 {

@@ -1,23 +1,9 @@
 using UnityEngine;
 using System.Collections.Generic;
+using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.Localization;
-using BelviMex.PhysFsm.PhysFsmMessages;
-using BelviMex.NguiFsm.NguiFsmActions;
-using BelviMex.NguiFsm.NguiFsmActions.NguiTransitionSystem.NguiEnableActions;
-using BelviMex.Action;
-using BelviMex.Transitions;
-using BelviMex.Transitions.TransitionSystem.EnableTransitions;
-using BelviMex.Timers;
-using BelviMex.StateMachine;
-using BelviMex.StateMachine.FsmMessages;
 using LgFacebookManager;
-using LgFacebookManager.LgFacebookManagerMessages;
-using LgGameCenterManager;
-using LgGameCenterManager.LgGameCenterManagerMessages;
-using LgMessaging;
-using LgGoogle.InAppStore;
-using LgInAppStore.LgInAppStoreMessages;
+using static LgFacebookManager.LgFacebookManagerMessages;
 
 namespace BbhGame
 {

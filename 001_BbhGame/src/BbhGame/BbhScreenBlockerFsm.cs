@@ -1,7 +1,7 @@
 using System;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmHelperStates;
 using UnityEngine;
 
 namespace BbhGame

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BelviMex;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex.CoreClasses;
-using LgFacebook;
 using UnityEngine;
 
 
@@ -105,7 +104,7 @@ namespace BbhGame
                 // All managers are loaded before the login state so that its calls and message
                 // handlers have something to talk to.
                 BelviMex.NodeServerManager.ILgNodeServerManager.Load();
-                WebplayerManager.ILgWebplayerManager.Load();
+                BelviMex.WebplayerManager.ILgWebplayerManager.Load();
                 LgFacebookManager.ILgFacebookManager.Load();
                 IBbhNodeServerManager.Load();
 
@@ -344,7 +343,7 @@ namespace BbhGame
                 extrastuff.Add("key1","value1");
                 extrastuff.Add("key2", "value2");
 
-                NodeServerManager.Dev_TestError(parentFsm.InstanceId, "Test error type 1", extrastuff);
+                NodeServerManager.Dev_TestError(parentFsm.InstanceId, "Test error type 1", extrastuff, false, false);
             }
 
             private void SetGameHandler(string obj)

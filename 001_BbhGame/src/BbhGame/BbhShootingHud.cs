@@ -1,6 +1,6 @@
 using UnityEngine;
 using BelviMex;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using BelviMex.CoreClasses;
 using System;
 using System.Collections.Generic;

@@ -1,15 +1,14 @@
 using System.Collections.Generic;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BelviMex.LgFsmMessages.ApplicationMessages;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages.ApplicationMessages;
 using UnityEngine;
 using LgFyber;
 using BbhGame;
 using LgPlayfab;
-using LgFyber.LgFyberManagerMessages;
-using BelviMex.CoreClasses.MeshCutting;
+using static LgFyber.LgFyberManagerMessages;
 using System;
 
 

@@ -1,8 +1,8 @@
 using UnityEngine;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
-using BbhFsmMessages.Supersonic;
+using static BelviMex.LgFsmMessages;
+using static BbhGame.BbhFsmMessages.Supersonic;
 
 namespace   BbhGame
 {

@@ -1,8 +1,9 @@
 namespace BbhGame
 {
 	using BelviMex;
+	using static BelviMex.LgFsmHelperStates;
 	using BelviMex.CoreClasses;
-	using BelviMex.LgFsmMessages;
+	using static BelviMex.LgFsmMessages;
 	using UnityEngine;
 
 	/// <summary>

@@ -2,6 +2,7 @@ namespace BbhGame
 {
 	using System.Collections.Generic;
 	using BelviMex;
+	using static BelviMex.LgFsmHelperStates;
 	using UnityEngine;
 
 	/// <summary>

@@ -2,15 +2,10 @@ using UnityEngine;
 using System;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BbhFsmMessages;
-using BbhFsmMessages.Metrics;
-using BbhFsmMessages.AssetLoading;
-using BbhFsmMessages.Leaderboards;
-using BbhFsmMessages.Player;
-using BbhFsmMessages.Tournaments;
-using BbhFsmMessages.Server;
-using BbhFsmMessages.Gui;
-using BbhFsmMessages.Achievements;
+using static BbhGame.BbhFsmMessages;
+using static BbhGame.BbhFsmMessages.Leaderboards;
+using static BbhGame.BbhFsmMessages.Server;
+using static BbhGame.BbhFsmMessages.Gui;
 using LgFacebookManager;
 using System.Collections.Generic;
 
@@ -102,7 +97,7 @@ namespace BbhGame
 		public override void Destroy()
 		{
 			base.Destroy();
-			Destroy(_MainPrefab);
+			GameObject.Destroy(_MainPrefab);
 			AssetManager.NotifyAssetsDeleted();
 			
 			Bbh.TournamentScreenFsm = null;

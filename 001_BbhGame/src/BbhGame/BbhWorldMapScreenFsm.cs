@@ -2,9 +2,9 @@ using UnityEngine;
 using System.Collections.Generic;
 using BelviMex.CoreClasses;
 using BelviMex.AssetManager;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using BelviMex;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmHelperStates;
 
 namespace BbhGame
 {

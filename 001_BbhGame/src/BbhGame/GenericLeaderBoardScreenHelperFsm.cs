@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FyberPlugin;
 using BelviMex;
 using BelviMex.CoreClasses;
 using LgPlayfab;

@@ -1,9 +1,9 @@
 using System;
-using BbhFsmMessages.Gui;
-using BbhFsmMessages.Http;
-using BbhGun;
+using static BbhGame.BbhFsmMessages.Gui;
+using static BbhGame.BbhGun;
+using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 using UnityEngine;
 using Json = System.Collections.Generic.Dictionary<string, object>;
  

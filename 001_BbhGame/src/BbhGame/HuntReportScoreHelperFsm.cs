@@ -63,27 +63,27 @@ namespace BbhGame
 
             protected override void EnterState()
             {
-                parentFsm._ScrollAnimalCamera = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.ScrollAnimalCamera).GetComponent<Camera>();
-                parentFsm._GuiCamera = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.GuiCamera).GetComponent<Camera>();
+                parentFsm._ScrollAnimalCamera = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.ScrollAnimalCamera).GetComponent<Camera>();
+                parentFsm._GuiCamera = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.GuiCamera).GetComponent<Camera>();
                 // TryFind is used here, unlike the other lookups, so the kill-cam object may be
                 // absent.
-                parentFsm.KillCamGo = AssetManager.TryFindGameObjectByUID((uint)BbhGuiObjectUIDs.KillCamScrollAnimal);
+                parentFsm.KillCamGo = AssetManager.TryFindGameObjectByUID((int)BbhGuiObjectUIDs.KillCamScrollAnimal);
                 
-                parentFsm._TotalScore_Label = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.HuntReportTallyLabel).GetComponent<UILabel>();
+                parentFsm._TotalScore_Label = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.HuntReportTallyLabel).GetComponent<UILabel>();
                 // The tally always counts up from zero, and the label is shown as 0 until the
                 // first frame update.
                 parentFsm._TotalScore_Label.text = "0";
                 parentFsm._TotalScore_DelayTillNextAnim = 0.0f;
 
-                parentFsm._StarReqLabel = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.HuntReportStarReqLabel).GetComponent<UILabel>();
+                parentFsm._StarReqLabel = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.HuntReportStarReqLabel).GetComponent<UILabel>();
                 // Before any star is earned, the label shows the one-star requirement.
                 parentFsm._StarReqLabel.text = "1 Star = " + Bbh.CurrentHunt.HuntInfo.OneStarScore.NumberToStringWithCommas();
             
-                parentFsm._1Star = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.HuntReportStar1);
-                parentFsm._2Star = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.HuntReportStar2);
-                parentFsm._3Star = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.HuntReportStar3);
+                parentFsm._1Star = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.HuntReportStar1);
+                parentFsm._2Star = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.HuntReportStar2);
+                parentFsm._3Star = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.HuntReportStar3);
 
-                parentFsm._Scrollview = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.ScrollAnimalScrollView);
+                parentFsm._Scrollview = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.ScrollAnimalScrollView);
 
                 float width = parentFsm._Scrollview.GetComponent<UIPanel>().clipOffset.x;
 
@@ -91,7 +91,7 @@ namespace BbhGame
 				// starts aligned with its clipping region.
 				parentFsm._Scrollview.transform.localPosition = new Vector3(-width, 0, 0);
                 
-                parentFsm._ScrollAnimalsContainer = AssetManager.FindGameObjectByUID((uint)BbhGuiObjectUIDs.ScrollKillCamAnimalsContainer);
+                parentFsm._ScrollAnimalsContainer = AssetManager.FindGameObjectByUID((int)BbhGuiObjectUIDs.ScrollKillCamAnimalsContainer);
             }
 
             protected override void FrameUpdate()

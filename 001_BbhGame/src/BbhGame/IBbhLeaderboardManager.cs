@@ -1,6 +1,6 @@
 using System;
 
-using BbhFsmMessages.Server;
+using static BbhGame.BbhFsmMessages.Server;
 using BelviMex;
 using BelviMex.CoreClasses;
 

@@ -1,11 +1,7 @@
 using BelviMex.CoreClasses;
 using BelviMex;
 using BelviMex.NodeServerManager;
-using LgFsmMessages.NodeServerMessages;
-using BbhFsmMessages.ClientServerMessages;
-using BelviMex.SoundManager;
-using BbhFsmMessages;
-using LgFsmMessages.FacebookMessages;
+using static BbhGame.BbhFsmMessages;
 
 namespace BbhGame
 {

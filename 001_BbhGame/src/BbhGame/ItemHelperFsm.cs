@@ -3,9 +3,8 @@ using System;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.ScenesAndLevels;
-using BbhGun;
-using GunData;
+using static BbhGame.BbhGun;
+using static BbhGame.GunData;
 
 namespace BbhGame {
   //============= FSM =======================================================

@@ -2,13 +2,9 @@ using UnityEngine;
 using BelviMex;
 using BelviMex.BundleManager;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgFsmMessages;
-using BbhGame.BbhFsmMessages;
-using BbhGame.BbhFsmMessages.AddOns;
-using BbhGame.BbhPlayerData;
-using BbhGame.BbhPlayerData.Equipment;
-using BbhGame.BbhEquipmentData;
+using static BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmMessages;
+using static BbhGame.BbhFsmMessages;
 using System;
 using LgPlayfab;
 

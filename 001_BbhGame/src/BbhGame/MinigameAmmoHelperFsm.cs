@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.EventManager;
 using BelviMex.AnimationManager;
 
 namespace BbhGame {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.EventManager;
 using BelviMex.AnimationManager;
 
 namespace BbhGame {

@@ -2,8 +2,6 @@ using UnityEngine;
 
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.Components;
-using BelviMex.ConcreteComponents;
 
 namespace BbhGame
 {

@@ -4,39 +4,20 @@ using System.Linq;
 
 using UnityEngine;
 
-using LgFacebook.ILgFacebookManager;
-using LgGooglePlayManager.ILgGooglePlayManager;
-using LgIosGameCenter.ILgIosGameCenterManager;
 
-using LgMopubSdk.ILgMopubSdkManager;
 
 using LgPlayfab;
-using LgPlayfab.ILgPlayfabManager;
+using static LgPlayfab.ILgPlayfabManager;
 
 using BelviMex;
-using BelviMex.LgMessage;
-using BelviMex.LgFsm;
-using BelviMex.LgFsmStates;
-using BelviMex.LgFsmHelperStates;
-using BelviMex.LgCommand;
+using static BelviMex.LgFsm;
+using static BelviMex.LgFsmHelperStates;
 using BelviMex.CoreClasses;
-using BelviMex.DatabaseJson;
-using BelviMex.Nex;
 
-using BbhFsmMessages.Commands;
 
 namespace BbhGame
 {
-	using ActionFinishedMessages.Server;
-	using BbhGame.BbhSeldeTia;
-	using BbhGame.BbhSeldeTiaStates;
-	using BbhSoomlaGp.ILgSoomlaGpManager;
-	using BelviMex.Platforms.Mobile.Ngui;
-	using LgInApp.ILgInAppManager;
-	using BelviMex.SceneManager;
-	using LgAppFlood.ILgAppFloodManager;
-	using LgCommon;
-	using BbhFsmMessages.Server;
+	using static BbhFsmMessages.Server;
 	
 	class SafariEntranceHelperFsm : LgFsm
 	{
@@ -637,7 +618,7 @@ namespace BbhGame
 			{
 				bAskingForTop = true;
 				
-				_RequestId_Top = Bbh.Server.PlayfabLeaderboardGetLeaderboard(InstanceId, Bbh.LeaderboardId_TodaysSafariEvent, parentFsm._TopEntriesMax, 0);
+				_RequestId_Top = Bbh.Server.PlayfabLeaderboardGetLeaderboard(parentFsm.InstanceId, Bbh.LeaderboardId_TodaysSafariEvent, parentFsm._TopEntriesMax, 0);
 				LgBaseClass.LogError("Asking for LB for event: " + Bbh.LeaderboardId_TodaysSafariEvent + ", the endDate: " + Bbh.SafariEndDate);
 			}
 
@@ -646,7 +627,7 @@ namespace BbhGame
 				bAskingForRelative = true;
 				
 				// Asks for three entries around the player.
-				_RequestId_Relative = Bbh.Server.PlayfabLeaderboardGetRelativeLeaderboard(InstanceId, Bbh.LeaderboardId_TodaysSafariEvent, 3);
+				_RequestId_Relative = Bbh.Server.PlayfabLeaderboardGetRelativeLeaderboard(parentFsm.InstanceId, Bbh.LeaderboardId_TodaysSafariEvent, 3);
 			}
 		
 			private void GetLeaderBoardResult(PlayfabLeaderboardResult obj)

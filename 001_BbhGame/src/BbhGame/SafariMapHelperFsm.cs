@@ -1,12 +1,7 @@
 using UnityEngine;
-using Bbh.Cog;
-using Zalrinex.Kernel.Localization;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LeapGui;
 using BbhGame.Fsm;
-using BbhGame.Gui;
-using Bbh.Json;
 namespace BbhGame
 {
 namespace Fsm

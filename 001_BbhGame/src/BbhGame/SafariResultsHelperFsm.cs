@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using BbhFsmMessages.Server;
+using static BbhGame.BbhFsmMessages.Server;
 using BelviMex;
 using BelviMex.CoreClasses;
-using BelviMex.LgFsmHelperStates;
+using static BelviMex.LgFsmHelperStates;
 using LgPlayfab;
 using UnityEngine;
 

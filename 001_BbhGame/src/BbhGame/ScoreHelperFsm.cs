@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using BelviMex;
-using BelviMex.EventManager;
 using BelviMex.AudioManager;
 using BelviMex.CoreClasses;
 namespace BbhGame

@@ -66,11 +66,11 @@ namespace BbhGame
             string resourceName = hLocations.GetValue(i).ToString() + "_Environment";
             
             string fetchedResource = null;
-            LgTxtFileReader.TryReadResourcesFile( resourceName, ref fetchedResource );
+            LgTxtFileReader.TryReadResourcesFile( resourceName, out fetchedResource );
    
             // The raw text is the fallback in case decompression leaves the ref string unchanged.
             string decompressed = fetchedResource;
-            LgCompressor.DecompressString( fetchedResource, ref decompressed );
+            LgCompressor.DecompressString( fetchedResource, out decompressed );
    
 	         _AllHuntsById.Add( (HuntLocation)hLocations.GetValue(i), LgJsonNode.CreateFromJsonString<HuntInstance.AllHuntInfo>( decompressed ) );
          }

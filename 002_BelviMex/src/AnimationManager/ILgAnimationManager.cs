@@ -9,7 +9,7 @@ namespace BelviMex.AnimationManager
 	/// <summary>
 	/// An LgAnimationBank can (should be) used with the specific implementation to aide with where animations are stored and accessed.
 	/// </summary>
-	public abstract class LgAnimationBank : MonoBehaviour
+	public abstract partial class LgAnimationBank : MonoBehaviour
 	{
 		/// <summary>
 		/// Per-clip play settings, editable in the Inspector.
@@ -65,7 +65,7 @@ namespace BelviMex.AnimationManager
 
 		//--------------
 		// Public interface:
-		public abstract AnimationClip PlayAnimation(GameObject goObject, LgAnimationBank.AnimationSettings settings, bool bStopCurrent = false, bool bPlayedQueued = false);
+		public abstract AnimationClip PlayAnimation(GameObject goObject, LgAnimationBank.AnimationSettings settings, bool bStopCurrent = false, bool bPlayedQueued = false, bool playBackwards = false, bool destroyParent = false);
 		public abstract void SetAnimPlaySpeed(GameObject goObject, LgAnimationBank.AnimationSettings settings, float speed);
 		public abstract AnimationClip ReverseIfPlayingOrPlayNewAnim(GameObject goObject, LgAnimationBank.AnimationSettings newAnimSettings);
 		

@@ -2,6 +2,7 @@ using UnityEngine;
 
 using BelviMex;
 using BelviMex.CoreClasses;
+using static BelviMex.LgFsmMessages;
 
 namespace BelviMex.AnimationManager
 {
@@ -43,7 +44,8 @@ namespace BelviMex.AnimationManager
 
 
         public override AnimationClip PlayAnimation(GameObject goObject, LgAnimationBank.AnimationSettings settings,
-                                                        bool bStopCurrent = false, bool bPlayedQueued = false)
+                                                        bool bStopCurrent = false, bool bPlayedQueued = false,
+                                                        bool playBackwards = false, bool destroyParent = false)
         {
             AnimationClip retClip = null;
 	
@@ -112,13 +114,23 @@ namespace BelviMex.AnimationManager
                 // of the named clip.
                 thisAnimation[retClip.name].speed = settings.playSpeed;
 
-                if (settings.playInReverse == true)
+                // playBackwards turns the clip's own direction around.
+                if (settings.playInReverse != playBackwards)
                 {
                     // Playing in reverse negates the speed and starts at the end of the clip. For
                     // a 1.5 second clip at speed 2, the speed becomes -2 and the time starts at
                     // 1.5.
                     thisAnimation[retClip.name].speed *= -1;
                     thisAnimation[retClip.name].time = thisAnimation[retClip.name].length;
+                }
+
+                // destroyParent removes the animated object once the clip has played through, at
+                // its play speed (timed from now, also for a queued clip).
+                if (destroyParent)
+                {
+                    float speed = Mathf.Abs(thisAnimation[retClip.name].speed);
+                    float duration = (speed > 0.0f) ? retClip.length / speed : 0.0f;
+                    UnityEngine.Object.Destroy(goObject, duration);
                 }
             }
             else

@@ -2,7 +2,6 @@ using BelviMex;
 using BelviMex.CoreClasses;
 using BelviMex.AssetManager;
 using UnityEngine;
-using P31RestKit;
 
 namespace BelviMex.AudioManager
 {

@@ -4,10 +4,7 @@ using BelviMex.AssetManager;
 using System.Collections.Generic;
 using BelviMex.BundleManager;
 using BelviMex.CoroutineManager;
-using BelviMex.SceneManager;
 using UnityEngine;
-using P31RestKit;
-using BelviMex.MessagingManager;
 
 namespace BelviMex.AudioManager
 {

@@ -4,7 +4,6 @@ using BelviMex.CoreClasses;
 using BelviMex.CoroutineManager;
 using BelviMex.AssetManager;
 using UnityEngine;
-using P31RestKit;
 
 namespace BelviMex.BundleManager
 {

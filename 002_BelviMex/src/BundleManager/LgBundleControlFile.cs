@@ -1,7 +1,6 @@
 using System;
 using BelviMex.CoreClasses;
 using UnityEngine;
-using P31RestKit;
 
 namespace BelviMex.BundleManager
 {

@@ -1,4 +1,3 @@
-using BelviMex.FSM;
 using BelviMex.CoreClasses;
 using UnityEngine;
 using BelviMex.DataSourceManager;

@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using BelviMex.RestKit;
 
 //-----------------------------------
 // BelviMex
@@ -127,7 +126,7 @@ namespace BelviMex.CoreClasses
             _bServiced = false;
 
             LgBaseClass.DebugAssert(!String.IsNullOrEmpty(url), "Null or empty url supplied");
-            if ( !String.IsNullOrEmpty(url) && verb != WwwVerb.NONE )
+            if ( !String.IsNullOrEmpty(url) && verb != WwwVerb.None )
             {
                 _Verb = verb;
                 _Url = url;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using BelviMex.FSM;
 
 
 namespace BelviMex.CoroutineManager

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using BelviMex.CoreClasses;
-using BelviMex.FSM;
 
 
 namespace BelviMex.CoroutineManager

@@ -1,4 +1,3 @@
-using BelviMex.FSM;
 using System;
 using BelviMex.CoreClasses;
 using UnityEngine;

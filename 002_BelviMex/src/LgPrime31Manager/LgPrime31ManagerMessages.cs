@@ -1,4 +1,4 @@
-using BelviMex.LgFsmMessages;
+using static BelviMex.LgFsmMessages;
 
 /// Static class for holding
 /// all custom message classes belonging to the 

@@ -2,7 +2,6 @@
 
 using System.Collections.Generic;
 using UnityEngine;
-using BelviMex.FsmManager;
 using BelviMex.CoreClasses;
 using BelviMex.HttpManager;
 using System;

@@ -1,6 +1,5 @@
 #define BELVIMEX_DEBUG_ASSERT
 
-using BelviMex.FsmManager;
 using System.Collections.Generic;
 using BelviMex.CoreClasses;
 using BelviMex.HttpManager;
@@ -42,6 +41,9 @@ namespace BelviMex.NodeServerManager
             /// </summary>
             ServerDatabaseError = 105,
             CurrencyOutOfSync = 106,  
+            AccountDoesNotExist,
+            InvalidSecurityToken,
+            Received_FatalError,
         }
 
         // server message data
@@ -133,7 +135,7 @@ namespace BelviMex.NodeServerManager
         /// <param name="bIsPublic">True if we should expect a valid session and to use it, false if we aren't expecting a valid session or to send it</param>
         /// <param name="timeoutSeconds">Time before the pending message expires.  -1 to use the default timeout when initialized</param>
         /// <returns>Request id to correlate in message handler</returns>
-        public abstract int DoPostRequest(int fsmCallback, string endpoint, Dictionary<string, object> data, bool bIsPublic, float timeoutSeconds = -1);
+        public abstract int DoPostRequest(int fsmCallback, string endpoint, Dictionary<string, object> data, bool bIsPublic = false, float timeoutSeconds = -1);
 
 
         /// <summary>

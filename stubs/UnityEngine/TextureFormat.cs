@@ -1,0 +1,23 @@
+// Stand-in for UnityEngine.TextureFormat: pixel formats of textures.
+namespace UnityEngine
+{
+	public enum TextureFormat
+	{
+		Alpha8 = 1,
+		ARGB4444 = 2,
+		RGB24 = 3,
+		RGBA32 = 4,
+		ARGB32 = 5,
+		RGB565 = 7,
+		DXT1 = 10,
+		DXT5 = 12,
+		BGRA32 = 14,
+		PVRTC_RGB2 = 30,
+		PVRTC_RGBA2 = 31,
+		PVRTC_RGB4 = 32,
+		PVRTC_RGBA4 = 33,
+		ETC_RGB4 = 34,
+		ATC_RGB4 = 35,
+		ATC_RGBA8 = 36
+	}
+}
