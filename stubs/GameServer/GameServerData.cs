@@ -30,8 +30,10 @@ namespace GameServer
 		public readonly Dictionary<string, string> Archives = new Dictionary<string, string>();
 		public readonly List<JsonObject> Notifications = new List<JsonObject>();
 		public readonly Dictionary<string, List<JsonObject>> Collections = new Dictionary<string, List<JsonObject>>();
-		/// <summary>The product settings the config service hands out (GET/POST /config).</summary>
-		public JsonObject ProductConfig = new JsonObject();
+		/// <summary>The config service (/products/fetch, /products/override) that runs beside the game server.</summary>
+		public readonly ProductConfigService Products = new ProductConfigService();
+		/// <summary>The product settings the config service hands out with /products/fetch.</summary>
+		public JsonObject ProductConfig { get { return Products.ProductConfig; } set { Products.ProductConfig = value ?? new JsonObject(); } }
 		public int ApiPort;
 		public double SessionSeconds = 3600;
 		public float DelayReturnSeconds = 5;
@@ -43,9 +45,9 @@ namespace GameServer
 		public string Handle(string path, Dictionary<string, string> form, out int status)
 		{
 			status = 200;
-			if (path == "/config")
+			if (ProductConfigService.IsConfigPath(path))
 			{
-				lock (_Lock) { return ProductConfig.ToJsonString(Json); }
+				return Products.Handle(path, form, out status);
 			}
 			if (path.StartsWith("/users/auth"))
 			{

@@ -26,11 +26,6 @@ namespace UnityEngine
 			get { return StandInEngine.IsEditor; }
 		}
 
-		public static bool isWebPlayer
-		{
-			get { return StandInEngine.IsWebPlayer; }
-		}
-
 		public static string dataPath
 		{
 			get { return StandInEngine._DataPath; }

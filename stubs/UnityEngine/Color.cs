@@ -30,19 +30,14 @@ namespace UnityEngine
 		public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
 		public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
 
-		public static bool operator ==(Color lhs, Color rhs)
-		{
-			return lhs.r == rhs.r && lhs.g == rhs.g && lhs.b == rhs.b && lhs.a == rhs.a;
-		}
-
-		public static bool operator !=(Color lhs, Color rhs)
-		{
-			return !(lhs == rhs);
-		}
-
 		public override bool Equals(object other)
 		{
-			return other is Color && this == (Color)other;
+			if (!(other is Color))
+			{
+				return false;
+			}
+			Color c = (Color)other;
+			return r == c.r && g == c.g && b == c.b && a == c.a;
 		}
 
 		public override int GetHashCode()

@@ -23,17 +23,6 @@ namespace UnityEngine
 		{
 		}
 
-		public GameObject(string name, params Type[] components) : this(name, true)
-		{
-			if (components != null)
-			{
-				foreach (Type t in components)
-				{
-					AddComponent(t);
-				}
-			}
-		}
-
 		internal GameObject(string name, bool bInScene)
 		{
 			this.name = name;

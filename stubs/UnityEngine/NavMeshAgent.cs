@@ -62,7 +62,7 @@ namespace UnityEngine
 				t.position = _Destination;
 				return;
 			}
-			Vector3 dir = to / distance;
+			Vector3 dir = to * (1f / distance);
 			t.position = t.position + dir * step;
 			Vector3 flat = new Vector3(dir.x, 0f, dir.z);
 			if (flat.sqrMagnitude > 1e-6f)

@@ -15,11 +15,39 @@ namespace UnityEngine
 			}
 		}
 
+		public static void SetFloat(string key, float value)
+		{
+			lock (s_Values)
+			{
+				s_Values[key] = value;
+			}
+		}
+
 		public static void SetString(string key, string value)
 		{
 			lock (s_Values)
 			{
 				s_Values[key] = value ?? "";
+			}
+		}
+
+		/// <summary>The int stored under key, or defaultValue when none is.</summary>
+		public static int GetInt(string key, int defaultValue)
+		{
+			lock (s_Values)
+			{
+				object value;
+				return s_Values.TryGetValue(key, out value) && value is int ? (int)value : defaultValue;
+			}
+		}
+
+		/// <summary>The float stored under key, or defaultValue when none is.</summary>
+		public static float GetFloat(string key, float defaultValue)
+		{
+			lock (s_Values)
+			{
+				object value;
+				return s_Values.TryGetValue(key, out value) && value is float ? (float)value : defaultValue;
 			}
 		}
 

@@ -60,12 +60,6 @@ namespace UnityEngine
 			get { return Platform == RuntimePlatform.WindowsEditor || Platform == RuntimePlatform.OSXEditor || Platform == RuntimePlatform.LinuxEditor; }
 		}
 
-		/// <summary>Application.isWebPlayer: true only for the web player platforms.</summary>
-		public static bool IsWebPlayer
-		{
-			get { return Platform == RuntimePlatform.WindowsWebPlayer || Platform == RuntimePlatform.OSXWebPlayer; }
-		}
-
 		/// <summary>Whether Debug.Log* also write to the console (they always reach the log callbacks).</summary>
 		public static bool LogToConsole { get; set; } = true;
 
@@ -172,6 +166,21 @@ namespace UnityEngine
 		public static void SetTouches(params Touch[] touches)
 		{
 			Input._Touches = touches ?? new Touch[0];
+		}
+
+		/// <summary>Gives a (placeholder) AudioClip or AnimationClip a length in seconds, so playing it lasts that long.</summary>
+		public static void SetClipLength(Object clip, float seconds)
+		{
+			AudioClip audio = clip as AudioClip;
+			if ((object)audio != null)
+			{
+				audio._Length = Math.Max(0f, seconds);
+			}
+			AnimationClip animation = clip as AnimationClip;
+			if ((object)animation != null)
+			{
+				animation._Length = Math.Max(0f, seconds);
+			}
 		}
 
 		/// <summary>Sends OnApplicationPause(bPaused) to every live behaviour, as a device does when the app goes to the background and back.</summary>

@@ -29,16 +29,6 @@ namespace UnityEngine
 			get { return _DeltaTime; }
 		}
 
-		public static float unscaledTime
-		{
-			get { return _UnscaledTime; }
-		}
-
-		public static float unscaledDeltaTime
-		{
-			get { return _UnscaledDeltaTime; }
-		}
-
 		/// <summary>Unscaled seconds since the start; it follows the frame loop so runs are repeatable.</summary>
 		public static float realtimeSinceStartup
 		{

@@ -24,13 +24,8 @@ namespace UnityEngine
 			set { SetParent(value, true); }
 		}
 
-		public void SetParent(Transform p)
-		{
-			SetParent(p, true);
-		}
-
 		/// <summary>Moves the transform under another; worldPositionStays keeps its world position, rotation and scale.</summary>
-		public void SetParent(Transform p, bool worldPositionStays)
+		internal void SetParent(Transform p, bool worldPositionStays)
 		{
 			if ((object)p == (object)_Parent)
 			{
@@ -83,7 +78,7 @@ namespace UnityEngine
 			return b == 0f ? a : a / b;
 		}
 
-		public Transform root
+		internal Transform root
 		{
 			get
 			{
@@ -194,7 +189,7 @@ namespace UnityEngine
 			set { rotation = Quaternion.Euler(value); }
 		}
 
-		public Vector3 lossyScale
+		internal Vector3 lossyScale
 		{
 			get
 			{
@@ -221,20 +216,20 @@ namespace UnityEngine
 		#endregion
 
 		#region Conversions
-		public Vector3 TransformPoint(Vector3 p)
+		internal Vector3 TransformPoint(Vector3 p)
 		{
 			Vector3 inParent = _LocalPosition + _LocalRotation * Vector3.Scale(_LocalScale, p);
 			return (object)_Parent != null ? _Parent.TransformPoint(inParent) : inParent;
 		}
 
-		public Vector3 InverseTransformPoint(Vector3 p)
+		internal Vector3 InverseTransformPoint(Vector3 p)
 		{
 			Vector3 inParent = (object)_Parent != null ? _Parent.InverseTransformPoint(p) : p;
 			Vector3 unrotated = Quaternion.Inverse(_LocalRotation) * (inParent - _LocalPosition);
 			return new Vector3(Div(unrotated.x, _LocalScale.x), Div(unrotated.y, _LocalScale.y), Div(unrotated.z, _LocalScale.z));
 		}
 
-		public Vector3 TransformDirection(Vector3 direction)
+		internal Vector3 TransformDirection(Vector3 direction)
 		{
 			return rotation * direction;
 		}

@@ -54,12 +54,6 @@ namespace UnityEngine
 			Start(form.data, headers, "application/x-www-form-urlencoded");
 		}
 
-		public WWW(string url, byte[] postData)
-		{
-			_Url = url;
-			Start(postData, null, "application/x-www-form-urlencoded");
-		}
-
 		/// <summary>POST the bytes with the headers (a GET when postData is null).</summary>
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{
@@ -219,11 +213,6 @@ namespace UnityEngine
 		#endregion
 
 		#region Results
-		public string url
-		{
-			get { return _Url; }
-		}
-
 		public bool isDone
 		{
 			get { return _bDone; }

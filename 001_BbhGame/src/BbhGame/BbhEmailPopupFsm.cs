@@ -60,7 +60,7 @@ namespace BbhGame
 
             Bbh.EmailPopupFsm = null;
 
-            BroadcastMessage ( BbhFsmMessages.Gui.ScreenClosed.Create ( GetDefaultName<BbhEmailPopupFsm>(), bCanceled ), ignorePause: false );
+            BroadcastMessage ( BbhFsmMessages.Gui.ScreenClosed.Create ( GetDefaultName<BbhEmailPopupFsm>(), bCanceled ), bInstantDelivery: false );
         }
 
         private class BaseState : LgNguiFsmState<BbhEmailPopupFsm>

@@ -44,7 +44,7 @@ namespace BbhGame
 
             Bbh.FacebookLikePromptFsm = null;
 
-            BroadcastMessage ( BbhFsmMessages.Gui.ScreenClosed.Create ( GetDefaultName<BbhFacebookRatePromptFsm>(), bCanceled ), ignorePause: false );
+            BroadcastMessage ( BbhFsmMessages.Gui.ScreenClosed.Create ( GetDefaultName<BbhFacebookRatePromptFsm>(), bCanceled ), bInstantDelivery: false );
         }
 
         /// <summary>

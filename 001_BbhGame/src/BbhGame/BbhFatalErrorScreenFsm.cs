@@ -41,7 +41,7 @@ namespace BbhGame
             UnityEngine.Object.Destroy ( mainPrefab );
             AssetManager.NotifyAssetsDeleted ();
 
-            BroadcastMessage ( BbhFsmMessages.Gui.ScreenClosed.Create ( GetDefaultName<BbhFatalErrorScreenFsm>(), bCanceled ), ignorePause: false );
+            BroadcastMessage ( BbhFsmMessages.Gui.ScreenClosed.Create ( GetDefaultName<BbhFatalErrorScreenFsm>(), bCanceled ), bInstantDelivery: false );
         }
 
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using BelviMex;
 using BelviMex.CoreClasses;
 using UnityEngine;
@@ -554,7 +553,8 @@ namespace LgFacebookManager
 
         #region Sharing
         /// <summary>
-        /// Posts the values of vals to the feed. Answers ShareLinkResult to fsmid only.
+        /// Posts the values of vals to the feed (objects and arrays as their json text). Answers
+        /// ShareLinkResult to fsmid only.
         /// </summary>
         public override void PostFeed(int fsmid, LgJsonDictionary vals)
         {
@@ -562,7 +562,7 @@ namespace LgFacebookManager
             string[] keys = vals.GetKeys();
             for (int i = 0; i < keys.Length; i++)
             {
-                properties[keys[i]] = Convert.ToString(vals.GetObject(keys[i]), CultureInfo.InvariantCulture);
+                properties[keys[i]] = vals.GetValue<string>(keys[i], string.Empty);
             }
             ShareFeed(fsmid, properties);
         }

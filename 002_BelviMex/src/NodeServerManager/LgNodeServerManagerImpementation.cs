@@ -344,10 +344,11 @@ namespace BelviMex.NodeServerManager
 			int ret = -1;
 
 			Dictionary<string, object> dataPayload = new Dictionary<string, object>();
-			dataPayload.Add("query", query);
+			dataPayload.Add("query", LgJsonNode.SerializeDictionary(query));
 			if (options == null)
 				options = new Dictionary<string, object>();
-			dataPayload.Add("options", options);
+			dataPayload.Add("options", LgJsonNode.SerializeDictionary(options));
+			dataPayload.Add("collection", collectionName);
 			ret = DoPostRequest(fsmCallback, "/mongo_find", dataPayload, true, Core.GetParams().GetValue<float>("LgNodeServerLoginTimeout", 10));
 			return ret;
 		}
@@ -357,7 +358,8 @@ namespace BelviMex.NodeServerManager
 			int ret = -1;
 
 			Dictionary<string, object> dataPayload = new Dictionary<string, object>();
-			dataPayload.Add("data", data);
+			dataPayload.Add("data", LgJsonNode.SerializeDictionary(data));
+			dataPayload.Add("collection", collectionName);
 			ret = DoPostRequest(fsmCallback, "/mongo_insert", dataPayload, true, Core.GetParams().GetValue<float>("LgNodeServerLoginTimeout", 10));
 			return ret;
 		}
@@ -367,7 +369,8 @@ namespace BelviMex.NodeServerManager
 			int ret = -1;
 
 			Dictionary<string, object> dataPayload = new Dictionary<string, object>();
-			dataPayload.Add("query", query);
+			dataPayload.Add("query", LgJsonNode.SerializeDictionary(query));
+			dataPayload.Add("collection", collectionName);
 			ret = DoPostRequest(fsmCallback, "/mongo_remove", dataPayload, true, Core.GetParams().GetValue<float>("LgNodeServerLoginTimeout", 10));
 			return ret;
 		}
