@@ -27,6 +27,8 @@ namespace Host
 		private static readonly ConcurrentQueue<string> s_TypedLines = new ConcurrentQueue<string>();
 		private static volatile bool s_bInputClosed;
 		private static bool s_bDev;
+		private static GUIText s_ProgressText;
+		private static GameObject s_LoadingTexts;
 
 		public static int Main(string[] args)
 		{
@@ -80,6 +82,7 @@ namespace Host
 			switch (scene)
 			{
 				case "BbhMain":
+					CreateSplashScene();
 					new GameObject("CoreLoader").AddComponent<BbhGame.BbhCoreLoader>();
 					break;
 				case "DevStart":
@@ -96,11 +99,76 @@ namespace Host
 			}
 		}
 
+		/// <summary>
+		/// The objects of the main scene that the boot finds by name: the camera with the audio listener, the
+		/// splash background and logos, the progress and version labels, and the loading texts (one shown at a
+		/// time). The splash art itself is not here; the labels hold text only.
+		/// </summary>
+		private static void CreateSplashScene()
+		{
+			GameObject camera = new GameObject("Main Camera");
+			camera.tag = "MainCamera";
+			camera.AddComponent<Camera>();
+			camera.AddComponent<AudioListener>();
+
+			GameObject splash = new GameObject("SplashBg");
+			splash.AddComponent<SpriteRenderer>();
+			foreach (string logo in new[] { "PlayfabLogo", "IosLogo", "AndroidLogo", "SplashSpinner" })
+			{
+				new GameObject(logo).transform.parent = splash.transform;
+			}
+
+			s_ProgressText = new GameObject("LoadingProgressText").AddComponent<GUIText>();
+			new GameObject("BuildVersionLabel").AddComponent<GUIText>();
+
+			GameObject texts = new GameObject("LoadingTexts");
+			string[,] loadingTexts =
+			{
+				{ "LoadingText_ConnectingServer", "Connecting to server..." },
+				{ "LoadingText_NewPlayerInstall", "Setting up a new hunter..." },
+				{ "LoadingText_LoadingBundles", "Loading..." },
+				{ "LoadingText_RetrievingSaveGame", "Retrieving your save game..." },
+				{ "LoadingText_SyncCurrencies", "Syncing currencies..." },
+				{ "LoadingText_TransactionLog", "Checking transactions..." },
+			};
+			for (int i = 0; i < loadingTexts.GetLength(0); i++)
+			{
+				GameObject text = new GameObject(loadingTexts[i, 0]);
+				text.AddComponent<GUIText>().text = loadingTexts[i, 1];
+				text.transform.parent = texts.transform;
+				text.SetActive(false);
+			}
+			s_LoadingTexts = texts;
+		}
+
+		/// <summary>What the splash shows, as one line: the loading text that is on and the progress text.</summary>
+		private static string SplashLine()
+		{
+			string line = string.Empty;
+			if ((object)s_LoadingTexts != null && s_LoadingTexts)
+			{
+				for (int i = 0; i < s_LoadingTexts.transform.childCount; i++)
+				{
+					GameObject text = s_LoadingTexts.transform.GetChild(i).gameObject;
+					if (text.activeSelf)
+					{
+						line = text.GetComponent<GUIText>().text;
+					}
+				}
+			}
+			if ((object)s_ProgressText != null && s_ProgressText && !string.IsNullOrEmpty(s_ProgressText.text))
+			{
+				line += (line.Length > 0 ? " " : string.Empty) + s_ProgressText.text;
+			}
+			return line;
+		}
+
 		private static void RunFrames()
 		{
 			Stopwatch clock = Stopwatch.StartNew();
 			double last = clock.Elapsed.TotalSeconds;
 			string shownButtons = null;
+			string shownSplash = string.Empty;
 			while (true)
 			{
 				string line;
@@ -127,6 +195,16 @@ namespace Host
 				catch (Exception e)
 				{
 					Console.WriteLine("[host] frame failed: " + e);
+				}
+
+				string splashLine = SplashLine();
+				if (splashLine != shownSplash)
+				{
+					shownSplash = splashLine;
+					if (splashLine.Length > 0)
+					{
+						Console.WriteLine("[splash] " + splashLine);
+					}
 				}
 
 				IReadOnlyList<string> buttons = StandInEngine.ButtonsDrawnLastFrame;

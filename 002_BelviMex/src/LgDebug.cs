@@ -156,8 +156,8 @@ namespace BelviMex
 			{
 				if (_LogListenerList != null)
 				{
-                    // A listener that throws is removed during the loop, which shifts the list so
-                    // the next listener is skipped this time.
+                    // A listener that throws is removed during the loop; the index steps back so
+                    // the listener shifted into its place still gets this log.
                     for(int index = 0;index < _LogListenerList.Count;++index)
 					{
 						try
@@ -166,15 +166,15 @@ namespace BelviMex
 						}
 						catch
 						{
-							_LogListenerList.Remove(_LogListenerList[index]);
+							_LogListenerList.Remove(_LogListenerList[index--]);
 						}
 					}
 				}
 
 				LogEntry entry = null;
-				// The oldest entry is reused once the limit is passed, so the log holds at most
-				// _MaxLogLength + 1 entries; with 500 it holds 501.
-				if (DebugLog.Count > _MaxLogLength)
+				// The oldest entry is reused once the limit is reached, so the log holds at most
+				// _MaxLogLength entries; with 500 it holds 500.
+				if (DebugLog.Count >= _MaxLogLength)
 				{
 					entry = DebugLog[0];
 					DebugLog.RemoveAt(0);

@@ -51,7 +51,7 @@ namespace GameServer
 			}
 			if (path.StartsWith("/users/auth"))
 			{
-				return Login(path, form);
+				return Login(path, form, ref status);
 			}
 			if (path == "/delay_return")
 			{
@@ -92,7 +92,7 @@ namespace GameServer
 			}
 		}
 
-		private string Login(string path, Dictionary<string, string> form)
+		private string Login(string path, Dictionary<string, string> form, ref int status)
 		{
 			string uid;
 			if (path == "/users/authWithPlayfab")
@@ -111,6 +111,8 @@ namespace GameServer
 			}
 			if (string.IsNullOrEmpty(uid) || uid == "fb" || uid == "m")
 			{
+				// The client reads any 200 login reply as a session, so a refused login is an HTTP error.
+				status = 401;
 				return Error("Missing credentials", 3, false).ToJsonString(Json);
 			}
 			lock (_Lock)
@@ -157,7 +159,9 @@ namespace GameServer
 			switch (path)
 			{
 				case "/user/getData":
-					if (!Users.TryGetValue(Get(form, "id") ?? string.Empty, out user))
+					// The id is a user's uid or, as the friends list and the stats window send it, a Facebook id.
+					user = Users.Values.FirstOrDefault(u => u.Uid == Get(form, "id") || (u.FacebookId != null && u.FacebookId == Get(form, "id")));
+					if (user == null)
 					{
 						return new JsonObject { ["uid"] = Get(form, "id"), ["data"] = "{\"ProfilesArray\":[]}" };
 					}
@@ -325,7 +329,10 @@ namespace GameServer
 			int current = user.Currency[currency];
 			if (Int(form, "currentAmount", current) != current)
 			{
-				return Error("Currency out of sync", 106, false);
+				// The server's own balance comes with a desync, so the client can take it and try again.
+				JsonObject desync = Error("Currency out of sync", 106, false);
+				desync["currency"] = current;
+				return desync;
 			}
 			if (amount < 0 || (verb == "spend" && amount > current))
 			{
@@ -365,7 +372,8 @@ namespace GameServer
 				case "global":
 					return new JsonObject { ["result"] = new JsonArray(Ranked(name).Take(Int(form, "limit", 50)).ToArray()) };
 				case "friends":
-					HashSet<string> ids = new HashSet<string>(((Parse(Get(form, "ids")) as JsonArray) ?? new JsonArray()).Select(n => n.ToString())) { user.FacebookId ?? user.Uid, user.Uid };
+					// The client sends its friends' Facebook ids as "friends".
+					HashSet<string> ids = new HashSet<string>(((Parse(Get(form, "friends")) as JsonArray) ?? new JsonArray()).Select(n => n.ToString())) { user.FacebookId ?? user.Uid, user.Uid };
 					return new JsonObject { ["result"] = new JsonArray(Ranked(name).Where(e => ids.Contains((string)e["fbid"]) || ids.Contains((string)e["uid"])).Take(Int(form, "limit", 50)).ToArray()) };
 				case "lastReset":
 					double reset;
@@ -440,8 +448,9 @@ namespace GameServer
 
 		public static JsonObject Error(string message, int code, bool fatal)
 		{
-			// "data" is a JSON string holding the code, as the client's error handlers parse it.
-			return new JsonObject { ["error"] = new JsonObject { ["message"] = message, ["data"] = "{\"code\":" + code + "}", ["fatal"] = fatal } };
+			// "data" is an object holding the code: the framework reads error.data.code as a node, and the
+			// game's handlers read error.data as text, which gives the object's JSON.
+			return new JsonObject { ["error"] = new JsonObject { ["message"] = message, ["data"] = new JsonObject { ["code"] = code }, ["fatal"] = fatal } };
 		}
 
 		private static string Get(Dictionary<string, string> form, string key)

@@ -182,7 +182,8 @@ namespace UnityEngine
 					{
 						case LogType.Log: Console.WriteLine(condition); break;
 						case LogType.Warning: Console.WriteLine("Warning: " + condition); break;
-						default: Console.WriteLine(type + ": " + condition + (string.IsNullOrEmpty(stackTrace) ? "" : Environment.NewLine + stackTrace)); break;
+						case LogType.Exception: Console.WriteLine(type + ": " + condition + (string.IsNullOrEmpty(stackTrace) ? "" : Environment.NewLine + stackTrace)); break;
+						default: Console.WriteLine(type + ": " + condition); break;
 					}
 				}
 			}

@@ -128,7 +128,7 @@ namespace UnityEngine
 			{
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsInitOnly || f.IsLiteral || f.IsNotSerialized)
+					if (f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false))
 					{
 						continue;
 					}
@@ -204,7 +204,7 @@ namespace UnityEngine
 				return true;
 			}
 			bool bSystemType = vt.Assembly == typeof(object).Assembly || (vt.Namespace != null && vt.Namespace.StartsWith("System"));
-			if (vt.IsSerializable && !bSystemType)
+			if (vt.IsDefined(typeof(SerializableAttribute), false) && !bSystemType)
 			{
 				object inst = RuntimeHelpers.GetUninitializedObject(vt);
 				ConstructorInfo ctor = vt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);

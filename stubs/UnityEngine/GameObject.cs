@@ -76,7 +76,6 @@ namespace UnityEngine
 			get { return _Tag; }
 			set { _Tag = value ?? "Untagged"; }
 		}
-
 		#endregion
 
 		/// <summary>Activates or deactivates the object; behaviours that change state get OnEnable/OnDisable (and Awake on first activation).</summary>
@@ -173,63 +172,16 @@ namespace UnityEngine
 				CollectInChildren(t._Children[i], type, includeInactive, found);
 			}
 		}
-
 		#endregion
 
 		#region Messages
-		public void SendMessage(string methodName)
-		{
-			SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		}
-
+		/// <summary>Calls the named method on every behaviour of this object (value passed when the method takes one argument); an error is logged when none has it.</summary>
 		public void SendMessage(string methodName, object value)
 		{
-			SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-		}
-
-		/// <summary>Calls the named method on every behaviour of this object (value passed when the method takes one argument).</summary>
-		public void SendMessage(string methodName, object value, SendMessageOptions options)
-		{
-			bool bReceived = StandInEngine._SendMessage(this, methodName, value);
-			if (!bReceived && options == SendMessageOptions.RequireReceiver)
+			if (!StandInEngine._SendMessage(this, methodName, value))
 			{
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
 			}
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter)
-		{
-			BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-		}
-
-		/// <summary>SendMessage to this object and every active descendant.</summary>
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			bool bReceived = Broadcast(_Transform, methodName, parameter);
-			if (!bReceived && options == SendMessageOptions.RequireReceiver)
-			{
-				Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-			}
-		}
-
-		private static bool Broadcast(Transform t, string methodName, object parameter)
-		{
-			if (!t._GameObject.activeInHierarchy)
-			{
-				return false;
-			}
-			bool bReceived = StandInEngine._SendMessage(t._GameObject, methodName, parameter);
-			Transform[] children = t._Children.ToArray();
-			foreach (Transform child in children)
-			{
-				bReceived |= Broadcast(child, methodName, parameter);
-			}
-			return bReceived;
 		}
 		#endregion
 
@@ -239,7 +191,6 @@ namespace UnityEngine
 		{
 			return StandInEngine._FindGameObject(name);
 		}
-
 		#endregion
 	}
 }

@@ -12,13 +12,12 @@ namespace UnityEngine
 
 		[NonSerialized] internal int _InstanceId;
 		[NonSerialized] internal bool _bDestroyed;
-		[NonSerialized] internal bool _bDestroyPending;
 		[NonSerialized] private string _Name = "";
 		[NonSerialized] private HideFlags _HideFlags = HideFlags.None;
 
 		public Object()
 		{
-			// Unity hands out negative ids for objects made at run time.
+			// The engine hands out negative ids for objects made at run time.
 			_InstanceId = System.Threading.Interlocked.Decrement(ref s_NextInstanceId) * 2;
 			StandInEngine._RegisterObject(this);
 		}

@@ -796,7 +796,6 @@ namespace UnityEngine
 
 		internal static void _QueueDestroy(Object obj, float delay)
 		{
-			obj._bDestroyPending = true;
 			s_PendingDestroys.Add(new PendingDestroy { Target = obj, Due = Time._Time + Math.Max(0f, delay) });
 		}
 

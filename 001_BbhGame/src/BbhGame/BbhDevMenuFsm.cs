@@ -186,7 +186,8 @@ namespace BbhGame
 					locMaker.ApiServer = Core.GetParams().GetValue<string>("NodeDevServerDomain");
 
 					var writer = new LgTxtFileWriter();
-					LgBaseClass.DebugAssert(writer.Open(filePath), "Unable to create file: " + filePath);
+					bool bOpened = writer.Open(filePath);
+					LgBaseClass.DebugAssert(bOpened, "Unable to create file: " + filePath);
 					writer.WriteLine(LgJsonNode.PrettyJson(locMaker.Serialize()));
 					writer.Close();
 				}

@@ -182,7 +182,7 @@ namespace BbhGame
 		/// that hunt's node glows; otherwise every unlocked node other than the one the player
 		/// stands on does.
 		/// </summary>
-		private static bool IsNodeHighlighted(HuntData.HuntInfo hunt, string destination, string currentPosition)
+		internal static bool IsNodeHighlighted(HuntData.HuntInfo hunt, string destination, string currentPosition)
 		{
 			bool bHighlighted = false;
 			if (!string.IsNullOrEmpty(destination))

@@ -1558,6 +1558,7 @@ float widthMatch = actualAspectRatio / prefabAspectRatio;
                     // come, so we continue at once. Otherwise we wait for it.
                     if (parentFsm._loginHelper.IsNullState())
                     {
+                        SetNotificationTimes();
                         SwapState(new LoadHelperFsmsState());
                     }
                 }
@@ -1565,6 +1566,7 @@ float widthMatch = actualAspectRatio / prefabAspectRatio;
 
             private void LoginFinishedHandler(MainFsmLoginHelper.BbhLoginHelperMessages.LoginFinished obj)
             {
+                SetNotificationTimes();
                 SwapState(new LoadHelperFsmsState());
             }
 
@@ -1771,6 +1773,8 @@ float widthMatch = actualAspectRatio / prefabAspectRatio;
                 IBbhLeaderboardManager.Load();
 
                 ILgFyberManager.Load();
+                IBbhMediabrixManager.Load();
+                IBbhSupersonicManager.Load();
 
                 // Fyber is given the PlayFab id, so this state must run after login has produced
                 // it.

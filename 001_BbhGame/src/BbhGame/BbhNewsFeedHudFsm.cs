@@ -80,7 +80,7 @@ namespace BbhGame
         /// tunable) and its date, in seconds since the epoch, is not after now. Newer items come
         /// first; items of the same date keep their sheet order.
         /// </summary>
-        private static List<NewsData.NewsInfo> GetNewsToShow(double now)
+        internal static List<NewsData.NewsInfo> GetNewsToShow(double now)
         {
             List<NewsData.NewsInfo> allNews = NewsData.GetAllNews();
             List<NewsData.NewsInfo> shown = new List<NewsData.NewsInfo>();

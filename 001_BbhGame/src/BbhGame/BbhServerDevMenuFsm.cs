@@ -103,6 +103,7 @@ namespace BbhGame
 
                 // All managers are loaded before the login state so that its calls and message
                 // handlers have something to talk to.
+                BelviMex.AssetManager.ILgAssetManager.Load();
                 BelviMex.NodeServerManager.ILgNodeServerManager.Load();
                 BelviMex.WebplayerManager.ILgWebplayerManager.Load();
                 LgFacebookManager.ILgFacebookManager.Load();

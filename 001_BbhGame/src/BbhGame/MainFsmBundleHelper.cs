@@ -156,6 +156,12 @@ namespace BbhGame
                 name_list.Add("BundleName_MiniGame_SodaPult");
                 file_list.Add(MINI_SP);
 
+                name_list.Add("BundleName_MiniGame_TireFire");
+                file_list.Add(MINI_TF);
+
+                name_list.Add("BundleName_MiniGame_ShootingShack");
+                file_list.Add(MINI_SS);
+
                 name_list.Add("BundleName_Hunt_Wyoming");
                 file_list.Add(HUNT_WY);
 

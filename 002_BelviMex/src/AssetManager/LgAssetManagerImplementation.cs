@@ -39,6 +39,7 @@ namespace BelviMex.AssetManager
 
         List<SceneLoadInfo> _LevelsLoading = new List<SceneLoadInfo>();
         List<string> _StreamingFilesToRead = new List<string>();
+        List<bool> _StreamingFilesFailSilent = new List<bool>();
         HashSet<int> _InstanceIdsToIgnore = new HashSet<int>();
         List<string> _BundlesToLoad = new List<string>();
         bool _DeleteNotification = false;
@@ -97,7 +98,7 @@ namespace BelviMex.AssetManager
             }
             // The name is queued even when the call returns false; a bundle load already under way
             // picks it up, because LoadBundleState moves on to the next queued name when it
-            // finishes.
+            // finishes, and otherwise WaitState starts it once the manager is idle again.
             _BundlesToLoad.Add(name);
             return bReturn;
         }
@@ -145,9 +146,6 @@ namespace BelviMex.AssetManager
 
         public override void LoadStreamingAssetsFile(string filename, bool bFailSilent = false)
         {
-            // The flag is static, so it applies to every queued file read from now on, not only to
-            // this file.
-            LoadStreamingAssetFileState.bFailSilent = bFailSilent;
             LgBaseClass.DebugAssert(!string.IsNullOrEmpty(filename), "Invalid file provided to LoadStreamingAssetsFile");
             // Paths already starting with "file:" are used as given; anything else is resolved
             // under the streaming assets folder.
@@ -156,6 +154,9 @@ namespace BelviMex.AssetManager
                 filename = LgFile.CreateStreamingAssetsPath(filename);
             }
             _StreamingFilesToRead.Add(filename);
+            // Each queued file keeps its own flag; WaitState hands it to the read when its turn
+            // comes.
+            _StreamingFilesFailSilent.Add(bFailSilent);
         }
 
         public override void LoadSceneAsynch(string sceneName)
@@ -914,7 +915,13 @@ namespace BelviMex.AssetManager
                 {
                     string file = parentFsm._StreamingFilesToRead[0];
                     parentFsm._StreamingFilesToRead.RemoveAt(0);
+                    LoadStreamingAssetFileState.bFailSilent = parentFsm._StreamingFilesFailSilent[0];
+                    parentFsm._StreamingFilesFailSilent.RemoveAt(0);
                     SwapState(new LoadStreamingAssetFileState(file));
+                }
+                else if (parentFsm._BundlesToLoad.Count > 0)
+                {
+                    SwapState(new LoadBundleState());
                 }
             }
 

@@ -86,7 +86,7 @@ namespace BelviMex.AudioManager
 				if(!bVolumeOverride)
 				{
 					// After SetVolume has run, the random volume is not applied; that override
-					// flag is never reset in the code shown.
+					// flag is cleared when the channel stops.
 					_instance.finalVolume = Mathf.Clamp(unclampedVolume , 0, 1.0f);
 				}
 					
@@ -332,6 +332,7 @@ namespace BelviMex.AudioManager
 					// Clearing _instance is what makes IsPlaying false and lets the manager pool
 					// the channel again.
 					parentFsm._instance = null;
+					parentFsm.bVolumeOverride = false;
 				}
 				
 				

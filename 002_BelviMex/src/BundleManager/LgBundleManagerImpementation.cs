@@ -277,8 +277,8 @@ namespace BelviMex.BundleManager
 		/// </summary>
         private void OpenComplete(LgCoroutine coroutine)
         {
-            // On failure _CurrentLoadingBundle is never cleared, so IsBusyLoading stays true and
-            // every later LoadBundle returns false.
+            // A failed load is not announced, but the slot is still cleared below, so later
+            // LoadBundle calls can start.
             DebugAssert(_CurrentLoadingBundle.bSuccess, "Failed to load an expected bundle: " + _CurrentLoadingBundle.assetInfo.Filename + ", with error: " + _CurrentLoadingBundle.errorString);
 
             if (_CurrentLoadingBundle.bSuccess)
@@ -287,10 +287,10 @@ namespace BelviMex.BundleManager
                 // Listeners hear about the bundle only after it is already in the loaded table, so
                 // they can load objects from it at once.
                 FsmManager.BroadcastMessage(LgFsmMessages.BundleManagerMessages.BundleLoaded.Create( _CurrentLoadingBundle.assetInfo.Name) );
-                // Clearing this last keeps IsBusyLoading true until the bundle is registered and
-                // announced.
-                _CurrentLoadingBundle = null;//signify no longer loading.
             }
+            // Clearing this last keeps IsBusyLoading true until the bundle is registered and
+            // announced.
+            _CurrentLoadingBundle = null;//signify no longer loading.
         }
 		
 		/// <summary>

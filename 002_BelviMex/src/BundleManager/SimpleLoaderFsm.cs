@@ -191,9 +191,8 @@ namespace BelviMex.BundleManager
                 {
 					CompleteMessage message = LgJsonNode.Create<CompleteMessage>();
 					message.BundleName = parentFsm._BundleName;
-					// Success is always set to true, because a failed load looks the same here as
-					// a finished one.
-					message.Success = true;
+					// A failed load also ends the wait, so success is whether the bundle is loaded.
+					message.Success = this.BundleManager.IsBundleLoaded(parentFsm._BundleName);
 					BroadcastMessage(message);
                     SwapState(null);// work finished! regardless of load state.
                 }

@@ -1,7 +1,4 @@
-// Debug asserts are compiled in unless a build defines BELVIMEX_NO_DEBUG_ASSERT.
-#if !BELVIMEX_NO_DEBUG_ASSERT
 #define BELVIMEX_DEBUG_ASSERT
-#endif
 
 using System;
 using System.Diagnostics;
@@ -376,32 +373,31 @@ namespace BelviMex.CoreClasses
         }
 
         /// <summary>
-        /// Debug assert: when the condition fails, throws an LgContextException, which halts the
+        /// Debug assert, compiled into the calls of the files that define BELVIMEX_DEBUG_ASSERT:
+        /// when the condition fails, throws an LgContextException, which halts the
         /// current fsm update (the fsm manager and core turn it into a fatal error in debug
         /// builds). contextLevel picks the stack frame reported: 2 is the code that called
         /// DebugAssert, 3 its caller, and so on.
         /// </summary>
+        [Conditional("BELVIMEX_DEBUG_ASSERT")]
         public static void DebugAssert(bool bCondition, string message, int contextLevel = 2)
         {
-#if BELVIMEX_DEBUG_ASSERT
             if (!bCondition)
             {
                 _AssertFailed(message, contextLevel);
             }
-#endif
         }
 
         /// <summary>
         /// Debug assert whose message is tagged with the channel it belongs to, e.g. "[Bbh] ...".
         /// </summary>
+        [Conditional("BELVIMEX_DEBUG_ASSERT")]
         public static void DebugAssert(bool bCondition, string message, LgDebugChannel channel)
         {
-#if BELVIMEX_DEBUG_ASSERT
             if (!bCondition)
             {
                 _AssertFailed("[" + channel + "] " + message, 2);
             }
-#endif
         }
 
         /// <summary>

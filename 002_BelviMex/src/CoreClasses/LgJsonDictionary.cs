@@ -201,7 +201,7 @@ namespace BelviMex.CoreClasses
             }
             else
             {
-                _StoreRaw(key, value);
+                _StoreRaw(key, _ToStorable(value));
                 if (_ChildNodes != null)
                 {
                     _ChildNodes.Remove(key);

@@ -407,6 +407,14 @@ namespace BelviMex.CoreClasses
                 return true;
             }
 
+            IDictionary vector = raw as IDictionary;
+            if (type == typeof(UnityEngine.Vector3) && vector != null)
+            {
+                // Vectors are stored as {"x":..,"y":..,"z":..}.
+                result = new UnityEngine.Vector3(Convert.ToSingle(vector["x"], CultureInfo.InvariantCulture), Convert.ToSingle(vector["y"], CultureInfo.InvariantCulture), Convert.ToSingle(vector["z"], CultureInfo.InvariantCulture));
+                return true;
+            }
+
             try
             {
                 if (type == typeof(string))
@@ -522,6 +530,11 @@ namespace BelviMex.CoreClasses
                     node._SetData(node._CreateEmptyData());
                 }
                 return node._GetData();
+            }
+            if (value is UnityEngine.Vector3)
+            {
+                UnityEngine.Vector3 v = (UnityEngine.Vector3)value;
+                return new Dictionary<string, object> { { "x", (double)v.x }, { "y", (double)v.y }, { "z", (double)v.z } };
             }
             return value;
         }

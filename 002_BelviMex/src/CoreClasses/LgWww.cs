@@ -875,7 +875,7 @@ namespace BelviMex.CoreClasses
                     outStr = locStr.EnglishValue;
                     break;
                 case LgTypes.LocalLanguages.Spanish:
-                    outStr = locStr.EnglishValue;
+                    outStr = locStr.SpanishValue;
                     break;
                 default:
                     LgBaseClass.DebugAssert(false, "handle language: " + CurrentLanguage);

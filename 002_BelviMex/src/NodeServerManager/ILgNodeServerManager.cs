@@ -176,8 +176,8 @@ namespace BelviMex.NodeServerManager
         public abstract double GetUserCreatedDate();
 
         /// <summary>
-        /// The query and options dictionaries are forwarded as given; each Mongo call returns a
-        /// request id to match in the fsmCallback message handler.
+        /// The query and options dictionaries are sent as JSON with the collection name; each Mongo
+        /// call returns a request id to match in the fsmCallback message handler.
         /// </summary>
         public abstract int MongoOperationFind(int fsmCallback, string collectionName, Dictionary<string, object> query, Dictionary<string, object> options);
 

@@ -514,7 +514,8 @@ namespace BelviMex.NodeServerManager
 							req._Www.AddField("session", parentFsm._ActiveSession.Serialize());
 						}
 
-						LgBaseClass.DebugAssert(LgBaseClass.HttpManagerImplementation.ReServiceRequest(parentFsm.InstanceId, req._Www, req.httpReqId, req._Timeout), "Failed to reservice request: " + req._Www.Url);
+						bool bReserviced = LgBaseClass.HttpManagerImplementation.ReServiceRequest(parentFsm.InstanceId, req._Www, req.httpReqId, req._Timeout);
+						LgBaseClass.DebugAssert(bReserviced, "Failed to reservice request: " + req._Www.Url);
 						parentFsm._ActiveRequests.Add(req.httpReqId, req);
 					}
 				}

@@ -1,9 +1,0 @@
-// Stand-in for UnityEngine.SendMessageOptions: whether SendMessage complains when nothing receives it.
-namespace UnityEngine
-{
-	public enum SendMessageOptions
-	{
-		RequireReceiver = 0,
-		DontRequireReceiver = 1
-	}
-}

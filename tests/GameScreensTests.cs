@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BbhGame;
+using BelviMex;
+using BelviMex.AssetManager;
+using BelviMex.CoreClasses;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The rules of the hunt HUD, the hunt map and the news feed that run without authored art,
+    /// on the shipped data. Widgets come from a small prefab of the test's own, instantiated
+    /// through the asset manager as the screens instantiate theirs, so its UIDs are found.
+    /// </summary>
+    [Collection("Engine")]
+    public class GameScreensTests : IDisposable
+    {
+        public GameScreensTests()
+        {
+            GameTestCore.Start();
+            ILgAssetManager.Load();
+            StandInEngine.Frame();
+        }
+
+        public void Dispose()
+        {
+            Bbh.CurrentPlayer = null;
+            GameTestCore.Stop();
+        }
+
+        /// <summary>
+        /// A child of parent carrying the UID (none for 0) and the components asked for.
+        /// </summary>
+        private static GameObject Widget(GameObject parent, string name, int uid, params Type[] components)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.parent = parent.transform;
+            if (uid != 0)
+            {
+                go.AddComponent<LgUniqueId>().UniqueId = uid;
+            }
+            foreach (Type type in components)
+            {
+                go.AddComponent(type);
+            }
+            return go;
+        }
+
+        private static GameObject Instantiate(GameObject prefab)
+        {
+            return LgCoreLoader.GetCore().GetManager<ILgAssetManager>().InstantiatePrefab(prefab);
+        }
+
+        [Fact]
+        public void HuntTimerCountsOnlyWhileStarted()
+        {
+            GameObject prefab = new GameObject("TimerPrefab");
+            Widget(prefab, "TimerLabel", 1427209383, typeof(UILabel)).GetComponent<UILabel>().text = "0:30";
+            Widget(prefab, "ModifyTimeLabel", 1427214516, typeof(UILabel), typeof(AnimatedAlpha));
+            Instantiate(prefab);
+            Bbh.CurrentHunt.SecondsInHunt = 12f;
+
+            TimerHelperFsm timer = new TimerHelperFsm(null);
+            StandInEngine.RunFrames(10, 0.1f);
+            // Entering resets the clock; it stays paused until the HUD starts the hunt.
+            Assert.Equal(0f, Bbh.CurrentHunt.SecondsInHunt);
+            Assert.Equal(string.Empty, LgCoreLoader.GetCore().GetManager<ILgAssetManager>().FindGameObjectByUID(1427209383).GetComponent<UILabel>().text);
+
+            timer.bStartTimer = true;
+            StandInEngine.RunFrames(10, 0.1f);
+            Assert.Equal(1f, Bbh.CurrentHunt.SecondsInHunt, 3);
+            timer.bStartTimer = false;
+            StandInEngine.RunFrames(10, 0.1f);
+            Assert.Equal(1f, Bbh.CurrentHunt.SecondsInHunt, 3);
+            timer.DestroySafe();
+        }
+
+        [Fact]
+        public void MapHighlightsTheDestinationOrElseOtherUnlockedNodes()
+        {
+            GameRulesTests.NewAccount();
+            Bbh.CurrentPlayer.AreaProgress.UnlockArea("Area_0001");
+            HuntData.HuntInfo current = HuntData.GetHuntById("Hunt_0001");
+            HuntData.HuntInfo sameArea = HuntData.GetHuntById("Hunt_0002");
+            HuntData.HuntInfo locked = HuntData.GetHuntById("Hunt_0005");
+
+            Assert.False(BbhHuntMapScreenFsm.IsNodeHighlighted(current, string.Empty, "Hunt_0001"));
+            Assert.True(BbhHuntMapScreenFsm.IsNodeHighlighted(sameArea, string.Empty, "Hunt_0001"));
+            Assert.False(BbhHuntMapScreenFsm.IsNodeHighlighted(locked, string.Empty, "Hunt_0001"));
+            // A destination set by the progression outshines every other node, locked or not.
+            Assert.True(BbhHuntMapScreenFsm.IsNodeHighlighted(locked, "Hunt_0005", "Hunt_0001"));
+            Assert.False(BbhHuntMapScreenFsm.IsNodeHighlighted(sameArea, "Hunt_0005", "Hunt_0001"));
+        }
+
+        [Fact]
+        public void MapCameraAndMarkerTravelToThePlayersNode()
+        {
+            GameRulesTests.NewAccount();
+            Bbh.CurrentPlayer.MapPositionHuntUid = "Hunt_0001";
+            GameObject prefab = new GameObject("HuntMap");
+            Widget(prefab, "MapCollider", 1425931667, typeof(UIWidget));
+            Widget(Widget(prefab, "MapCameraRoot", 1429564227), "MapCamera", 1425936951, typeof(Camera));
+            Widget(prefab, "UiCamera", 1430168513, typeof(Camera));
+            Widget(prefab, "UserPosition", 1429206168);
+            int[] bounds = { 1425940848, 1425940850, 1425940849, 1425940851 };
+            Vector3[] boundsAt = { new Vector3(-1000, 0, 0), new Vector3(1000, 0, 0), new Vector3(0, 1000, 0), new Vector3(0, -1000, 0) };
+            for (int i = 0; i < bounds.Length; i++)
+            {
+                Widget(prefab, "Bounds" + i, bounds[i]).transform.localPosition = boundsAt[i];
+            }
+            GameObject anchor = Widget(prefab, "ZoomAnchor", 0, typeof(UIAnchor));
+            GameObject zoomRoot = Widget(Widget(anchor, "ZoomPanel", 0), "ZoomRoot", 1432736496);
+            Widget(zoomRoot, "ZoomButton", 1432736497);
+            Widget(zoomRoot, "ZoomLabel", 1432736498, typeof(UILabel));
+            // The hunts' nodes are found by their MapNodeId.
+            Widget(prefab, "Node_0001", int.Parse(HuntData.GetHuntById("Hunt_0001").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(10, 20, 0);
+            Widget(prefab, "Node_0003", int.Parse(HuntData.GetHuntById("Hunt_0003").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(40, -60, 0);
+            Instantiate(prefab);
+            ILgAssetManager assets = LgCoreLoader.GetCore().GetManager<ILgAssetManager>();
+            Transform camera = assets.FindGameObjectByUID(1429564227).transform;
+            Transform marker = assets.FindGameObjectByUID(1429206168).transform;
+
+            HuntMapHelperFsm helper = new HuntMapHelperFsm(null);
+            Assert.True(StandInEngine.RunUntil(helper.IsCamAtTargetPos, 300));
+            Assert.Equal(new Vector3(10, 20, 0), camera.position);
+            Assert.Equal(new Vector3(10, 20, 0), marker.position);
+            Assert.Equal("75%", assets.FindGameObjectByUID(1432736498).GetComponent<UILabel>().text);
+
+            // Moving to another node pans the camera and walks the marker there.
+            Bbh.CurrentPlayer.MapPositionHuntUid = "Hunt_0003";
+            helper.MovingToNewMapNode();
+            StandInEngine.Frame();
+            Assert.False(helper.IsCamAtTargetPos());
+            Assert.True(StandInEngine.RunUntil(helper.IsCamAtTargetPos, 300));
+            Assert.Equal(new Vector3(40, -60, 0), camera.position);
+            Assert.Equal(new Vector3(40, -60, 0), marker.position);
+            helper.DestroySafe();
+        }
+
+        [Fact]
+        public void NewsFeedShowsEnabledPublishedNewsNewestFirst()
+        {
+            // The shipped items are dated 1700000000, 1700086400 and 1700172800.
+            List<NewsData.NewsInfo> shown = BbhNewsFeedHudFsm.GetNewsToShow(1700100000);
+            Assert.Equal(new[] { "News_02", "News_01" }, shown.Select(n => n.UniqueId));
+
+            NewsData.GetNewsById("News_01").SetValue("Enabled", false);
+            Bbh.GameTunables.SetObjectValue("DisabledNews", "News_03");
+            shown = BbhNewsFeedHudFsm.GetNewsToShow(1800000000);
+            Assert.Equal(new[] { "News_02" }, shown.Select(n => n.UniqueId));
+        }
+    }
+}

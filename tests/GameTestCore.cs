@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using BbhGame;
+using BelviMex;
+using BelviMex.CoreClasses;
+using UnityEngine;
+
+namespace Tests
+{
+    /// <summary>
+    /// A running core with the game's shipped data loaded as BbhMainFsm loads it (workbook, tunables,
+    /// engine params, Bbh.Init), and the servers of the engine params pointed at an in-process
+    /// game-server stand-in on a free loopback port.
+    /// </summary>
+    internal static class GameTestCore
+    {
+        public const string ShippedServer = "http://127.0.0.1:29017";
+
+        public static GameServer.GameServerHost Server;
+
+        public static ILgCore Start()
+        {
+            ILgCore core = TestCore.Start();
+            string dir = AppContext.BaseDirectory;
+            string persistent = Path.Combine(Path.GetTempPath(), "BbhTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(persistent);
+            StandInEngine.SetPaths(dir, Path.Combine(dir, "StreamingAssets"), persistent, Path.Combine(dir, "Resources"));
+            Server = new GameServer.GameServerHost();
+            Server.Start(0);
+
+            Bbh.XlsData = new LgSerializedXls(File.ReadAllText(Path.Combine(dir, "StreamingAssets", "Resources", "SerializedGameData.txt")));
+            Bbh.GameTunables = Bbh.XlsData.GetSheetAsParams("GameTunables", "Key", "Value");
+            LgJsonParamsDictionary engineParams = Bbh.XlsData.GetSheetAsParams("EngineParams", "Key", "Value");
+            foreach (string key in engineParams.GetKeys())
+            {
+                if (engineParams.GetObject(key) is string value && value.StartsWith(ShippedServer))
+                {
+                    engineParams.SetObjectValue(key, Server.Url + value.Substring(ShippedServer.Length));
+                }
+            }
+            core.SetParams(engineParams);
+            Bbh.Init();
+            return core;
+        }
+
+        public static void Stop()
+        {
+            TestCore.Stop();
+            if (Server != null)
+            {
+                Server.Stop();
+                Server = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using BelviMex;
+using BelviMex.BundleManager;
+using static BelviMex.LgFsmMessages;
+
+namespace Tests
+{
+    /// <summary>
+    /// An fsm that keeps every service message it gets (broadcast or sent to it), in order, for
+    /// the asset, bundle, audio, animation and web player tests.
+    /// </summary>
+    public class MessageListenerFsm : LgFsm
+    {
+        public List<LgFsmMessage> Messages = new List<LgFsmMessage>();
+
+        public MessageListenerFsm() : base(new ListenState()) { }
+
+        public List<T> All<T>() where T : LgFsmMessage
+        {
+            List<T> found = new List<T>();
+            foreach (LgFsmMessage m in Messages)
+            {
+                if (m is T)
+                {
+                    found.Add((T)m);
+                }
+            }
+            return found;
+        }
+
+        public T Last<T>() where T : LgFsmMessage
+        {
+            List<T> found = All<T>();
+            return found.Count > 0 ? found[found.Count - 1] : null;
+        }
+
+        /// <summary>
+        /// Runs frames until a message of the type has come, and returns the last one (or null).
+        /// </summary>
+        public T WaitFor<T>(int maxFrames = 300) where T : LgFsmMessage
+        {
+            TestCore.RunUntil(() => Last<T>() != null, maxFrames);
+            return Last<T>();
+        }
+
+        private class ListenState : LgFsmState<MessageListenerFsm>
+        {
+            protected override void EnterState()
+            {
+                AddMessageHandler<AssetManagerMessages.StreamingFileLoaded>(Keep);
+                AddMessageHandler<AssetManagerMessages.AssetsRefreshed>(Keep);
+                AddMessageHandler<AssetManagerMessages.BundleLoaded>(Keep);
+                AddMessageHandler<AssetManagerMessages.DownloadProgress>(Keep);
+                AddMessageHandler<BundleManagerMessages.BundleLoaded>(Keep);
+                AddMessageHandler<ApplicationMessages.PreloadComplete>(Keep);
+                AddMessageHandler<AudioManagerMessenger.FinishedLoadingBundle>(Keep);
+                AddMessageHandler<AnimationManagerMessages.AnimationComplete>(Keep);
+                AddMessageHandler<WebplayerManagerMessages.RequestComplete>(Keep);
+                AddMessageHandler<WebplayerManagerMessages.JsMessage>(Keep);
+                AddMessageHandler<SimpleLoaderFsm.CompleteMessage>(Keep);
+            }
+
+            private void Keep<T>(T message) where T : LgFsmMessage
+            {
+                parentFsm.Messages.Add(message);
+            }
+        }
+    }
+}
