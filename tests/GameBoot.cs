@@ -99,9 +99,16 @@ namespace Tests
         {
             get
             {
-                foreach (GameServerData.User user in Server.Data.Users.Values)
+                try
                 {
-                    return user;
+                    foreach (GameServerData.User user in Server.Data.Users.Values)
+                    {
+                        return user;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // the server's thread added a user just then: not there yet
                 }
                 return null;
             }
@@ -161,6 +168,10 @@ namespace Tests
 
             StandInEngine.Reset();
             StandInEngine.LogToConsole = Environment.GetEnvironmentVariable("TEST_LOG") == "1";
+            // A new device each boot, as the server is new: the account stand-in keeps the accounts
+            // of earlier boots for the process, and an account it knew for this device would send a
+            // first Facebook login down the account-merge path.
+            StandInEngine.DeviceUniqueIdentifier = Guid.NewGuid().ToString("N") + "00000000";
             // As in a fresh process: full logging, nobody signed in to Facebook.
             LgBaseClass.SetLogLevel(LgBaseClass.LogLevel.Level_0);
             LocalFacebook.FacebookSdk.LogOut();
@@ -238,6 +249,7 @@ namespace Tests
             LgDeviceData.PurgeLocalData();
             StandInEngine.Reset();
             StandInEngine.LogToConsole = true;
+            StandInEngine.DeviceUniqueIdentifier = s_DefaultDeviceId;
             LgBaseClass.SetLogLevel(LgBaseClass.LogLevel.Level_0);
             if (Server != null)
             {
@@ -403,6 +415,8 @@ namespace Tests
                 s_SwapState.Invoke(Bbh.MainFsm, new object[] { Activator.CreateInstance(next, true) });
             }
         }
+
+        private static readonly string s_DefaultDeviceId = StandInEngine.DeviceUniqueIdentifier;
 
         private static readonly FieldInfo s_CurrentState = typeof(LgFsm).GetField("_CurrentState", BindingFlags.Instance | BindingFlags.NonPublic);
 

@@ -329,10 +329,7 @@ namespace GameServer
 			int current = user.Currency[currency];
 			if (Int(form, "currentAmount", current) != current)
 			{
-				// The server's own balance comes with a desync, so the client can take it and try again.
-				JsonObject desync = Error("Currency out of sync", 106, false);
-				desync["currency"] = current;
-				return desync;
+				return Error("Currency out of sync", 106, false);
 			}
 			if (amount < 0 || (verb == "spend" && amount > current))
 			{

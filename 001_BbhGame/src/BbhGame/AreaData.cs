@@ -20,10 +20,9 @@ namespace BbhGame
 
         public static AreaInfo GetAreaInfo(string areaId)
         {
-            // An unknown id only asserts in debug; the indexer that follows then throws
-            // KeyNotFoundException.
+            // An unknown id only asserts in debug, and reads as null.
             DebugAssert(_AreaDict.ContainsKey(areaId), "Area not defined: " + areaId);
-            return _AreaDict[areaId];
+            return _AreaDict.ContainsKey(areaId) ? _AreaDict[areaId] : null;
         }
 
         /// <summary>

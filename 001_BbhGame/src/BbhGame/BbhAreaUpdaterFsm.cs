@@ -1169,9 +1169,7 @@ namespace BbhGame
                 {
                     data.NightOfTheGnomesIsActive = true;
                     Bbh.CurrentPlayer.NightOfTheGnomesActive = true;
-                    // Night of the Gnomes broadcasts the TireFireReady message, so listeners
-                    // cannot tell the two apart.
-                    BroadcastMessage(BbhFsmMessages.Area.TireFireReady.Create());
+                    BroadcastMessage(BbhFsmMessages.Area.NightOfTheGnomesReady.Create());
                 }
                 if (data.SodaPultIsActive == false && Bbh.Server.GetMostRecentServerTimestamp() > data.SodaPultNextTime)
                 {

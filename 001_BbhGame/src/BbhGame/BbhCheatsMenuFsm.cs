@@ -1297,7 +1297,7 @@ namespace BbhGame
 
             protected override void ExitState()
             {
-                this.Destroy();
+                parentFsm.Destroy();
                 this.BroadcastMessage(ScreenClosed.Create(LgObject.GetDefaultName<BbhCheatsMenuFsm>(), false), false);
             }
         }
