@@ -23,7 +23,7 @@ namespace Tests
     /// the output folder) whose workbook's EngineParams point every server at an in-process
     /// GameServerHost on a free loopback port;</item>
     /// <item>the engine's paths set to that copy (dataPath is the copy's root, persistentDataPath a
-    /// fresh folder in it), the objects of the main scene the boot finds by name, then a scene object
+    /// fresh folder in it), a new device id, the objects of the main scene the boot finds by name, then a scene object
     /// with BbhCoreLoader, added as the engine adds it when the scene loads;</item>
     /// <item>frames, through <see cref="RunUntil"/> / <see cref="RunFor"/>.</item>
     /// </list>

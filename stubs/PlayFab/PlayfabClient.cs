@@ -102,32 +102,6 @@ namespace LocalPlayfab
             stats[statisticName] = value;
             onSuccess();
         }
-
-        /// <summary>
-        /// Rows of every player holding the statistic, highest value first (ties by player id),
-        /// from startPosition, at most maxResults.
-        /// </summary>
-        public static List<LeaderboardEntry> GetLeaderboard(string statisticName, int startPosition, int maxResults)
-        {
-            List<LeaderboardEntry> all = new List<LeaderboardEntry>();
-            foreach (KeyValuePair<string, Dictionary<string, int>> player in _Statistics)
-            {
-                int value;
-                if (player.Value.TryGetValue(statisticName, out value))
-                {
-                    all.Add(new LeaderboardEntry { PlayFabId = player.Key, StatValue = value });
-                }
-            }
-            all.Sort((a, b) => a.StatValue != b.StatValue ? b.StatValue.CompareTo(a.StatValue) : string.CompareOrdinal(a.PlayFabId, b.PlayFabId));
-            for (int i = 0; i < all.Count; i++)
-            {
-                all[i].Position = i;
-            }
-
-            int start = Math.Max(0, startPosition);
-            if (start >= all.Count) return new List<LeaderboardEntry>();
-            return all.GetRange(start, Math.Min(Math.Max(0, maxResults), all.Count - start));
-        }
         #endregion
     }
 }

@@ -49,6 +49,7 @@ namespace UnityEngine
 				return asset;
 			}
 			asset = Placeholder.Create(type, Placeholder.NameFromPath(name));
+			Debug.LogWarning("Asset bundle stand-in: \"" + name + "\" of bundle \"" + this.name + "\" is a blank " + type.Name + " placeholder (no authored art here).");
 			_Loaded[key] = asset;
 			return asset;
 		}
