@@ -104,7 +104,7 @@ namespace Tests
             boot = StartAndLoginOnDevDevice();
             try
             {
-                JobMessagesFsm messages = new JobMessagesFsm();
+                MessageListenerFsm messages = new MessageListenerFsm();
                 FourFingerTap();
                 Assert.True(Drawn("Player"));
                 FourFingerTap();
@@ -135,7 +135,7 @@ namespace Tests
             GameBoot boot = StartAndLoginOnDevDevice();
             try
             {
-                JobMessagesFsm messages = new JobMessagesFsm();
+                MessageListenerFsm messages = new MessageListenerFsm();
                 FourFingerTap();
                 foreach (string consoleButton in new[] { "Logs", "Warnings", "Errors", "Snap Console", "Collapse", "Clear" })
                 {

@@ -18,7 +18,7 @@ namespace Tests
     {
         private const string NotSupported = "Purchases are currently not supported. Please restart application and try again.";
 
-        private static Purchase.PurchaseComplete Buy(GameBoot boot, JobMessagesFsm messages, string productId, double maxSeconds = 10)
+        private static Purchase.PurchaseComplete Buy(GameBoot boot, MessageListenerFsm messages, string productId, double maxSeconds = 10)
         {
             int before = messages.All<Purchase.PurchaseComplete>().Count;
             Bbh.Purchase.MakePurchase(productId);
@@ -38,7 +38,7 @@ namespace Tests
                     < boot.Watcher.Messages.IndexOf(boot.Watcher.Last<MainFsmLoginHelper.BbhLoginHelperMessages.LoginFinished>()));
                 Assert.False(GoogleIAB.isInitialized);
 
-                JobMessagesFsm messages = new JobMessagesFsm();
+                MessageListenerFsm messages = new MessageListenerFsm();
                 Purchase.PurchaseComplete result = Buy(boot, messages, "StoreItem_0005");
 
                 Assert.False(result.Success);
@@ -63,7 +63,7 @@ namespace Tests
             try
             {
                 Assert.True(boot.RunUntil(() => boot.Watcher != null, 10));
-                JobMessagesFsm messages = new JobMessagesFsm();
+                MessageListenerFsm messages = new MessageListenerFsm();
                 Assert.True(boot.RunUntil(() => boot.bLoginFinished, 30), boot.Tail(30));
 
                 // The purchase left over from an earlier run went to the server, which refuses
@@ -100,7 +100,7 @@ namespace Tests
             try
             {
                 Assert.True(boot.RunUntil(page.Until(() => boot.bLoginFinished), 30), boot.Tail(30));
-                JobMessagesFsm messages = new JobMessagesFsm();
+                MessageListenerFsm messages = new MessageListenerFsm();
                 GameServerData.User user = boot.ServerUser;
 
                 // The pay dialog is closed without paying.

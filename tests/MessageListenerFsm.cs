@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BbhGame;
 using BelviMex;
 using BelviMex.BundleManager;
 using static BelviMex.LgFsmMessages;
@@ -7,7 +8,8 @@ namespace Tests
 {
     /// <summary>
     /// An fsm that keeps every service message it gets (broadcast or sent to it), in order, for
-    /// the asset, bundle, audio, animation and web player tests.
+    /// the asset, bundle, audio, animation and web player tests, and the game's purchase results,
+    /// receipt checks, saves and closed screens.
     /// </summary>
     public class MessageListenerFsm : LgFsm
     {
@@ -58,6 +60,10 @@ namespace Tests
                 AddMessageHandler<WebplayerManagerMessages.RequestComplete>(Keep);
                 AddMessageHandler<WebplayerManagerMessages.JsMessage>(Keep);
                 AddMessageHandler<SimpleLoaderFsm.CompleteMessage>(Keep);
+                AddMessageHandler<BbhFsmMessages.Purchase.PurchaseComplete>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.PlayPurchaseVerified>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.SaveComplete>(Keep);
+                AddMessageHandler<BbhFsmMessages.Gui.ScreenClosed>(Keep);
             }
 
             private void Keep<T>(T message) where T : LgFsmMessage

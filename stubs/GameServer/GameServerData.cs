@@ -212,12 +212,12 @@ namespace GameServer
 			switch (path)
 			{
 				case "/user/load":
-					return Parse(user.SaveData) is JsonObject save ? new JsonObject { ["data"] = save } : new JsonObject();
-				case "/user/save":
-					if (!(Parse(Get(form, "data")) is JsonObject))
+					if (string.IsNullOrEmpty(user.SaveData))
 					{
-						return Error("Save data is not a JSON object", 104, false);
+						return new JsonObject();
 					}
+					return new JsonObject { ["data"] = Parse(user.SaveData) as JsonObject ?? (JsonNode)user.SaveData };
+				case "/user/save":
 					user.SaveData = Get(form, "data");
 					return new JsonObject();
 				case "/user/get":
