@@ -32,7 +32,7 @@ namespace Tests
         }
 
         /// <summary>A save's answer moves the server time on, which the updater's timers read.</summary>
-        private static void SaveAndWait(GameBoot boot, LogicJobsListenerFsm listener)
+        private static void SaveAndWait(GameBoot boot, MessageListenerFsm listener)
         {
             int ticket = Bbh.Server.SaveGame();
             Assert.True(boot.RunUntil(() => listener.All<BbhFsmMessages.Server.SaveComplete>().Any(m => m.Version >= ticket), 20));
@@ -63,7 +63,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Assert.True(Bbh.AreaFsm.IsMinigameReady(ActivityType.Minigame_Pappys));
                 LogicJobs.Broadcast(BbhFsmMessages.Minigame.MinigameComplete.Create(ActivityType.Minigame_Pappys));
                 LogicJobs.Broadcast(BbhFsmMessages.Minigame.MinigameComplete.Create(ActivityType.Minigame_NightOfTheGnomes));
@@ -133,7 +133,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Bbh.CurrentPlayer.AreaProgress.UnlockArea("Area_0002");
                 RunUpdates();
                 BbhAreaUpdaterFsm.MonsterBuckSpawnData buck = Bbh.AreaFsm.GetAreaMonsterBuckStatus("Area_0002");
@@ -184,7 +184,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Bbh.CurrentPlayer.AreaProgress.UnlockArea("Area_0003");
                 RunUpdates();
                 SaveAndWait(boot, listener);

@@ -26,7 +26,7 @@ namespace Tests
             {
                 GameServerData.User player = GameServices.Player(boot);
                 int jugs = Bbh.Server.Jugs, cash = Bbh.Server.Cash;
-                ServiceInboxFsm inbox = new ServiceInboxFsm();
+                MessageListenerFsm inbox = new MessageListenerFsm();
                 Bbh.Server.AddJugs(inbox.InstanceId, 30, Reason.HuntReward, "hunt", true);
                 Bbh.Server.SpendJugs(inbox.InstanceId, 10, Reason.WeaponUpgrade, "barrel", true);
                 Bbh.Server.AddCash(inbox.InstanceId, 200, Reason.QuestComplete, "quest", true);
@@ -70,7 +70,7 @@ namespace Tests
             {
                 GameServerData.User player = GameServices.Player(boot);
                 int jugs = Bbh.Server.Jugs;
-                ServiceInboxFsm inbox = new ServiceInboxFsm();
+                MessageListenerFsm inbox = new MessageListenerFsm();
                 player.Currency["jugs"] += 50;
 
                 // The server refuses the add (106) again when it is sent a second time; the

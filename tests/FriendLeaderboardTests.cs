@@ -30,7 +30,7 @@ namespace Tests
             });
             try
             {
-                ServiceInboxFsm inbox = new ServiceInboxFsm();
+                MessageListenerFsm inbox = new MessageListenerFsm();
                 Bbh.CurrentPlayer.HuntProgress.BestScores.UpdateScoreForHunt("Hunt_0001", 400);
                 bool bCached, bWillRequest;
                 Bbh.Leaderboards.GetFriendHuntNodeLeaderboard(inbox.InstanceId, "Hunt_0001", out bCached, out bWillRequest);
@@ -74,7 +74,7 @@ namespace Tests
             try
             {
                 GameServices.SetScore(boot, "Area_0001", GameServices.Player(boot), 300);
-                ServiceInboxFsm inbox = new ServiceInboxFsm();
+                MessageListenerFsm inbox = new MessageListenerFsm();
                 bool bCached, bWillRequest;
                 Bbh.Leaderboards.GetFriendAreaLeaderboard(inbox.InstanceId, "Area_0001", out bCached, out bWillRequest);
                 Assert.True(boot.RunUntil(() => inbox.Last<LeaderboardRetrieved>() != null, 10));

@@ -50,7 +50,7 @@ namespace Tests
             GameBoot boot = GameServices.Login(FacebookAnswer.Later, new[] { new UserProfile("200", "Ann", "Oak") });
             try
             {
-                ServiceInboxFsm inbox = new ServiceInboxFsm();
+                MessageListenerFsm inbox = new MessageListenerFsm();
                 bool bCached, bWillRequest;
                 Bbh.Leaderboards.GetFriendHuntNodeLeaderboard(inbox.InstanceId, "Hunt_0001", out bCached, out bWillRequest);
                 Assert.True(boot.RunUntil(() => inbox.Last<BbhFsmMessages.Leaderboards.LeaderboardRetrieved>() != null, 10));

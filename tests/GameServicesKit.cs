@@ -13,45 +13,6 @@ using static BelviMex.LgFsmMessages;
 namespace Tests
 {
     /// <summary>
-    /// An fsm that keeps the answers the game's services send or broadcast to it (leaderboards,
-    /// currency, transactions, fatal errors), in order, for the tests of the game's service jobs.
-    /// </summary>
-    public class ServiceInboxFsm : LgFsm
-    {
-        public List<LgFsmMessage> Messages = new List<LgFsmMessage>();
-
-        public ServiceInboxFsm() : base(new ListenState()) { }
-
-        public List<T> All<T>() where T : LgFsmMessage
-        {
-            return Messages.FindAll(m => m is T).ConvertAll(m => (T)m);
-        }
-
-        public T Last<T>() where T : LgFsmMessage
-        {
-            List<T> found = All<T>();
-            return found.Count > 0 ? found[found.Count - 1] : null;
-        }
-
-        private class ListenState : LgFsmState<ServiceInboxFsm>
-        {
-            protected override void EnterState()
-            {
-                AddMessageHandler<BbhFsmMessages.Leaderboards.LeaderboardRetrieved>(Keep);
-                AddMessageHandler<BbhFsmMessages.Server.CurrencyModifyResponse>(Keep);
-                AddMessageHandler<BbhFsmMessages.Server.TransactionResponse>(Keep);
-                AddMessageHandler<BbhFsmMessages.Server.MarkTransactionResponse>(Keep);
-                AddMessageHandler<BbhFsmMessages.Application.FatalError>(Keep);
-            }
-
-            private void Keep<T>(T message) where T : LgFsmMessage
-            {
-                parentFsm.Messages.Add(message);
-            }
-        }
-    }
-
-    /// <summary>
     /// Boots of the game for its service jobs: the Facebook stand-in's friends, settings of the
     /// shipped data changed in the boot's copy before the core reads it, the player's user on the
     /// server stand-in, and a clean Facebook and notification stand-in afterwards.

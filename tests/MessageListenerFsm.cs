@@ -15,6 +15,9 @@ namespace Tests
     {
         public List<LgFsmMessage> Messages = new List<LgFsmMessage>();
 
+        /// <summary>The play time (Time.time) each message came at.</summary>
+        public Dictionary<LgFsmMessage, float> Times = new Dictionary<LgFsmMessage, float>();
+
         public MessageListenerFsm() : base(new ListenState()) { }
 
         public List<T> All<T>() where T : LgFsmMessage
@@ -64,11 +67,27 @@ namespace Tests
                 AddMessageHandler<BbhFsmMessages.Server.PlayPurchaseVerified>(Keep);
                 AddMessageHandler<BbhFsmMessages.Server.SaveComplete>(Keep);
                 AddMessageHandler<BbhFsmMessages.Gui.ScreenClosed>(Keep);
+                AddMessageHandler<BbhFsmMessages.Leaderboards.LeaderboardRetrieved>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.CurrencyModifyResponse>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.TransactionResponse>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.MarkTransactionResponse>(Keep);
+                AddMessageHandler<BbhFsmMessages.Application.FatalError>(Keep);
+                AddMessageHandler<BbhFsmMessages.PlayerProgress.AreaUnlocked>(Keep);
+                AddMessageHandler<BbhFsmMessages.PlayerProgress.ForceCurrentHunt>(Keep);
+                AddMessageHandler<BbhFsmMessages.QuestProgress.QuestComplete>(Keep);
+                AddMessageHandler<BbhFsmMessages.Area.MonsterSpawned>(Keep);
+                AddMessageHandler<BbhFsmMessages.Area.PappyReady>(Keep);
+                AddMessageHandler<BbhFsmMessages.Area.DuckHuntReady>(Keep);
+                AddMessageHandler<BbhFsmMessages.Area.TireFireReady>(Keep);
+                AddMessageHandler<BbhFsmMessages.Area.NightOfTheGnomesReady>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.LoadComplete>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.ArchiveLoadResponse>(Keep);
             }
 
             private void Keep<T>(T message) where T : LgFsmMessage
             {
                 parentFsm.Messages.Add(message);
+                parentFsm.Times[message] = UnityEngine.Time.time;
             }
         }
     }

@@ -81,48 +81,6 @@ namespace Tests
     }
 
     /// <summary>
-    /// Keeps the logic jobs' messages, broadcast or sent to it, in order.
-    /// </summary>
-    public class LogicJobsListenerFsm : LgFsm
-    {
-        public List<LgFsmMessage> Messages = new List<LgFsmMessage>();
-
-        /// <summary>The play time (Time.time) each message came at.</summary>
-        public Dictionary<LgFsmMessage, float> Times = new Dictionary<LgFsmMessage, float>();
-
-        public LogicJobsListenerFsm() : base(new ListenState()) { }
-
-        public List<T> All<T>() where T : LgFsmMessage
-        {
-            return Messages.OfType<T>().ToList();
-        }
-
-        private class ListenState : LgFsmState<LogicJobsListenerFsm>
-        {
-            protected override void EnterState()
-            {
-                AddMessageHandler<BbhFsmMessages.PlayerProgress.AreaUnlocked>(Keep);
-                AddMessageHandler<BbhFsmMessages.PlayerProgress.ForceCurrentHunt>(Keep);
-                AddMessageHandler<BbhFsmMessages.QuestProgress.QuestComplete>(Keep);
-                AddMessageHandler<BbhFsmMessages.Area.MonsterSpawned>(Keep);
-                AddMessageHandler<BbhFsmMessages.Area.PappyReady>(Keep);
-                AddMessageHandler<BbhFsmMessages.Area.DuckHuntReady>(Keep);
-                AddMessageHandler<BbhFsmMessages.Area.TireFireReady>(Keep);
-                AddMessageHandler<BbhFsmMessages.Area.NightOfTheGnomesReady>(Keep);
-                AddMessageHandler<BbhFsmMessages.Server.SaveComplete>(Keep);
-                AddMessageHandler<BbhFsmMessages.Server.LoadComplete>(Keep);
-                AddMessageHandler<BbhFsmMessages.Server.ArchiveLoadResponse>(Keep);
-            }
-
-            private void Keep<T>(T message) where T : LgFsmMessage
-            {
-                parentFsm.Messages.Add(message);
-                parentFsm.Times[message] = Time.time;
-            }
-        }
-    }
-
-    /// <summary>
     /// Job D1, player progression (BbhPlayerProgressionFsm, made by BbhMainFsm's
     /// LoadHelperFsmsState): the tutorial's checkpoint queue and its resume, one-time events, and
     /// the stats tracker's hunt counts, hints and save archives.
@@ -164,7 +122,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Bbh.PlayerProgression.SetCurrentProgressionStep("CHECKPOINT_HeadSouth");
                 LogicJobs.RestartProgression();
 
@@ -198,7 +156,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Bbh.CurrentPlayer.AreaProgress.UnlockArea("Area_0002");
                 Bbh.PlayerProgression.SetCurrentProgressionStep("CHECKPOINT_KillBuck");
                 LogicJobs.RestartProgression();
@@ -282,7 +240,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 HuntData.HuntInfo hunt = HuntData.GetHuntById("Hunt_0002");
                 // 40 before the first archive and one every 15: the 45th win is archived, a loss is not.
                 Bbh.CurrentPlayer.PlayerProgress_DontUse.SetValue("TotalHuntsCompleted", 44);

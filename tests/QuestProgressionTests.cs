@@ -26,7 +26,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Hunting("Hunt_0002");
                 foreach (AnimalType critter in new[] { AnimalType.Rabbit, AnimalType.Squirrel, AnimalType.Possum, AnimalType.Rabbit, AnimalType.Squirrel })
                 {
@@ -91,7 +91,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Hunting("Hunt_0002");
                 for (int i = 0; i < 3; i++)
                 {

@@ -18,7 +18,7 @@ namespace Tests
     [Collection("Engine")]
     public class SaveGameTests
     {
-        private static bool Saved(LogicJobsListenerFsm listener, int ticket)
+        private static bool Saved(MessageListenerFsm listener, int ticket)
         {
             return listener.All<BbhFsmMessages.Server.SaveComplete>().Any(m => m.Version >= ticket);
         }
@@ -29,7 +29,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 Bbh.CurrentPlayer.Metrics.OpenedStoreCount = 7;
                 int ticket = Bbh.Server.SaveGame();
                 Assert.True(boot.RunUntil(() => Saved(listener, ticket), 20));
@@ -47,7 +47,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 // The saver is idle once a save and its interval are over.
                 int earlier = Bbh.Server.SaveGame();
                 Assert.True(boot.RunUntil(() => Saved(listener, earlier), 20));
@@ -81,7 +81,7 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                LogicJobsListenerFsm listener = new LogicJobsListenerFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
                 int saved = Bbh.Server.SaveGame();
                 Assert.True(boot.RunUntil(() => Saved(listener, saved), 20));
                 Bbh.Server.LoadGame(listener.InstanceId);
