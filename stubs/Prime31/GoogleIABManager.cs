@@ -77,15 +77,6 @@ namespace Prime31
 			}
 		}
 
-		public static void RaisePurchaseCompleteAwaitingVerification(string purchaseData, string signature)
-		{
-			Action<string, string> handler = purchaseCompleteAwaitingVerificationEvent;
-			if (handler != null)
-			{
-				handler(purchaseData, signature);
-			}
-		}
-
 		public static void RaisePurchaseFailed(string error, int response)
 		{
 			Action<string, int> handler = purchaseFailedEvent;
