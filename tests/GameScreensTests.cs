@@ -31,24 +31,6 @@ namespace Tests
             GameTestCore.Stop();
         }
 
-        /// <summary>
-        /// A child of parent carrying the UID (none for 0) and the components asked for.
-        /// </summary>
-        private static GameObject Widget(GameObject parent, string name, int uid, params Type[] components)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.parent = parent.transform;
-            if (uid != 0)
-            {
-                go.AddComponent<LgUniqueId>().UniqueId = uid;
-            }
-            foreach (Type type in components)
-            {
-                go.AddComponent(type);
-            }
-            return go;
-        }
-
         private static GameObject Instantiate(GameObject prefab)
         {
             return LgCoreLoader.GetCore().GetManager<ILgAssetManager>().InstantiatePrefab(prefab);
@@ -58,8 +40,8 @@ namespace Tests
         public void HuntTimerCountsOnlyWhileStarted()
         {
             GameObject prefab = new GameObject("TimerPrefab");
-            Widget(prefab, "TimerLabel", 1427209383, typeof(UILabel)).GetComponent<UILabel>().text = "0:30";
-            Widget(prefab, "ModifyTimeLabel", 1427214516, typeof(UILabel), typeof(AnimatedAlpha));
+            GameTestCore.Widget(prefab, "TimerLabel", 1427209383, typeof(UILabel)).GetComponent<UILabel>().text = "0:30";
+            GameTestCore.Widget(prefab, "ModifyTimeLabel", 1427214516, typeof(UILabel), typeof(AnimatedAlpha));
             Instantiate(prefab);
             Bbh.CurrentHunt.SecondsInHunt = 12f;
 
@@ -101,23 +83,23 @@ namespace Tests
             GameRulesTests.NewAccount();
             Bbh.CurrentPlayer.MapPositionHuntUid = "Hunt_0001";
             GameObject prefab = new GameObject("HuntMap");
-            Widget(prefab, "MapCollider", 1425931667, typeof(UIWidget));
-            Widget(Widget(prefab, "MapCameraRoot", 1429564227), "MapCamera", 1425936951, typeof(Camera));
-            Widget(prefab, "UiCamera", 1430168513, typeof(Camera));
-            Widget(prefab, "UserPosition", 1429206168);
+            GameTestCore.Widget(prefab, "MapCollider", 1425931667, typeof(UIWidget));
+            GameTestCore.Widget(GameTestCore.Widget(prefab, "MapCameraRoot", 1429564227), "MapCamera", 1425936951, typeof(Camera));
+            GameTestCore.Widget(prefab, "UiCamera", 1430168513, typeof(Camera));
+            GameTestCore.Widget(prefab, "UserPosition", 1429206168);
             int[] bounds = { 1425940848, 1425940850, 1425940849, 1425940851 };
             Vector3[] boundsAt = { new Vector3(-1000, 0, 0), new Vector3(1000, 0, 0), new Vector3(0, 1000, 0), new Vector3(0, -1000, 0) };
             for (int i = 0; i < bounds.Length; i++)
             {
-                Widget(prefab, "Bounds" + i, bounds[i]).transform.localPosition = boundsAt[i];
+                GameTestCore.Widget(prefab, "Bounds" + i, bounds[i]).transform.localPosition = boundsAt[i];
             }
-            GameObject anchor = Widget(prefab, "ZoomAnchor", 0, typeof(UIAnchor));
-            GameObject zoomRoot = Widget(Widget(anchor, "ZoomPanel", 0), "ZoomRoot", 1432736496);
-            Widget(zoomRoot, "ZoomButton", 1432736497);
-            Widget(zoomRoot, "ZoomLabel", 1432736498, typeof(UILabel));
+            GameObject anchor = GameTestCore.Widget(prefab, "ZoomAnchor", 0, typeof(UIAnchor));
+            GameObject zoomRoot = GameTestCore.Widget(GameTestCore.Widget(anchor, "ZoomPanel", 0), "ZoomRoot", 1432736496);
+            GameTestCore.Widget(zoomRoot, "ZoomButton", 1432736497);
+            GameTestCore.Widget(zoomRoot, "ZoomLabel", 1432736498, typeof(UILabel));
             // The hunts' nodes are found by their MapNodeId.
-            Widget(prefab, "Node_0001", int.Parse(HuntData.GetHuntById("Hunt_0001").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(10, 20, 0);
-            Widget(prefab, "Node_0003", int.Parse(HuntData.GetHuntById("Hunt_0003").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(40, -60, 0);
+            GameTestCore.Widget(prefab, "Node_0001", int.Parse(HuntData.GetHuntById("Hunt_0001").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(10, 20, 0);
+            GameTestCore.Widget(prefab, "Node_0003", int.Parse(HuntData.GetHuntById("Hunt_0003").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(40, -60, 0);
             Instantiate(prefab);
             ILgAssetManager assets = LgCoreLoader.GetCore().GetManager<ILgAssetManager>();
             Transform camera = assets.FindGameObjectByUID(1429564227).transform;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using BbhGame;
 using BelviMex;
+using BelviMex.AssetManager;
 using BelviMex.CoreClasses;
 using UnityEngine;
 
@@ -41,6 +42,25 @@ namespace Tests
             core.SetParams(engineParams);
             Bbh.Init();
             return core;
+        }
+
+        /// <summary>
+        /// A child of parent carrying the UID (none for 0) and the components asked for: a piece
+        /// of a test's own small prefab, found by the code through its UID.
+        /// </summary>
+        public static GameObject Widget(GameObject parent, string name, int uid, params Type[] components)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.parent = parent.transform;
+            if (uid != 0)
+            {
+                go.AddComponent<LgUniqueId>().UniqueId = uid;
+            }
+            foreach (Type type in components)
+            {
+                go.AddComponent(type);
+            }
+            return go;
         }
 
         public static void Stop()

@@ -127,7 +127,7 @@ namespace Tests
         {
             BbhMainFsm._UiScreenRoot = new GameObject("UiScreenRoot");
             Bbh.TransactionBar = new GameObject("TransactionLoadingBar");
-            Widget(Bbh.TransactionBar, "Shine", 0, typeof(LabelShine)).GetComponent<LabelShine>().enabled = false;
+            GameTestCore.Widget(Bbh.TransactionBar, "Shine", 0, typeof(LabelShine)).GetComponent<LabelShine>().enabled = false;
 
             BbhGuiAnimBank bank = new GameObject("GuiAnimBank").AddComponent<BbhGuiAnimBank>();
             foreach (string clip in new[] { "Fade_In", "Fade_Out", "Slide_Bottom_In", "Slide_Bottom_Out" })
@@ -136,22 +136,22 @@ namespace Tests
             }
 
             GameObject blocker = Placeholder("ScreenBlocker", 1430840577, typeof(AnimatedAlpha));
-            Widget(blocker, "Fade", 1430841259);
-            Widget(blocker, "Label", 1441897456, typeof(UILabel));
+            GameTestCore.Widget(blocker, "Fade", 1430841259);
+            GameTestCore.Widget(blocker, "Label", 1441897456, typeof(UILabel));
             BbhScreenBlockerFsm.Create();
 
             GameObject redeem = Placeholder("RedeemCode", 0x563B8DEA);
-            GameObject root = Widget(redeem, "Root", 0x563B8DEB);
-            Widget(redeem, "Fade", 0x563B8DEC, typeof(AnimatedAlpha));
+            GameObject root = GameTestCore.Widget(redeem, "Root", 0x563B8DEB);
+            GameTestCore.Widget(redeem, "Fade", 0x563B8DEC, typeof(AnimatedAlpha));
             foreach (int uid in new[] { 0x563B8DF7, 0x563B8DF6, 0x563BA55C })
             {
-                Widget(Widget(root, "Button", uid), "Flash", 0);
+                GameTestCore.Widget(GameTestCore.Widget(root, "Button", uid), "Flash", 0);
             }
-            Widget(root, "Result", 0x563B8DF5, typeof(UILabel));
-            Widget(root, "Input", 0x563B8DFA, typeof(UILabel));
-            GameObject key = Widget(root, "Key", 0x563BA55B);
-            Widget(key, "Label", 0, typeof(UILabel));
-            Widget(key, "Flash", 0);
+            GameTestCore.Widget(root, "Result", 0x563B8DF5, typeof(UILabel));
+            GameTestCore.Widget(root, "Input", 0x563B8DFA, typeof(UILabel));
+            GameObject key = GameTestCore.Widget(root, "Key", 0x563BA55B);
+            GameTestCore.Widget(key, "Label", 0, typeof(UILabel));
+            GameTestCore.Widget(key, "Flash", 0);
         }
 
         private static void ClearGui()
@@ -176,21 +176,6 @@ namespace Tests
             return prefab;
         }
 
-        /// <summary>A child of parent carrying the UID (none for 0) and the components asked for.</summary>
-        private static GameObject Widget(GameObject parent, string name, int uid, params Type[] components)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.parent = parent.transform;
-            if (uid != 0)
-            {
-                go.AddComponent<LgUniqueId>().UniqueId = uid;
-            }
-            foreach (Type type in components)
-            {
-                go.AddComponent(type);
-            }
-            return go;
-        }
         #endregion
     }
 }

@@ -739,39 +739,32 @@ namespace BbhGame
 				switch (gun.GunType)
 				{
 				case GunType.Rifle:
-					// One slot is made per round of the current magazine. The slots are laid out
-					// leftward from x = 0, 40 pixels apart for a rifle and 60 for a shotgun. For
-					// example, 3 rounds give x = -80, -40 and 0.
-					int ct = playerGun.Current_Magazine;
-
-					LgGameObjectPool riflePool = new LgGameObjectPool("_RiflePool", parentFsm._Rifle_AmmoSlotTemplate, false, ct, ct);
-					parentFsm._PoolList.Add(riflePool);
-					for (int x = ct - 1; x > -1; x--)
-					{
-						GameObject shell = riflePool.UseElement();
-
-						parentFsm._Rifle_AmmoSpot_List.Add(shell);
-						shell.transform.localPosition = new Vector3(x * -40, 0, 0);
-					}
+					FillAmmoSlots("_RiflePool", parentFsm._Rifle_AmmoSlotTemplate, parentFsm._Rifle_AmmoSpot_List, playerGun.Current_Magazine, 40);
 					break;
 				case GunType.Shotgun:
 					parentFsm._ShotgunButton.SetActive(true);
-
-					int theCt = playerGun.Current_Magazine;
-
-					LgGameObjectPool shotgunPool = new LgGameObjectPool("_ShotgunPool", parentFsm._Shotgun_AmmoSlotTemplate, false, theCt, theCt);
-					parentFsm._PoolList.Add(shotgunPool);
-					for (int x = theCt - 1; x > -1; x--)
-					{
-						GameObject shell = shotgunPool.UseElement();
-
-						parentFsm._Shotgun_AmmoSpot_List.Add(shell);
-						shell.transform.localPosition = new Vector3(x * -60, 0, 0);
-					}
+					FillAmmoSlots("_ShotgunPool", parentFsm._Shotgun_AmmoSlotTemplate, parentFsm._Shotgun_AmmoSpot_List, playerGun.Current_Magazine, 60);
 					break;
 				default:
 					LgBaseClass.DebugAssert(false, "Add support for this gun type: " + gun.GunType.ToString());
 					break;
+				}
+			}
+
+			/// <summary>
+			/// One slot per round of the current magazine, laid out leftward from x = 0, spacing
+			/// pixels apart (40 for a rifle, 60 for a shotgun): 3 rounds give x = -80, -40 and 0.
+			/// </summary>
+			private void FillAmmoSlots(string poolName, GameObject template, List<GameObject> spots, int count, int spacing)
+			{
+				LgGameObjectPool pool = new LgGameObjectPool(poolName, template, false, count, count);
+				parentFsm._PoolList.Add(pool);
+				for (int x = count - 1; x > -1; x--)
+				{
+					GameObject shell = pool.UseElement();
+
+					spots.Add(shell);
+					shell.transform.localPosition = new Vector3(x * -spacing, 0, 0);
 				}
 			}
 		}
