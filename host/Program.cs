@@ -34,9 +34,7 @@ namespace Host
 		{
 			s_bDev = Array.IndexOf(args, "--dev") >= 0;
 
-			// This run talks to this machine only: a request to any other host goes to a closed local port
-			// and fails as it would without a network (the host name is not even looked up).
-			HttpClient.DefaultProxy = new WebProxy(new Uri("http://127.0.0.1:9"), true, new[] { @"127\.0\.0\.1", "localhost", @"\[::1\]" });
+			KeepRequestsOnThisMachine();
 
 			string outputDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 			// The data path is the output folder: it holds StreamingAssets (the dev menu reads
@@ -100,11 +98,20 @@ namespace Host
 		}
 
 		/// <summary>
+		/// This run talks to this machine only: a request to any other host goes to a closed local port and
+		/// fails as it would without a network (the host name is not even looked up). The tests do the same.
+		/// </summary>
+		public static void KeepRequestsOnThisMachine()
+		{
+			HttpClient.DefaultProxy = new WebProxy(new Uri("http://127.0.0.1:9"), true, new[] { @"127\.0\.0\.1", "localhost", @"\[::1\]" });
+		}
+
+		/// <summary>
 		/// The objects of the main scene that the boot finds by name: the camera with the audio listener, the
 		/// splash background and logos, the progress and version labels, and the loading texts (one shown at a
-		/// time). The splash art itself is not here; the labels hold text only.
+		/// time). The splash art itself is not here; the labels hold text only. The tests' boot builds the same scene.
 		/// </summary>
-		private static void CreateSplashScene()
+		public static void CreateSplashScene()
 		{
 			GameObject camera = new GameObject("Main Camera");
 			camera.tag = "MainCamera";

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -141,7 +139,7 @@ namespace Tests
         public static GameBoot Start(FacebookAnswer facebook = FacebookAnswer.Later)
         {
             GameBoot boot = Prepare(facebook);
-            CreateSplashScene();
+            Host.Program.CreateSplashScene();
             boot.Loader = new GameObject("CoreLoader");
             boot.Loader.AddComponent<BbhCoreLoader>();
             return boot;
@@ -364,37 +362,6 @@ namespace Tests
         }
 
         /// <summary>
-        /// The objects of the main scene the boot finds by name, as the host's scene has them: the
-        /// camera with the audio listener, the splash background and logos, the progress and
-        /// version labels, and the loading texts, all off.
-        /// </summary>
-        private static void CreateSplashScene()
-        {
-            GameObject camera = new GameObject("Main Camera");
-            camera.tag = "MainCamera";
-            camera.AddComponent<Camera>();
-            camera.AddComponent<AudioListener>();
-
-            GameObject splash = new GameObject("SplashBg");
-            splash.AddComponent<SpriteRenderer>();
-            foreach (string logo in new[] { "PlayfabLogo", "IosLogo", "AndroidLogo", "SplashSpinner" })
-            {
-                new GameObject(logo).transform.parent = splash.transform;
-            }
-            new GameObject("LoadingProgressText").AddComponent<GUIText>();
-            new GameObject("BuildVersionLabel").AddComponent<GUIText>();
-
-            GameObject texts = new GameObject("LoadingTexts");
-            foreach (string id in new[] { BbhMainFsm.SPLASHTEXT_CONNECTINGSERVER, BbhMainFsm.SPLASHTEXT_NEWPLAYERINSTALL, BbhMainFsm.SPLASHTEXT_LOADINGBUNDLES, BbhMainFsm.SPLASHTEXT_RETRIEVINGSAVEGAME, BbhMainFsm.SPLASHTEXT_SYNCCURRENCIES, BbhMainFsm.SPLASHTEXT_TRANSACTIONLOG })
-            {
-                GameObject text = new GameObject(id);
-                text.AddComponent<GUIText>();
-                text.transform.parent = texts.transform;
-                text.SetActive(false);
-            }
-        }
-
-        /// <summary>
         /// Between frames: makes the watcher as soon as the core's fsm manager runs, and moves the
         /// main fsm on once it has stopped in SetupGuiState. Everything after that state (the
         /// game's tables, metrics, the wait for the login) is what the login, going on beside it,
@@ -496,7 +463,7 @@ namespace Tests
         [ModuleInitializer]
         internal static void Init()
         {
-            HttpClient.DefaultProxy = new WebProxy(new Uri("http://127.0.0.1:9"), true, new[] { @"127\.0\.0\.1", "localhost", @"\[::1\]" });
+            Host.Program.KeepRequestsOnThisMachine();
         }
     }
 }
