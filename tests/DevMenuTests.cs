@@ -28,8 +28,14 @@ namespace Tests
                 Click(boot, "Leaderboard Test");
                 Click(boot, "Update 'something' Score");
                 Click(boot, "Flood 'something' Leaderboard");
-                Assert.True(boot.RunUntil(() => boot.Server.Data.Leaderboards.TryGetValue("HUNT_0001", out var board) && board.Count == 1001, 10), boot.Tail(30));
+                Assert.True(boot.RunUntil(() => boot.Logged("Received Flood Response"), 10), boot.Tail(30));
+                Assert.Equal(1001, boot.Server.Data.Leaderboards["HUNT_0001"].Count);
                 Assert.Equal(20, (int)boot.Server.Data.Leaderboards["HUNT_0001"][user.Uid]["score"]);
+                // The menu logs each answer the server gives it.
+                Click(boot, "'something' Global");
+                Assert.True(boot.RunUntil(() => boot.Logged("Received Global Response"), 10), boot.Tail(30));
+                Click(boot, "'something' My Score");
+                Assert.True(boot.RunUntil(() => boot.Logged("Received MyScore Response"), 10), boot.Tail(30));
                 Click(boot, "Go Back");
 
                 // The account has played before: its save is on the server; the menu loads it and archives it.

@@ -96,6 +96,27 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void MovingToANodeOfAnotherAreaFetchesThatAreasFriendBoard()
+        {
+            GameBoot boot = GameServices.Login(FacebookAnswer.LoggedIn, new[] { new UserProfile("200", "Ann", "Oak") }, setUp: b =>
+            {
+                GameServices.SetScore(b, "Area_0002", GameServices.AddPlayer(b, "pf-ann", "200", "Ann Oak", "Icon_5Elk"), 500);
+            });
+            try
+            {
+                // The hunt map tells every fsm where the player moved.
+                LogicJobs.Broadcast(BbhFsmMessages.HuntMap.MovedToNewNode.Create(HuntData.GetHuntById("Hunt_0005")));
+                BbhLeaderboardManagerImpl leaderboards = (BbhLeaderboardManagerImpl)Bbh.Leaderboards;
+                Assert.True(boot.RunUntil(() => leaderboards._cachedAreas.ContainsKey("Area_0002"), 10), boot.Tail(20));
+                Assert.Equal("200", leaderboards._cachedAreas["Area_0002"].Leaderboard[0].FBId);
+            }
+            finally
+            {
+                GameServices.Stop(boot);
+            }
+        }
+
         private static string[] FbIds(LeaderboardRetrieved board)
         {
             return Enumerable.Range(0, board.Leaderboard.Count).Select(i => board.Leaderboard[i].FBId).ToArray();

@@ -83,23 +83,7 @@ namespace Tests
             GameRulesTests.NewAccount();
             Bbh.CurrentPlayer.MapPositionHuntUid = "Hunt_0001";
             GameObject prefab = new GameObject("HuntMap");
-            GameTestCore.Widget(prefab, "MapCollider", 1425931667, typeof(UIWidget));
-            GameTestCore.Widget(GameTestCore.Widget(prefab, "MapCameraRoot", 1429564227), "MapCamera", 1425936951, typeof(Camera));
-            GameTestCore.Widget(prefab, "UiCamera", 1430168513, typeof(Camera));
-            GameTestCore.Widget(prefab, "UserPosition", 1429206168);
-            int[] bounds = { 1425940848, 1425940850, 1425940849, 1425940851 };
-            Vector3[] boundsAt = { new Vector3(-1000, 0, 0), new Vector3(1000, 0, 0), new Vector3(0, 1000, 0), new Vector3(0, -1000, 0) };
-            for (int i = 0; i < bounds.Length; i++)
-            {
-                GameTestCore.Widget(prefab, "Bounds" + i, bounds[i]).transform.localPosition = boundsAt[i];
-            }
-            GameObject anchor = GameTestCore.Widget(prefab, "ZoomAnchor", 0, typeof(UIAnchor));
-            GameObject zoomRoot = GameTestCore.Widget(GameTestCore.Widget(anchor, "ZoomPanel", 0), "ZoomRoot", 1432736496);
-            GameTestCore.Widget(zoomRoot, "ZoomButton", 1432736497);
-            GameTestCore.Widget(zoomRoot, "ZoomLabel", 1432736498, typeof(UILabel));
-            // The hunts' nodes are found by their MapNodeId.
-            GameTestCore.Widget(prefab, "Node_0001", int.Parse(HuntData.GetHuntById("Hunt_0001").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(10, 20, 0);
-            GameTestCore.Widget(prefab, "Node_0003", int.Parse(HuntData.GetHuntById("Hunt_0003").MapNodeId), typeof(MapNodeHelper)).transform.localPosition = new Vector3(40, -60, 0);
+            HuntMapTests.MapWidgets(prefab);
             Instantiate(prefab);
             ILgAssetManager assets = LgCoreLoader.GetCore().GetManager<ILgAssetManager>();
             Transform camera = assets.FindGameObjectByUID(1429564227).transform;

@@ -63,6 +63,47 @@ namespace Tests
             return go;
         }
 
+        /// <summary>The GUI bundle's placeholder of that name (the object the screens instantiate), given a UID (none for 0) and components.</summary>
+        public static GameObject Placeholder(string name, int uid, params Type[] components)
+        {
+            GameObject prefab = (GameObject)LgCoreLoader.GetCore().GetManager<ILgAssetManager>().LoadObjectFromAssetBundle("GuiMainBundle", name, typeof(GameObject));
+            if (uid != 0)
+            {
+                prefab.AddComponent<LgUniqueId>().UniqueId = uid;
+            }
+            foreach (Type type in components)
+            {
+                prefab.AddComponent(type);
+            }
+            return prefab;
+        }
+
+        /// <summary>The screen root and the GUI animation bank the main fsm's GUI set-up would have made; the bank's clips of these names are blank clips.</summary>
+        public static void ScreenRoot(params string[] clips)
+        {
+            BbhMainFsm._UiScreenRoot = new GameObject("UiScreenRoot");
+            BbhGuiAnimBank bank = new GameObject("GuiAnimBank").AddComponent<BbhGuiAnimBank>();
+            foreach (string clip in clips)
+            {
+                ((BelviMex.AnimationManager.LgAnimationBank.AnimationSettings)typeof(BbhGuiAnimBank).GetField(clip).GetValue(bank)).clip = new AnimationClip { name = clip };
+            }
+        }
+
+        /// <summary>Forgets the GUI that ScreenRoot and the screens a test opened left in the game's statics.</summary>
+        public static void ClearGui()
+        {
+            BbhMainFsm._UiScreenRoot = null;
+            BbhGuiAnimBank.Animations = null;
+            Bbh.TransactionBar = null;
+            Bbh.ScreenBlockerFsm = null;
+            Bbh.RedeemCodeFsm = null;
+            Bbh.CharacterPopupFsm = null;
+            Bbh.BoardTransition = null;
+            Bbh.HuntMapScreenFsm = null;
+            Bbh.LevelUpScreen = null;
+            Bbh.GenericLeaderboardScreenFsm = null;
+        }
+
         public static void Stop()
         {
             TestCore.Stop();

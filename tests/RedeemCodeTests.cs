@@ -40,7 +40,7 @@ namespace Tests
             }
             finally
             {
-                ClearGui();
+                GameTestCore.ClearGui();
                 GameServices.Stop(boot);
             }
         }
@@ -69,7 +69,7 @@ namespace Tests
             }
             finally
             {
-                ClearGui();
+                GameTestCore.ClearGui();
                 GameServices.Stop(boot);
             }
         }
@@ -125,22 +125,16 @@ namespace Tests
         /// </summary>
         private static void StandInGui()
         {
-            BbhMainFsm._UiScreenRoot = new GameObject("UiScreenRoot");
+            GameTestCore.ScreenRoot("Fade_In", "Fade_Out", "Slide_Bottom_In", "Slide_Bottom_Out");
             Bbh.TransactionBar = new GameObject("TransactionLoadingBar");
             GameTestCore.Widget(Bbh.TransactionBar, "Shine", 0, typeof(LabelShine)).GetComponent<LabelShine>().enabled = false;
 
-            BbhGuiAnimBank bank = new GameObject("GuiAnimBank").AddComponent<BbhGuiAnimBank>();
-            foreach (string clip in new[] { "Fade_In", "Fade_Out", "Slide_Bottom_In", "Slide_Bottom_Out" })
-            {
-                ((BelviMex.AnimationManager.LgAnimationBank.AnimationSettings)typeof(BbhGuiAnimBank).GetField(clip).GetValue(bank)).clip = new AnimationClip { name = clip };
-            }
-
-            GameObject blocker = Placeholder("ScreenBlocker", 1430840577, typeof(AnimatedAlpha));
+            GameObject blocker = GameTestCore.Placeholder("ScreenBlocker", 1430840577, typeof(AnimatedAlpha));
             GameTestCore.Widget(blocker, "Fade", 1430841259);
             GameTestCore.Widget(blocker, "Label", 1441897456, typeof(UILabel));
             BbhScreenBlockerFsm.Create();
 
-            GameObject redeem = Placeholder("RedeemCode", 0x563B8DEA);
+            GameObject redeem = GameTestCore.Placeholder("RedeemCode", 0x563B8DEA);
             GameObject root = GameTestCore.Widget(redeem, "Root", 0x563B8DEB);
             GameTestCore.Widget(redeem, "Fade", 0x563B8DEC, typeof(AnimatedAlpha));
             foreach (int uid in new[] { 0x563B8DF7, 0x563B8DF6, 0x563BA55C })
@@ -152,28 +146,6 @@ namespace Tests
             GameObject key = GameTestCore.Widget(root, "Key", 0x563BA55B);
             GameTestCore.Widget(key, "Label", 0, typeof(UILabel));
             GameTestCore.Widget(key, "Flash", 0);
-        }
-
-        private static void ClearGui()
-        {
-            BbhMainFsm._UiScreenRoot = null;
-            Bbh.TransactionBar = null;
-            Bbh.ScreenBlockerFsm = null;
-            Bbh.RedeemCodeFsm = null;
-            Bbh.CharacterPopupFsm = null;
-            BbhGuiAnimBank.Animations = null;
-        }
-
-        /// <summary>The GUI bundle's placeholder of that name (the object the screens instantiate), given a UID and components.</summary>
-        private static GameObject Placeholder(string name, int uid, params Type[] components)
-        {
-            GameObject prefab = (GameObject)Assets.LoadObjectFromAssetBundle("GuiMainBundle", name, typeof(GameObject));
-            prefab.AddComponent<LgUniqueId>().UniqueId = uid;
-            foreach (Type type in components)
-            {
-                prefab.AddComponent(type);
-            }
-            return prefab;
         }
 
         #endregion

@@ -11,7 +11,8 @@ namespace BbhGame
 	/// hunt (found by the hunt's MapNodeId), lets the player move between unlocked nodes and opens
 	/// the hunt preview for the node they stand on. Panning, zooming, the player marker and the
 	/// blur belong to its HuntMapHelperFsm. While the player progression has story steps for the
-	/// map, the map waits on them before it takes clicks.
+	/// map, the map waits on them before it takes clicks. Once it does, a player with the XP for
+	/// the next level levels up, and a player back from a safari sees its leaderboard.
 	/// </summary>
 	public class BbhHuntMapScreenFsm : LgFsm
 	{
@@ -411,6 +412,21 @@ namespace BbhGame
 
 			protected override void EnterState()
 			{
+				// Back on the map with the XP for the next level, the player levels up first.
+				if (Bbh.CurrentPlayer.LevelInfo.HasEnoughXpToLevel())
+				{
+					SwapState(new LevelUpState());
+					return;
+				}
+
+				// Back from a safari, its leaderboard opens over the map.
+				if (Bbh.bOpenSafariLeaderboard)
+				{
+					Bbh.bOpenSafariLeaderboard = false;
+					parentFsm.BlockMapZoom(true);
+					BbhGenericLeaderBoardScreenFsm.Create();
+				}
+
 				Bbh.bAllowMenuHudClicks = true;
 
 				parentFsm.SetNodes();
@@ -507,6 +523,40 @@ namespace BbhGame
 			protected override void ExitState()
 			{
 				Bbh.bAllowMenuHudClicks = false;
+			}
+		}
+		#endregion
+
+		#region LevelUpState
+		/// <summary>
+		/// Shows the level-up screen over the map. The screen shows the level being reached and
+		/// pays its reward; once it closes the player goes up that level and the game is saved.
+		/// Idle then checks again, so XP for several levels shows the screen once a level.
+		/// </summary>
+		private class LevelUpState : BaseState
+		{
+			protected override void EnterState()
+			{
+				AddMessageHandler<BbhFsmMessages.Gui.ScreenClosed>(ScreenClosedHandler);
+
+				parentFsm.BlockMapZoom(true);
+				BbhLevelUpScreenFsm.Create();
+			}
+
+			private void ScreenClosedHandler(BbhFsmMessages.Gui.ScreenClosed m)
+			{
+				if (m.ScreenName == LgObject.GetDefaultName<BbhLevelUpScreenFsm>())
+				{
+					parentFsm.BlockMapZoom(false);
+					Bbh.CurrentPlayer.LevelInfo.LevelUp();
+					Bbh.Server.SaveGame();
+					SwapState(new IdleState());
+				}
+			}
+
+			protected override void FrameUpdate()
+			{
+				CheckForClose();
 			}
 		}
 		#endregion

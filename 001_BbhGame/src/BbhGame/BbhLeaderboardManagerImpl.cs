@@ -34,9 +34,8 @@ namespace BbhGame
                 //construct listener fsms
 
                 var nodeFsm = new HuntNodeChangeListenerFsm(this.parentFsm);
-                // Only node changes are hooked here. EvAreaChanged is never subscribed, so
-                // AreaChanged never runs and _areaToRetrieve is never set from this path.
                 nodeFsm.EvNodeChanged += this.parentFsm.NodeChanged;
+                nodeFsm.EvAreaChanged += this.parentFsm.AreaChanged;
 
                 var nodeRetrieval = new HuntNodeLeaderboardUpdateFsm(this.parentFsm);
                 nodeRetrieval.EvHuntNodeUpdated += this.parentFsm.NodeUpdated;

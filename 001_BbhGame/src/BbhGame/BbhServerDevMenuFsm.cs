@@ -645,6 +645,9 @@ namespace BbhGame
                 // Each request button hides the menu buttons, and these handlers show them again.
                 AddMessageHandler<BbhFsmMessages.Leaderboards.LeaderboardRetrieved>(LeaderboardResponse);
                 AddMessageHandler<BbhFsmMessages.Server.LeaderboardLastResetResponse>(LastResetResponse);
+                AddMessageHandler<BbhFsmMessages.Server.LeaderboardGlobalResponse>(HandleGlobalResponse);
+                AddMessageHandler<BbhFsmMessages.Server.LeaderboardMyScoreResponse>(HandleMyScoreResponse);
+                AddMessageHandler<BbhFsmMessages.Server.LeaderboardFloodResponse>(HandleFloodResponse);
             }
 
             private void LastResetResponse(BbhFsmMessages.Server.LeaderboardLastResetResponse obj)
@@ -661,7 +664,7 @@ namespace BbhGame
 
             private void HandleMyScoreResponse(BbhFsmMessages.Server.LeaderboardMyScoreResponse obj)
             {
-                LogWarning("Received Flood Response: " + obj.Serialize());
+                LogWarning("Received MyScore Response: " + obj.Serialize());
                 DrawButtons(true);
             }
 
