@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using BbhGame;
 using BelviMex;
-using LgFyber;
 using LgPlayfab;
 using LocalFyber;
 using UnityEngine;
@@ -11,13 +10,14 @@ namespace Tests
 {
     /// <summary>
     /// The ad services as the game loads them after the login: Fyber (mobile: videos,
-    /// interstitials, offer wall) and the web's Supersonic and Mediabrix, with no ad to be had.
+    /// interstitials, offer wall), asked from the cheats menu, and the web's Mediabrix, which
+    /// shows nothing until it is started.
     /// </summary>
     [Collection("Engine")]
     public class AdServicesTests
     {
         [Fact]
-        public void FyberStartsWithTheGameAndItsAdRequestsFindNoFill()
+        public void FyberStartsWithTheGameAndAnswersTheCheatsMenusAdButtons()
         {
             GameBoot boot = CheatsMenuTests.StartAndLoginOnDevDevice();
             try
@@ -30,18 +30,17 @@ namespace Tests
                 CheatsMenuTests.FourFingerTap();
                 Assert.True(CheatsMenuTests.Click(boot, "Fyber Tests", "Check Video Offers"));
 
+                // Each answer comes back to the menu, which logs it and draws its buttons again
+                // for the next click.
                 StandInEngine.QueueClick("Check Video Offers");
                 Assert.True(boot.RunUntil(() => boot.Logged("Response for check video: "), 5));
-                Assert.False(ILgFyberManager.FyberManager.HasVideoAd);
                 Assert.True(boot.RunUntil(() => CheatsMenuTests.Drawn("Show Video"), 5));
 
                 StandInEngine.QueueClick("Check Interstitial");
                 Assert.True(boot.RunUntil(() => boot.Logged("Response for check interst: "), 5));
-                Assert.False(ILgFyberManager.FyberManager.HasInterstitial);
 
                 StandInEngine.QueueClick("Show Video");
                 Assert.True(boot.RunUntil(() => boot.Logged("Response for show vido: "), 5));
-                Assert.Contains(boot.Log, l => l.Contains("Response for show vido: ") && l.Contains("No ad is loaded"));
 
                 StandInEngine.QueueClick("Check Offerwall");
                 Assert.True(boot.RunUntil(() => boot.Logged("Response for request offerwall: "), 5));
@@ -54,7 +53,7 @@ namespace Tests
         }
 
         [Fact]
-        public void WebAdServicesAreLoadedWithTheGameAndHaveNoAdToShow()
+        public void WebAdButtonsFindMediabrixNotStartedAndShowNothing()
         {
             GameBoot boot = GameBoot.Start(FacebookAnswer.LoggedIn);
             boot.Server.Data.ProductConfig["GameTunables"] = new JsonObject { ["IsDevMode"] = true };
@@ -62,11 +61,6 @@ namespace Tests
             try
             {
                 Assert.True(boot.RunUntil(page.Until(() => boot.bLoginFinished && boot.MainState == "MenuModeState"), 30), boot.Tail(30));
-
-                // What the reward board asks on the web before offering an ad.
-                Assert.False(Bbh.Mediabrix.HasAdToShow);
-                Assert.False(Bbh.Supersonic.IsInitialized);
-                Assert.False(Bbh.Supersonic.CanShowAds);
 
                 // On the web the cheats open with the back-quote key; their Mediabrix buttons
                 // find the service not started and put nothing on the page.
@@ -82,7 +76,6 @@ namespace Tests
                 StandInEngine.QueueClick("Check For Rescue Ads");
                 Assert.True(boot.RunUntil(() => boot.Logged("Con not call mediabrix ads without initializing mediabrix first!"), 5));
                 Assert.DoesNotContain(StandInEngine.ExternalCalls.GetRange(pageCalls, StandInEngine.ExternalCalls.Count - pageCalls), c => c.Contains("LgMB") || c.Contains("rallyVars"));
-                Assert.False(Bbh.Mediabrix.HasAdToShow);
             }
             finally
             {

@@ -62,6 +62,9 @@ namespace Tests
                 Assert.Contains("\"OnlyPlayerAccount\"", user.SaveData);
                 Assert.Contains("\"" + Bbh.CurrentPlayer.PrimaryWeaponId + "\"", user.SaveData);
                 Assert.Equal("Default5", (string)user.Fields["Segment"]);
+                Assert.True(Bbh.CurrentPlayer.DoOwnIcon(IconData.GetIconById("Icon_1None")));
+                Assert.Equal("Icon_1None", Bbh.CurrentPlayer.CurrentIconId);
+                Assert.True(Bbh.CurrentPlayer.AreaProgress.IsAreaUnlocked("Area_0001"));
 
                 // Currencies from the server, and the user's id.
                 Assert.True(Bbh.Server.IsCurrencySynched());

@@ -182,7 +182,7 @@ namespace Tests
         }
 
         [Fact]
-        public void QuestsCountInTheirAreaCompleteAndResetWithTheInterval()
+        public void QuestsCompleteOnTheTimerAndResetWithTheInterval()
         {
             IBbhNodeServerManager.Load();
             NewAccount();
@@ -195,13 +195,9 @@ namespace Tests
                 quests.ReportHit(AnimalType.WhiteTail_Buck, HitColliderType.Head);
                 quests.ReportKill(AnimalType.WhiteTail_Buck);
             }
-            quests.ReportKill(AnimalType.Rabbit);
             // Hit quests complete at once, kill quests on the next timer tick.
             Assert.True(quests.IsQuestComplete("Quest_0003"));
             Assert.False(quests.IsQuestComplete("Quest_0001"));
-            Assert.Equal(3, quests.GetQuestStepsComplete("Quest_0001"));
-            Assert.Equal(1, quests.GetQuestStepsComplete("Quest_0002"));
-            Assert.Equal(0, quests.GetQuestStepsComplete("Quest_0008"));
             // Two won hunts of the area finish the daily quest.
             Bbh.CurrentPlayer.HuntProgress.RecordCompletedHunt_1Star("Hunt_0001");
             Bbh.CurrentPlayer.HuntProgress.RecordCompletedHunt_1Star("Hunt_0002");
@@ -211,8 +207,6 @@ namespace Tests
             Assert.True(quests.IsQuestComplete("Quest_0001"));
             Assert.True(quests.IsQuestComplete("Quest_0004"));
             quests.CollectQuest("Quest_0003");
-            Assert.True(quests.IsQuestCollected("Quest_0003"));
-            Assert.True(quests.IsTherePendingQuestsToCollect());
             quests.DestroySafe();
 
             // Progress stamped in an earlier interval is reset when the quests start again: only

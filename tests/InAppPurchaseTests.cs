@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GoogleBillingChecksOldPurchasesWithTheServerAndReportsTheStoresRefusal()
+        public void GoogleBillingSendsOldAndPaidPurchasesToTheServersReceiptCheckAndCreditsNothing()
         {
             GoogleIAB.ResetStandIn();
             GoogleIAB.SetBillingSupported(true);
@@ -82,6 +82,19 @@ namespace Tests
                 Assert.Equal(Bbh.Server.UserId, (string)JsonNode.Parse(GoogleIAB.lastDeveloperPayload)["uid"]);
                 Assert.False(result.Success);
                 Assert.Equal("Purchase of storeitem_0005 was not completed.", result.ErrorMessage);
+
+                // Paid in the store (this test's answer): its receipt goes to the server, which
+                // refuses it, the product is used up, and with no transaction on the server for it
+                // the purchase fails and nothing is credited.
+                GoogleIAB.bAnswerPaid = true;
+                int checks = messages.All<Server.PlayPurchaseVerified>().Count;
+                Purchase.PurchaseComplete paid = Buy(boot, messages, "StoreItem_0005", 40);
+                Assert.Equal(checks + 1, messages.All<Server.PlayPurchaseVerified>().Count);
+                Assert.Equal("Receipt could not be verified", messages.Last<Server.PlayPurchaseVerified>().ErrorMessage);
+                Assert.True(boot.Logged("successful consume"));
+                Assert.False(paid.Success);
+                Assert.Equal("Unable to communicate with server.", paid.ErrorMessage);
+                Assert.Equal(0, Bbh.Server.Jugs);
                 Assert.Equal(0, boot.ServerUser.Currency["jugs"]);
                 Assert.Equal(0, boot.ServerUser.Currency["cash"]);
             }
@@ -108,12 +121,15 @@ namespace Tests
                 Assert.False(cancelled.Success);
                 Assert.Equal("Purchase was cancelled.", cancelled.ErrorMessage);
 
-                // Paid, but the server never records the payment: after its tries the purchase
-                // is reported as failed and nothing is credited.
+                // Paid, but the server holds a transaction of another product only: after its
+                // tries the purchase is reported as failed and nothing is credited.
                 FacebookSdk.bAnswerPaid = true;
+                JsonObject other = new JsonObject { ["_id"] = "t-pay-0", ["currency"] = "jugs", ["value"] = 50, ["seen"] = false, ["data"] = new JsonObject { ["productId"] = "StoreItem_0006" } };
+                user.Transactions.Add(other);
                 Purchase.PurchaseComplete unconfirmed = Buy(boot, messages, "StoreItem_0005", 40);
                 Assert.False(unconfirmed.Success);
                 Assert.Equal("Unable to communicate with server.", unconfirmed.ErrorMessage);
+                Assert.False((bool)other["seen"]);
                 Assert.Equal(0, Bbh.Server.Jugs);
 
                 // The server's payment callback credited the product: the purchase finds its

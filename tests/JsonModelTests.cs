@@ -49,7 +49,7 @@ namespace Tests
             Assert.Equal(7, data.GetValue("missing", 7));
             Assert.Equal("dflt", data.GetValue("none", "dflt"));
             Assert.Null(data.TryGetAsStringArray("missing"));
-            Assert.Equal(-1, data.TryGetValue("count", -1) - 6);
+            Assert.Equal(5, data.TryGetValue("count", -1));
 
             // A child asked for under a missing key reads as null and joins its parent on the
             // first write.

@@ -52,9 +52,12 @@ namespace Tests
             GameBoot boot = LogicJobs.Boot();
             try
             {
-                // A running hunt's area counts, not the map's.
+                // A running hunt's area counts, not the map's; its trophy quest counts male trophies only.
                 Hunting("Hunt_0005");
+                Bbh.QuestProgression.ReportKill(AnimalType.WhiteTail_Female);
+                Assert.Equal(0, Bbh.QuestProgression.GetQuestStepsComplete("Quest_MonsterTracker"));
                 Bbh.QuestProgression.ReportKill(AnimalType.WhiteTail_Buck);
+                Assert.True(Bbh.QuestProgression.IsQuestComplete("Quest_MonsterTracker"));
                 Bbh.QuestProgression.ReportHit(AnimalType.WhiteTail_Buck, HitColliderType.Neck);
                 Bbh.QuestProgression.ReportHit(AnimalType.WhiteTail_Buck, HitColliderType.Head);
                 Assert.Equal(1, Bbh.QuestProgression.GetQuestStepsComplete("Quest_0005"));

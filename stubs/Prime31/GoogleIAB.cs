@@ -1,6 +1,7 @@
 // Stand-in for Prime31.GoogleIAB: in-app billing requests; it answers "not supported" / "not paid" unless a test's own call says otherwise.
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Nodes;
 using UnityEngine;
 
 namespace Prime31
@@ -9,8 +10,8 @@ namespace Prime31
 	/// Billing requests. Each request is answered at once through GoogleIABManager's events:
 	/// <list type="bullet">
 	/// <item>init: billingNotSupportedEvent, unless a test has called SetBillingSupported(true).</item>
-	/// <item>purchaseProduct: always purchaseFailedEvent; nothing is ever bought through the stand-in.
-	/// A test that wants a completed purchase raises GoogleIABManager's event itself.</item>
+	/// <item>purchaseProduct: purchaseFailedEvent (nothing paid), unless a test has set bAnswerPaid: then
+	/// purchaseCompleteAwaitingVerificationEvent, and the product is owned until consumed.</item>
 	/// <item>queryInventory: the purchases a test added with AddOwnedPurchase (none otherwise).</item>
 	/// <item>consumeProduct: uses up such a purchase, or fails when the product is not owned.</item>
 	/// </list>
@@ -28,6 +29,7 @@ namespace Prime31
 		private static bool _bBillingSupported = false;
 		private static bool _bInitialized = false;
 		private static bool _bAutoVerifySignatures = true;
+		private static int _NextPurchaseId = 1;
 		private static string _PublicKey = null;
 		private static string _LastPurchaseSku = null;
 		private static string _LastDeveloperPayload = null;
@@ -57,6 +59,11 @@ namespace Prime31
 		#region Test controls
 
 		/// <summary>
+		/// purchaseProduct answers "not completed" (nothing paid) unless a test sets this to true.
+		/// </summary>
+		public static bool bAnswerPaid { get; set; }
+
+		/// <summary>
 		/// Makes the next init answer billingSupportedEvent (true) or billingNotSupportedEvent (false,
 		/// the default). Only a test calls this.
 		/// </summary>
@@ -81,11 +88,12 @@ namespace Prime31
 		}
 
 		/// <summary>
-		/// Back to the start: billing not supported, nothing owned, nothing recorded.
+		/// Back to the start: billing not supported, nothing paid or owned, nothing recorded.
 		/// </summary>
 		public static void ResetStandIn()
 		{
 			_bBillingSupported = false;
+			bAnswerPaid = false;
 			_bInitialized = false;
 			_bAutoVerifySignatures = true;
 			_PublicKey = null;
@@ -146,18 +154,25 @@ namespace Prime31
 		}
 
 		/// <summary>
-		/// Asks to buy a product. The stand-in never completes a purchase: it records the request and
-		/// answers purchaseFailedEvent.
+		/// Asks to buy a product. It records the request and answers purchaseFailedEvent, unless
+		/// bAnswerPaid is set: then the product is owned and its signed purchase data awaits verification.
 		/// </summary>
 		public static void purchaseProduct(string sku, string developerPayload)
 		{
 			_LastPurchaseSku = sku;
 			_LastDeveloperPayload = developerPayload;
-			Debug.Log("GoogleIAB.purchaseProduct: " + sku + " not bought (no billing service)");
+			Debug.Log("GoogleIAB.purchaseProduct: " + sku + (!_bInitialized ? " not bought (no billing service)" : bAnswerPaid ? " paid" : " not paid"));
 
 			if (!_bInitialized)
 			{
 				GoogleIABManager.RaisePurchaseFailed("Billing service is not set up.", _RESPONSE_BILLING_UNAVAILABLE);
+			}
+			else if (bAnswerPaid)
+			{
+				JsonObject data = new JsonObject { ["productId"] = sku, ["developerPayload"] = developerPayload, ["purchaseToken"] = "local-token-" + (_NextPurchaseId++) };
+				GooglePurchase purchase = new GooglePurchase { productId = sku, originalJson = data.ToJsonString(), signature = "local-signature" };
+				_OwnedPurchases.Add(purchase);
+				GoogleIABManager.RaisePurchaseCompleteAwaitingVerification(purchase.originalJson, purchase.signature);
 			}
 			else
 			{

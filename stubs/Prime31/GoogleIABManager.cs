@@ -6,8 +6,8 @@ namespace Prime31
 {
 	/// <summary>
 	/// The events through which the billing service answers GoogleIAB's requests. On a device the
-	/// native side raises them; here GoogleIAB raises them at once, with the "unpaid" answers, through
-	/// the Raise* methods. A test that plays the store's part may call a Raise* method itself.
+	/// native side raises them; here GoogleIAB raises them at once, through the Raise* methods, with
+	/// the "unpaid" answers unless a test has set GoogleIAB.bAnswerPaid.
 	/// </summary>
 	public static class GoogleIABManager
 	{
@@ -74,6 +74,15 @@ namespace Prime31
 			if (handler != null)
 			{
 				handler(error);
+			}
+		}
+
+		public static void RaisePurchaseCompleteAwaitingVerification(string purchaseData, string signature)
+		{
+			Action<string, string> handler = purchaseCompleteAwaitingVerificationEvent;
+			if (handler != null)
+			{
+				handler(purchaseData, signature);
 			}
 		}
 

@@ -2,8 +2,8 @@
 namespace Prime31
 {
 	/// <summary>
-	/// A purchase the store reports as owned. The stand-in never makes one by itself: only a test
-	/// builds one and hands it to GoogleIAB.AddOwnedPurchase.
+	/// A purchase the store reports as owned. The stand-in makes one only for a purchase a test set
+	/// paid (GoogleIAB.bAnswerPaid); otherwise a test builds one and hands it to GoogleIAB.AddOwnedPurchase.
 	/// </summary>
 	public class GooglePurchase
 	{
