@@ -53,7 +53,7 @@ namespace Tests
 
                 Assert.True(boot.RunUntil(() => Bbh.GenericLeaderboardScreenFsm != null, 10), boot.Tail(20));
                 Assert.False(Bbh.bOpenSafariLeaderboard);
-                Assert.True(boot.RunUntil(() => Assets.FindGameObjectByUID(1449383759).GetComponent<UILabel>().text == "Global Leaderboard - Safari Trophies", 10));
+                Assert.True(boot.RunUntil(() => LgCoreLoader.GetCore().GetManager<ILgAssetManager>().FindGameObjectByUID(1449383759).GetComponent<UILabel>().text == "Global Leaderboard - Safari Trophies", 10));
                 Assert.Null(Bbh.LevelUpScreen);
                 Assert.Equal(2, level.Level);
                 Assert.DoesNotContain(boot.Errors.Skip(errors), e => e.Split('\n')[0].Contains("Exception"));
@@ -63,11 +63,6 @@ namespace Tests
                 GameTestCore.ClearGui();
                 LogicJobs.Stop(boot);
             }
-        }
-
-        private static ILgAssetManager Assets
-        {
-            get { return LgCoreLoader.GetCore().GetManager<ILgAssetManager>(); }
         }
 
         /// <summary>
