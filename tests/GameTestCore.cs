@@ -52,6 +52,19 @@ namespace Tests
         {
             GameObject go = new GameObject(name);
             go.transform.parent = parent.transform;
+            return Carry(go, uid, components);
+        }
+
+        /// <summary>The GUI bundle's placeholder of that name (the object the screens instantiate), given a UID (none for 0) and components.</summary>
+        public static GameObject Placeholder(string name, int uid, params Type[] components)
+        {
+            GameObject prefab = (GameObject)LgCoreLoader.GetCore().GetManager<ILgAssetManager>().LoadObjectFromAssetBundle("GuiMainBundle", name, typeof(GameObject));
+            return Carry(prefab, uid, components);
+        }
+
+        /// <summary>go, given the UID (none for 0) and the components.</summary>
+        private static GameObject Carry(GameObject go, int uid, Type[] components)
+        {
             if (uid != 0)
             {
                 go.AddComponent<LgUniqueId>().UniqueId = uid;
@@ -61,21 +74,6 @@ namespace Tests
                 go.AddComponent(type);
             }
             return go;
-        }
-
-        /// <summary>The GUI bundle's placeholder of that name (the object the screens instantiate), given a UID (none for 0) and components.</summary>
-        public static GameObject Placeholder(string name, int uid, params Type[] components)
-        {
-            GameObject prefab = (GameObject)LgCoreLoader.GetCore().GetManager<ILgAssetManager>().LoadObjectFromAssetBundle("GuiMainBundle", name, typeof(GameObject));
-            if (uid != 0)
-            {
-                prefab.AddComponent<LgUniqueId>().UniqueId = uid;
-            }
-            foreach (Type type in components)
-            {
-                prefab.AddComponent(type);
-            }
-            return prefab;
         }
 
         /// <summary>The screen root and the GUI animation bank the main fsm's GUI set-up would have made; the bank's clips of these names are blank clips.</summary>
