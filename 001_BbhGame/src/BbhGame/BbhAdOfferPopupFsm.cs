@@ -54,7 +54,7 @@ namespace BbhGame
             Bbh.AdOfferPopupFsm = null;
             
             // Sent last so listeners see the popup already torn down; bCanceled is passed as it
-            // stands, and nothing shown here sets it.
+            // stands, and only the Close button sets it.
             BroadcastMessage(BbhFsmMessages.Gui.ScreenClosed.Create(GetDefaultName<BbhAdOfferPopupFsm>(), bCanceled));
         }
         
@@ -144,6 +144,7 @@ namespace BbhGame
                 if( !bBlockInteraction)
                 {
                     Bbh.Metrics.TrackEvent( "ClosedAdOfferMenu");
+                    parentFsm.bCanceled = true;
                     
                     Bbh.SoundPlayer.ButtonClick();
                     AnimationManager.PlayAnimation( go.GameObjectFindChild("Flash"), BbhGuiAnimBank.Animations.Fade_Out);
