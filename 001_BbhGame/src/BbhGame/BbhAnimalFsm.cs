@@ -1353,7 +1353,7 @@ namespace BbhGame
 						parentFsm._AnimalHelper.UseMissedMaterial(true);
 					}
 
-					if (parentFsm.bCreatedOnlyForKillReport)
+					if (parentFsm.bCreatedOnlyForKillReport && !parentFsm._GenerateKillReport)
 					{
 						if (parentFsm._IsBonusAnimal)
 						{
