@@ -64,6 +64,8 @@ namespace Tests
             try
             {
                 MessageListenerFsm listener = new MessageListenerFsm();
+                // A result for a special that is not at the hunt's node leaves the updater working.
+                HuntEnds("Hunt_0002", AnimalType.Rabbit, true);
                 Assert.True(Bbh.AreaFsm.IsMinigameReady(ActivityType.Minigame_Pappys));
                 LogicJobs.Broadcast(BbhFsmMessages.Minigame.MinigameComplete.Create(ActivityType.Minigame_Pappys));
                 LogicJobs.Broadcast(BbhFsmMessages.Minigame.MinigameComplete.Create(ActivityType.Minigame_NightOfTheGnomes));

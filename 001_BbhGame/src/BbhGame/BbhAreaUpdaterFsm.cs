@@ -1054,9 +1054,13 @@ namespace BbhGame
                     }
 
 
-                    // The assert does not stop execution; if no match is found, the lines below
-                    // dereference a null special.
+                    // The assert does not stop execution; if no match is found, the handler
+                    // returns without changing any special.
                     LgBaseClass.DebugAssert(special != null, "Can't find this special animal: " + m.SpecialAnimal);
+                    if (special == null)
+                    {
+                        return;
+                    }
                     if (m.WasKilled)
                     {
                         LgBaseClass.LogError("Special killed, setting up respawn: " + special.Animal);
