@@ -148,6 +148,9 @@ namespace Tests
                 Assert.True(int.Parse(LastLog().Substring("Current Fsm Count: ".Length)) > 0);
 
                 Assert.True(Click(boot, "Exit", "Server"));
+                // The Prime31 submenu has its Exit back to the main menu too.
+                Assert.True(Click(boot, "Prime31 Tests", "ShowRewardedVideo"));
+                Assert.True(Click(boot, "Exit", "Player"));
                 Assert.True(Click(boot, "Server", "Manual Save Game"));
                 int savesBefore = messages.All<Server.SaveComplete>().Count;
                 StandInEngine.QueueClick("Manual Save Game");

@@ -516,6 +516,7 @@ namespace BbhGame
 
             protected override void EnterState()
             {
+                base.EnterState();
                 prime31Manager = LgCoreLoader.GetCore().GetManager<LgPrime31ManagerImpl>();
 
                 base.RegisterButton("Register Mobile Notification", RegisterMobileNotificationHandler);
