@@ -411,7 +411,7 @@ namespace BbhGame
             protected override void FrameUpdate()
             {
                 // On mobile the typed value is copied into the label and into _searchString. The
-                // iOS filter polls _searchString, so on iOS this copy must run before
+                // mobile filter polls _searchString, so on mobile this copy must run before
                 // SetFilteriOS.
                 if (LgBaseClass.IsMobile () && parentFsm._searchString != parentFsm.searchInput.value )
                 {
@@ -419,7 +419,7 @@ namespace BbhGame
                     parentFsm._searchString = parentFsm.searchInput.value;
                 }
 
-                if (LgBaseClass.IsIos())
+                if (LgBaseClass.IsMobile())
                 {
                     SetFilteriOS();
                 }
@@ -705,9 +705,9 @@ namespace BbhGame
                     bool nameMatches = false;
                     if (!bShowFrient)
                     {
-                        // Only the name is lowered, not the filter text. Upper-case letters typed
-                        // into the search never match.
-                        if (high.Name.ToLower().Contains(currentFilterText))
+                        // Both the name and the filter text are lowered, so the match ignores
+                        // case.
+                        if (high.Name.ToLower().Contains(currentFilterText.ToLower()))
                         {
                             nameMatches = true;
                         }
