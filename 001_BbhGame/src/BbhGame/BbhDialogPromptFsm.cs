@@ -47,7 +47,12 @@ namespace BbhGame
         {
         	if(Bbh.DialogFsm == null)
             {
-                Bbh.DialogFsm = new BbhDialogPromptFsm(title, message, button1, button2, bFade, dismissable);
+                BbhDialogPromptFsm dialog = new BbhDialogPromptFsm(title, message, button1, button2, bFade, dismissable);
+                if (dialog.AssetManager.TryFindGameObjectByUID(1417456856) != null)
+                {
+                    return dialog;
+                }
+                Bbh.DialogFsm = dialog;
             }
 
             return Bbh.DialogFsm;
