@@ -245,8 +245,8 @@ namespace BbhGame
 				//-- Determine the pool of discounts to use ---
 				bool bAddDiscountToPool = false;
 				// The discount item joins the pool when no cooldown was ever set (zero) or when
-				// the stored next-offer time is not yet earlier than the latest server timestamp.
-				if(Bbh.CurrentPlayer.NextEpochTime_DiscountOffer >= Bbh.Server.GetMostRecentServerTimestamp() || Bbh.CurrentPlayer.NextEpochTime_DiscountOffer == 0)
+				// the stored next-offer time is not later than the latest server timestamp.
+				if(Bbh.CurrentPlayer.NextEpochTime_DiscountOffer <= Bbh.Server.GetMostRecentServerTimestamp() || Bbh.CurrentPlayer.NextEpochTime_DiscountOffer == 0)
 					bAddDiscountToPool = true;
 
 
