@@ -234,6 +234,7 @@ namespace BbhGame
 				if(parentFsm.bUpdateFriends && Bbh.bFacebookEnabled)
 				{
 					parentFsm.bUpdateFriends = false;
+					AddMessageHandler<LgFacebookManagerMessages.GetFriendsWithAppResult>(GetFriendListWithinApp_Handler, true);
 					ILgFacebookManager.FacebookManager.GetFriendListWithinApp();
 				}
 
