@@ -1300,11 +1300,16 @@ namespace BbhGame
 				for (int i = 0; i < Bbh.CurrentPlayer.Guns.Count; ++i)
 				{
 					string uid = Bbh.CurrentPlayer.Guns[i].UniqueId;
-					// Only guns in neither slot are listed. The type is not checked here, so the
-					// list can include guns of the other type.
+					// Only guns in neither slot are listed, and only those matching the tab's
+					// type: rifles for the primary tab and shotguns for the secondary tab.
 					if ( (uid != Bbh.CurrentPlayer.PrimaryWeaponId) && (uid != Bbh.CurrentPlayer.SecondaryWeaponId) )
 					{
 						var info = GunData.GetGunById(uid);
+						GunType wantedType = (_Tab == GunTab.Primary) ? GunType.Rifle : GunType.Shotgun;
+						if (info.GunType != wantedType)
+						{
+							continue;
+						}
 						GunSelectObject selectObject = new GunSelectObject();
 						selectObject._Object = parentFsm._GunSelector_Pool.UseElement();
 
