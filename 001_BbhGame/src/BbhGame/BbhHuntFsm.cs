@@ -40,6 +40,14 @@ namespace BbhGame
 		public override void Destroy()
 		{
 			base.Destroy();
+			foreach (GameObject go in _GoDestroy_List)
+			{
+				if (go != null)
+				{
+					UnityEngine.Object.Destroy(go);
+				}
+			}
+			_GoDestroy_List.Clear();
 			AssetManager.NotifyAssetsDeleted();
 			// Clears the shared slot so the next Create builds a new hunt screen.
 			Bbh.HuntFsm = null;
@@ -89,6 +97,7 @@ namespace BbhGame
 				// root.
 				UnityEngine.Object questMenuObj = AssetManager.LoadObjectFromAssetBundle("GuiMainBundle", "Quests", typeof(GameObject));
 				GameObject questMenuPrefab = AssetManager.InstantiatePrefab(questMenuObj);
+				parentFsm._GoDestroy_List.Add(questMenuPrefab);
 				questMenuPrefab.transform.parent = BbhMainFsm._UiScreenRoot.transform;
 				// Resets the local transform after parenting so the menu sits exactly on the UI
 				// root whatever the prefab stored.
