@@ -316,15 +316,15 @@ namespace BbhGame
 
             if (arg2.Count > 0)
             {
-                // The gate checks the cumulative area score, but the score that is pushed and
-                // appended below is the hunt score looked up under the area name.
+                // The gate checks the cumulative area score, and that same score is pushed and
+                // appended below.
                 if (Bbh.CurrentPlayer.HuntProgress.BestScores.GetCumulativeScoreForArea(arg1) > 0 && !CheckForMyScore(arg2))
                 {
-                    UpdateScoreForLeaderboard(arg1, Bbh.CurrentPlayer.HuntProgress.BestScores.GetScoreForHunt(arg1));
+                    UpdateScoreForLeaderboard(arg1, Bbh.CurrentPlayer.HuntProgress.BestScores.GetCumulativeScoreForArea(arg1));
 
                     var newScorePlayer = LgJsonNode.Create<LeaderboardEntry>(LgJsonNode.Permissions.ReadWrite);
                     newScorePlayer.FBId = ILgFacebookManager.FacebookManager.Me.Id;
-                    newScorePlayer.Score = Bbh.CurrentPlayer.HuntProgress.BestScores.GetScoreForHunt(arg1);
+                    newScorePlayer.Score = Bbh.CurrentPlayer.HuntProgress.BestScores.GetCumulativeScoreForArea(arg1);
                     newScorePlayer.Rank = arg2.Count + 1; //we ignore the rank server returns as we ar sortietd by score
                     newScorePlayer.UserName = ILgFacebookManager.FacebookManager.Me.Name;
 
