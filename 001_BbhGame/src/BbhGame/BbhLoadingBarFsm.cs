@@ -76,6 +76,7 @@ namespace BbhGame
                 prefabObject.transform.localPosition = Vector3.zero;
                 prefabObject.transform.localRotation = Quaternion.identity;
                 prefabObject.transform.localScale = Vector3.one;
+                parentFsm._MainPrefab = prefabObject;
                 
                 
                 SwapState(new IdleState());
