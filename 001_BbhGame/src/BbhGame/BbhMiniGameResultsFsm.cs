@@ -277,6 +277,7 @@ namespace BbhGame
                     // 0, deltaTime 0.02, scale 5 gives ceil(60 * 0.1) = 6. With a deltaTime of 0.2
                     // or more the step covers the whole gap, so it can land exactly on the target.
                     _CurrentCount += Mathf.CeilToInt((Bbh.CurrentMinigame.Time - _CurrentCount) * (Time.deltaTime * parentFsm._TallyTimeScale));
+                    _CurrentCount = Mathf.Min(_CurrentCount, Mathf.CeilToInt(Bbh.CurrentMinigame.Time));
                     LgBaseClass.LogError(_CurrentCount);
                     if(parentFsm._Time_AmountLabel == null)
                     {
@@ -449,6 +450,7 @@ namespace BbhGame
                     // Same eased count-up as the time tally. The ceil means each frame adds at
                     // least 1, so a large score still finishes within a few seconds.
                     _CurrentCount += Mathf.CeilToInt((Bbh.CurrentMinigame.Score - _CurrentCount) * (Time.deltaTime * parentFsm._TallyTimeScale));
+                    _CurrentCount = Mathf.Min(_CurrentCount, Mathf.CeilToInt(Bbh.CurrentMinigame.Score));
 
                     parentFsm._Score_AmountLabel.text = _CurrentCount.NumberToStringWithCommas();
                     _NextAnimDelay += Time.deltaTime;
@@ -514,6 +516,7 @@ namespace BbhGame
                     // Same eased count-up for the cash reward. A CashEarned of 0 or less skips the
                     // loop and leaves the label at the "0" set in InitState.
                     _CurrentCount += Mathf.CeilToInt((Bbh.CurrentMinigame.CashEarned - _CurrentCount) * (Time.deltaTime * parentFsm._TallyTimeScale));
+                    _CurrentCount = Mathf.Min(_CurrentCount, Mathf.CeilToInt(Bbh.CurrentMinigame.CashEarned));
 
                     parentFsm._Reward_AmountLabel.text = _CurrentCount.NumberToStringWithCommas();
                     _NextAnimDelay += Time.deltaTime;
