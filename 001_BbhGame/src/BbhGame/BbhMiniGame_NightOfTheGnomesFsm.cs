@@ -95,7 +95,7 @@ namespace BbhGame
 
             // The screen-closed message is sent last, once all of this game's objects are
             // released.
-            BroadcastMessage(BbhFsmMessages.Gui.ScreenClosed.Create(LgObject.GetDefaultName<BbhMiniGame_PappysGameFsm>(), false), false);
+            BroadcastMessage(BbhFsmMessages.Gui.ScreenClosed.Create(LgObject.GetDefaultName<BbhMiniGame_NightOfTheGnomesFsm>(), false), false);
         }
 
 
