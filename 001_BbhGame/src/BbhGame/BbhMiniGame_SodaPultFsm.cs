@@ -422,9 +422,10 @@ namespace BbhGame
                 for (int i = 0; i < parentFsm.SPO_List.Count; i++)
                 {
                     var SPO = parentFsm.SPO_List[i];
-                    // Each launcher starts with its own random burst length and first delay, so
-                    // the two sides do not fire in step. For example, one side may fire 4 cans
-                    // after 1.7 s and the other 9 cans after 2.6 s.
+                    // Each launcher starts with its own random opening pause and first delay, so
+                    // the two sides do not fire in step. The first can comes after both, for
+                    // example after 2.3 + 1.7 s on one side and 4.1 + 2.6 s on the other. The
+                    // burst length rolled here is rolled again when the opening pause ends.
                     SPO.randomSodaCounterResetVal = CoreClasses.LgRandom.RandomInt(parentFsm.randomMinSodaCanCounterRest, parentFsm.randomMaxSodaCanCounterRest);
                     SPO.waitUntilNextShootBurstRandom = CoreClasses.LgRandom.RandomFloat(2, 5);
                     SPO.shootDelay = CoreClasses.LgRandom.RandomFloat(1.5f, 3);
@@ -504,7 +505,7 @@ namespace BbhGame
                             }
                         }
 
-                        if (SPO.shootDelay <= 0)
+                        else if (SPO.shootDelay <= 0)
                         {
 
                             //only play shoot anim if it's reset
