@@ -73,11 +73,14 @@ namespace Tests
             });
             try
             {
-                GameServices.SetScore(boot, "Area_0001", GameServices.Player(boot), 300);
+                Bbh.CurrentPlayer.HuntProgress.BestScores.UpdateScoreForHunt("Hunt_0002", 300);
                 MessageListenerFsm inbox = new MessageListenerFsm();
                 bool bCached, bWillRequest;
                 Bbh.Leaderboards.GetFriendAreaLeaderboard(inbox.InstanceId, "Area_0001", out bCached, out bWillRequest);
                 Assert.True(boot.RunUntil(() => inbox.Last<LeaderboardRetrieved>() != null, 10));
+                // The player's area score (its primary hunts' best scores) was missing from the board, so it is saved there.
+                Assert.True(boot.RunUntil(() => boot.Server.Data.Leaderboards["Area_0001"].ContainsKey(Bbh.Server.UserId), 10));
+                Assert.Equal(300, (int)boot.Server.Data.Leaderboards["Area_0001"][Bbh.Server.UserId]["score"]);
                 Assert.Empty(boot.Server.Data.Notifications.Where(n => (string)n["type"] == "score_beat"));
 
                 // The new score makes the cached area board out of date; the refresher reads it
@@ -110,6 +113,23 @@ namespace Tests
                 BbhLeaderboardManagerImpl leaderboards = (BbhLeaderboardManagerImpl)Bbh.Leaderboards;
                 Assert.True(boot.RunUntil(() => leaderboards._cachedAreas.ContainsKey("Area_0002"), 10), boot.Tail(20));
                 Assert.Equal("200", leaderboards._cachedAreas["Area_0002"].Leaderboard[0].FBId);
+            }
+            finally
+            {
+                GameServices.Stop(boot);
+            }
+        }
+
+        [Fact]
+        public void UpdatingThePlayersPlayfabLeaderboardEntryAnswersTheCaller()
+        {
+            GameBoot boot = GameServices.Login(FacebookAnswer.LoggedIn);
+            try
+            {
+                MessageListenerFsm inbox = new MessageListenerFsm();
+                Bbh.Server.PlayfabLeaderboardUpdateUserEntry(inbox.InstanceId, "pf-me", "", "Me", "Icon_5Elk");
+                Assert.True(boot.RunUntil(() => inbox.Last<BbhFsmMessages.Server.PfUserUpdated>() != null, 10));
+                Assert.True(inbox.Last<BbhFsmMessages.Server.PfUserUpdated>().Success);
             }
             finally
             {

@@ -66,6 +66,7 @@ namespace Tests
                 AddMessageHandler<BbhFsmMessages.Purchase.PurchaseComplete>(Keep);
                 AddMessageHandler<BbhFsmMessages.Server.PlayPurchaseVerified>(Keep);
                 AddMessageHandler<BbhFsmMessages.Server.SaveComplete>(Keep);
+                AddMessageHandler<BbhFsmMessages.Server.PfUserUpdated>(Keep);
                 AddMessageHandler<BbhFsmMessages.Gui.ScreenClosed>(Keep);
                 AddMessageHandler<BbhFsmMessages.Leaderboards.LeaderboardRetrieved>(Keep);
                 AddMessageHandler<BbhFsmMessages.Server.CurrencyModifyResponse>(Keep);

@@ -2658,7 +2658,7 @@ namespace BbhGame
             // The upsert is keyed on uid, so repeated updates for a user change one document
             // rather than adding new ones. The request id comes from the node manager, but the
             // reply is routed here through _RequestCallbacks.
-            int reqid = NodeServerManager.MongoOperationUpdate(fsmCallback, PlayfabLeaderboardsCollectionName, entryValueObject, entryQuery, options);
+            int reqid = NodeServerManager.MongoOperationUpdate(InstanceId, PlayfabLeaderboardsCollectionName, entryValueObject, entryQuery, options);
             _RequestCallbacks.Add(reqid, callbackPackage);
         }
 
