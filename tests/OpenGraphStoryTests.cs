@@ -25,10 +25,10 @@ namespace Tests
                 Bbh.OpenGraph.PromptLevelUpStory("10");
                 Bbh.OpenGraph.PromptGunStory("Shotgun_Havok");
                 Assert.True(boot.RunUntil(() => FacebookSdk.Posts.Count == 1, 10));
-                Assert.Equal("http://127.0.0.1/story/level_up?FirstName=This Hunter&Level=10", FacebookSdk.Posts[0].Link);
+                Assert.Equal("http://127.0.0.1/story/level_up?FirstName=This%20Hunter&Level=10", FacebookSdk.Posts[0].Link);
 
                 Assert.True(boot.RunUntil(() => FacebookSdk.Posts.Count == 2, 10));
-                Assert.Equal("http://127.0.0.1/story/new_gun?FirstName=This Hunter&GunName=Havok Shotgun&GunImage=https://files.example/Images/StoryIcon_HavokShotgun.png",
+                Assert.Equal("http://127.0.0.1/story/new_gun?FirstName=This%20Hunter&GunName=Havok%20Shotgun&GunImage=https%3A%2F%2Ffiles.example%2FImages%2FStoryIcon_HavokShotgun.png",
                     FacebookSdk.Posts[1].Link);
             }
             finally

@@ -80,12 +80,12 @@ namespace BbhGame
 
                         //  Construct the query parameters out of the dictionary
                         string queryString = "?";
-                        // Keys and values are joined as given, with no encoding. For example,
+                        // Keys and values are escaped for the URL, then joined. For example,
                         // FirstName=Ann and Level=5 give "?FirstName=Ann&Level=5&" before the
                         // trim.
                         foreach (KeyValuePair<string, string> kvp in _story.QueryParams)
                         {
-                            queryString += kvp.Key + "=" + kvp.Value + "&";
+                            queryString += Uri.EscapeDataString(kvp.Key) + "=" + Uri.EscapeDataString(kvp.Value ?? string.Empty) + "&";
                         }
 
                         //  Trim the extra & off the end
