@@ -1548,7 +1548,7 @@ namespace BbhGame
 
 				if (Bbh.HuntMapScreenFsm != null)
 				{
-					Bbh.HuntMapScreenFsm.BlockMapZoom(true);
+					Bbh.HuntMapScreenFsm.BlockMapZoom(false);
 				}
 				
 				base.AnimationManager.PlayAnimation(base.parentFsm._MainRoot, BbhGuiAnimBank.Animations.Slide_Bottom_Out);
