@@ -42,7 +42,7 @@ namespace BbhGame
 
         public void ReportKill(AnimalType animal)
         {
-            for (int i = 0; i < _ActiveQuestList.Count; i++)
+            for (int i = _ActiveQuestList.Count - 1; i >= 0; i--)
             {
                 if (_ActiveQuestList[i].IsInCurrentArea())
                 {
@@ -53,7 +53,7 @@ namespace BbhGame
 
         public void ReportHit(AnimalType animal, HitColliderType shotLocation)
         {
-            for (int i = 0; i < _ActiveQuestList.Count; i++)
+            for (int i = _ActiveQuestList.Count - 1; i >= 0; i--)
             {
                 if (_ActiveQuestList[i].IsInCurrentArea())
                 {
@@ -1077,7 +1077,7 @@ namespace BbhGame
 
             private void ResultsHandler(BbhFsmMessages.HuntResults.HuntResultCompleted obj)
             {
-                for (int i = 0; i < parentFsm._ActiveQuestList.Count; i++)
+                for (int i = parentFsm._ActiveQuestList.Count - 1; i >= 0; i--)
                 {
                     if (parentFsm._ActiveQuestList[i].IsInCurrentArea())
                     {
