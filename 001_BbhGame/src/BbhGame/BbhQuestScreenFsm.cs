@@ -732,14 +732,18 @@ namespace BbhGame
                         "Quest complete jugs: " + questsToComplete);
                     expectedReturns++;
                 }
+
+                if (expectedReturns == 0)
+                {
+                    SetFrameUpdateHandler(CollectQuests);
+                }
             }
 
             void ServerModifiedHandler(BbhFsmMessages.Server.CurrencyModifyResponse obj)
             {
                 // Each server reply counts down the requests sent in EnterState, and rewards are
                 // only applied once the last one arrives. If the quests carry no cash and no jugs,
-                // nothing is sent and no reply ever comes, so the state waits until something else
-                // swaps it out.
+                // nothing is sent, and CollectQuests applies them on the next frame instead.
                 expectedReturns--;
 
                 if (obj.Error)
@@ -753,25 +757,31 @@ namespace BbhGame
                         // Progression, experience and the collected look are applied only after
                         // every currency request has succeeded. A failed reply goes to FatalError,
                         // and none of the quests are marked collected.
-                        for (int i = 0; i < _CompletedQuestIds.Count; ++i)
-                        {
-                            QuestEntry quest = _CompletedQuestIds[i];
-                            Bbh.QuestProgression.CollectQuest(quest.UniqueId);
-
-                            if (quest.QuestInfo.RewardXp > 0)
-                            {
-                                Bbh.CurrentPlayer.LevelInfo.GiveExperienceForQuest(quest.QuestInfo);
-                            }
-                            
-                            SetQuestCollected(quest);
-                        }
-
-                        // force a save now
-                        Bbh.Server.SaveGame();
-
-                        SwapState(new IdleState());
+                        CollectQuests();
                     }
                 }
+            }
+
+            private void CollectQuests()
+            {
+                SetFrameUpdateHandler(null);
+                for (int i = 0; i < _CompletedQuestIds.Count; ++i)
+                {
+                    QuestEntry quest = _CompletedQuestIds[i];
+                    Bbh.QuestProgression.CollectQuest(quest.UniqueId);
+
+                    if (quest.QuestInfo.RewardXp > 0)
+                    {
+                        Bbh.CurrentPlayer.LevelInfo.GiveExperienceForQuest(quest.QuestInfo);
+                    }
+                    
+                    SetQuestCollected(quest);
+                }
+
+                // force a save now
+                Bbh.Server.SaveGame();
+
+                SwapState(new IdleState());
             }
 
             protected override void ExitState()
