@@ -707,6 +707,10 @@ namespace BbhGame
 				{
 					SwapState( new IdleState() );
 				}
+				else if( m.ScreenName == LgObject.GetDefaultName<BbhCharacterPopupFsm>() )
+				{
+					SwapState( new NeedTicketState() );
+				}
 			}
 			void PurchaseTicketResponse( BbhFsmMessages.Server.CurrencyModifyResponse m )
 			{
