@@ -594,7 +594,7 @@ namespace BbhGame
 			{
 				int currentScore = parentFsm._HelperFsm.GetCurrentTalliedScore();
 				
-				if (currentScore < Bbh.CurrentPlayer.SafariProgress.CurrentTotalScore)
+				if (currentScore < Bbh.CurrentPlayer.SafariProgress.CurrentTotalScore || currentScore >= nextTargetScore)
 				{
 					// Crossing a threshold gives one bullet per frame, then moves the target up.
 					// After the third bullet the target stays at BulletScoreReq_3. ShowBullets
