@@ -406,11 +406,10 @@ namespace BbhGame
                 if (parentFsm._bDoKillSelf)
                     SwapState<AnimatingOutState>();
 
-                // This check runs only on iOS. There the typed text is mirrored into the label
-                // every frame, and AnimatingOutState reads the e-mail from that label. On Android
-                // this loop does not run, so the label keeps only what was set when the screen
-                // opened.
-                if (LgBaseClass.IsIos() && parentFsm.emailString != parentFsm.emailInput.text)
+                // This check runs only on iOS and Android, where the UIInput is kept. There the
+                // typed text is mirrored into the label every frame, and AnimatingOutState reads
+                // the e-mail from that label.
+                if ((LgBaseClass.IsIos() || LgBaseClass.IsAndroid()) && parentFsm.emailString != parentFsm.emailInput.text)
                 {
                     parentFsm._EmailLabel.text = parentFsm.emailInput.text;
                     parentFsm.emailString = parentFsm.emailInput.text;
