@@ -446,8 +446,7 @@ namespace BbhGame
 			}			
 			else if( objective.UniqueId == "Objective_OverkillRabbits" )
 			{
-				// This id builds a plain kill objective for one rabbit, not a multi-kill one.
-				newInstance = new KillAnimal(AnimalType.Rabbit, 1);
+				newInstance = new MultipleAnimalsKilled(AnimalType.Rabbit, 1);
 			}			
 			else if( objective.UniqueId == "Objective_OverkillRaccoons" )
 			{
