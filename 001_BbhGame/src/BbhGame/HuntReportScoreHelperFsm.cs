@@ -160,7 +160,7 @@ namespace BbhGame
                             parentFsm._StarReqLabel.text = "";
                         }
                     }
-                    else if (parentFsm._TotalScore_Current >= Bbh.CurrentHunt.HuntInfo.TwoStarScore)
+                    if (parentFsm._TotalScore_Current >= Bbh.CurrentHunt.HuntInfo.TwoStarScore)
                     {
                         var star = parentFsm._2Star;
                         if (star.activeSelf == false)
@@ -172,10 +172,11 @@ namespace BbhGame
                                 false, false);
 
                             // After each star, the label shows the score needed for the next tier.
-                            parentFsm._StarReqLabel.text = "3 Star = " + Bbh.CurrentHunt.HuntInfo.ThreeStarScore.NumberToStringWithCommas();
+                            if (parentFsm._3Star.activeSelf == false)
+                                parentFsm._StarReqLabel.text = "3 Star = " + Bbh.CurrentHunt.HuntInfo.ThreeStarScore.NumberToStringWithCommas();
                         }
                     }
-                    else if (parentFsm._TotalScore_Current >= Bbh.CurrentHunt.HuntInfo.OneStarScore)
+                    if (parentFsm._TotalScore_Current >= Bbh.CurrentHunt.HuntInfo.OneStarScore)
                     {
                         var star = parentFsm._1Star;
                         if (star.activeSelf == false)
@@ -186,7 +187,8 @@ namespace BbhGame
                             AnimationManager.PlayAnimation(star, BbhGuiAnimBank.Animations.HuntHudModifyTimeLabel,
                                 false, false);
 
-                            parentFsm._StarReqLabel.text = "2 Star = " + Bbh.CurrentHunt.HuntInfo.TwoStarScore.NumberToStringWithCommas();
+                            if (parentFsm._2Star.activeSelf == false)
+                                parentFsm._StarReqLabel.text = "2 Star = " + Bbh.CurrentHunt.HuntInfo.TwoStarScore.NumberToStringWithCommas();
                         }
                     }
                 }
