@@ -22,6 +22,7 @@ namespace BbhGame
 		/// Starts at 0, so a first bullet id of 0 is treated as matching a previous kill.
 		/// </summary>
 		private int lastBulletToKillAnimal;
+		private bool _CurrentBulletScored = false;
 		
 		List<AnimalType> MultipleKillAnimalList = new List<AnimalType>();
 		
@@ -67,6 +68,7 @@ namespace BbhGame
 				
 				MultipleKillAnimalList.Add(animalMultiKillFsm.GetAnimalType());
 				lastBulletToKillAnimal = animalMultiKillFsm.BulletThatKilledAnimalID();
+				_CurrentBulletScored = false;
 			}
 				
 			if (MultipleKillAnimalList.Count > 0)
@@ -83,12 +85,12 @@ namespace BbhGame
 					
 				}
 
-				// Scores on every further kill from the same bullet, not once per shot: three
-				// animals from one bullet add 2.
-				if (DuplicateList.Count > 1)
+				// Scores once per shot, however many animals the same bullet kills.
+				if (DuplicateList.Count > 1 && !_CurrentBulletScored)
 				{
 						LogError("MultiKill!! : " + DuplicateList.Count);
 						_GoodMultiKills += 1;
+						_CurrentBulletScored = true;
 					
 					
 				}
