@@ -113,9 +113,9 @@ namespace BbhGame
          {
             int level = -1;
 
-            // The loop stops before GetMaxDefinedLevel, so the level with that number is never
+            // The loop runs through GetMaxDefinedLevel, so the level with that number is also
             // checked.
-            for ( int i=1; i < LevelData.GetMaxDefinedLevel(); i++ )
+            for ( int i=1; i <= LevelData.GetMaxDefinedLevel(); i++ )
             {
                if ( Bbh.CurrentPlayer.Segment == BbhMainFsm.Segment_FastPlay )
                {
