@@ -84,10 +84,8 @@ namespace BbhGame
 
          public bool IsPrimary
          {
-            // This reads the same "Type" column as Type, not a column of its own. Setting it
-            // overwrites the quest type.
-            get { return GetValue<bool>( "Type", false ); }
-            set { SetValue<bool>( "Type", value ); }
+            get { return GetValue<bool>( "IsPrimary", false ); }
+            set { SetValue<bool>( "IsPrimary", value ); }
          }
 
          string Area
