@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using BbhGame;
 using BelviMex;
+using BelviMex.AssetManager;
 using BelviMex.CoreClasses;
 using LocalFacebook;
 using UnityEngine;
@@ -218,6 +219,52 @@ namespace Tests
                 Assert.Empty(safari.GetScores());
                 Assert.False(safari.IsSafariGameInProgress());
                 Assert.False(safari.HaveTicket());
+            }
+            finally
+            {
+                LogicJobs.Stop(boot);
+            }
+        }
+
+        [Fact]
+        public void OnATieTheResultsPayTheRewardOfTheRowThePlayerIsShownOn()
+        {
+            GameBoot boot = LogicJobs.Boot();
+            try
+            {
+                ILgAssetManager assets = LgCoreLoader.GetCore().GetManager<ILgAssetManager>();
+                GameObject prefab = new GameObject("SafariResults");
+                GameObject row = GameTestCore.Widget(GameTestCore.Widget(prefab, "Scroll", 1454957367, typeof(UIScrollView), typeof(UIGrid)), "Row", 1454957368, typeof(AnimatedAlpha));
+                foreach (string label in new[] { "RankLabel", "NameLabel", "ScoreLabel", "RewardLabel" })
+                {
+                    GameTestCore.Widget(row, label, 0, typeof(UILabel));
+                }
+                foreach (string part in new[] { "1stPlaceBg", "2ndPlaceBg", "3rdPlaceBg", "PlayerOutline", "IconDeco" })
+                {
+                    GameTestCore.Widget(row, part, 0);
+                }
+                GameTestCore.Widget(row, "PlayerImage", 0, typeof(UITexture));
+                GameTestCore.Widget(prefab, "Seperator", 1454957369);
+                GameTestCore.Widget(prefab, "Spinner", 1454957370);
+                GameTestCore.Widget(prefab, "Reward", 1454957373, typeof(UILabel));
+                assets.InstantiatePrefab(prefab);
+                // Another player first, then the player with the same score: the player is shown on the higher row.
+                Bbh.CurrentPlayer.SafariProgress.SafariResultsId = "SafariEvent_2000y001d";
+                GameServices.SetScore(boot, "SafariEvent_2000y001d", GameServices.AddPlayer(boot, "other", null, "Other", string.Empty), 900);
+                GameServices.SetScore(boot, "SafariEvent_2000y001d", GameServices.Player(boot), 900);
+
+                Transform scroll = assets.FindGameObjectByUID(1454957367).transform;
+                // With one top row the player is found among the entries around them and placed into that row.
+                foreach (int topRows in new[] { 10, 1 })
+                {
+                    Bbh.GameTunables.SetObjectValue("Leaderboard_TopEntryMax", topRows);
+                    SafariResultsHelperFsm results = new SafariResultsHelperFsm(null);
+                    Assert.True(boot.RunUntil(results.IsLeaderboardPopulated, 10), boot.Tail(20));
+                    GameObject shown = Enumerable.Range(0, scroll.childCount).Select(i => scroll.GetChild(i).gameObject).Single(r => r.activeSelf && r.GameObjectFindChild("PlayerOutline").activeSelf);
+                    Assert.Equal("+" + results.GetPlayerReward(), shown.GameObjectFindChild("RewardLabel").GetComponent<UILabel>().text);
+                    results.DestroySafe();
+                    StandInEngine.RunFrames(1);
+                }
             }
             finally
             {

@@ -202,6 +202,7 @@ namespace BbhGame
                                 // too.
                                 item.Info = nextEntry;
                                 item.Info.Position = maintainPosition;
+                                parentFsm._PlayerRank = maintainPosition + 1;
 
                                 bProcessedSelf = true;
                                 SetScrollItem(item);
@@ -252,6 +253,7 @@ namespace BbhGame
                                     int maintainPosition = item.Info.Position;
                                     item.Info = findScoreEntry;
                                     item.Info.Position = maintainPosition;
+                                    parentFsm._PlayerRank = maintainPosition + 1;
 
                                     bProcessedSelf = true;
                                     SetScrollItem(item);
