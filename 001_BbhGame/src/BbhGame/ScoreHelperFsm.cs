@@ -307,8 +307,8 @@ namespace BbhGame
             {
                 // The shown total closes 10% of the remaining gap each frame, rounded down. For
                 // example, with a target of 1000 and 0 shown, it reads 100, then 190, then 271.
-                // Once the gap is under 10, the step floors to 0.
-                this.parentFsm._CurrentScore += Mathf.FloorToInt((this.parentFsm._TargetScore - this.parentFsm._CurrentScore) * 0.1f);
+                // Once the gap is under 10, it still moves by at least 1 until the target is reached.
+                this.parentFsm._CurrentScore += Mathf.Max(Mathf.FloorToInt((this.parentFsm._TargetScore - this.parentFsm._CurrentScore) * 0.1f), Mathf.Min(1, this.parentFsm._TargetScore - this.parentFsm._CurrentScore));
 
                 // The label stays empty until the shown score is above zero, so a hunt with no
                 // points shows no "0".
