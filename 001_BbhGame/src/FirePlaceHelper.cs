@@ -58,7 +58,7 @@ public class FirePlaceHelper : MonoBehaviour
         
         // Normalises the offset to -1..1 so the shadow strength and intensity move in step with
         // the range; e.g. RangeValue 1 of 2 gives 0.5, shadow strength 0.5 + 0.1 = 0.6.
-        Value = RangeValue/RandomRange;
+        Value = RandomRange != 0f ? RangeValue/RandomRange : 0f;
         
         _TargetRange = RangeValue + BaseRange;
         
