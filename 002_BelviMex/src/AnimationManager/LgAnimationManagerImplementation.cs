@@ -95,11 +95,13 @@ namespace BelviMex.AnimationManager
                     retClip = thisAnimation.GetClip(clipName);
                 }
 
+                AnimationState playState = thisAnimation[retClip.name];
+
                 if (bPlayedQueued == true)
                 {
                     // CompleteOthers starts this clip only after every other playing clip has
                     // finished.
-                    thisAnimation.PlayQueued(retClip.name, QueueMode.CompleteOthers);
+                    playState = thisAnimation.PlayQueued(retClip.name, QueueMode.CompleteOthers);
                 }
                 else
                 {
@@ -111,8 +113,8 @@ namespace BelviMex.AnimationManager
             
             
                 // This is set after Play or PlayQueued has been called, so it applies to the state
-                // of the named clip.
-                thisAnimation[retClip.name].speed = settings.playSpeed;
+                // that will actually play.
+                playState.speed = settings.playSpeed;
 
                 // playBackwards turns the clip's own direction around.
                 if (settings.playInReverse != playBackwards)
@@ -120,15 +122,15 @@ namespace BelviMex.AnimationManager
                     // Playing in reverse negates the speed and starts at the end of the clip. For
                     // a 1.5 second clip at speed 2, the speed becomes -2 and the time starts at
                     // 1.5.
-                    thisAnimation[retClip.name].speed *= -1;
-                    thisAnimation[retClip.name].time = thisAnimation[retClip.name].length;
+                    playState.speed *= -1;
+                    playState.time = playState.length;
                 }
 
                 // destroyParent removes the animated object once the clip has played through, at
                 // its play speed (timed from now, also for a queued clip).
                 if (destroyParent)
                 {
-                    float speed = Mathf.Abs(thisAnimation[retClip.name].speed);
+                    float speed = Mathf.Abs(playState.speed);
                     float duration = (speed > 0.0f) ? retClip.length / speed : 0.0f;
                     UnityEngine.Object.Destroy(goObject, duration);
                 }
