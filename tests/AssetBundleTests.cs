@@ -182,6 +182,12 @@ namespace Tests
                 Assert.True(TestCore.RunUntil(() => listener.All<SimpleLoaderFsm.CompleteMessage>().Count == 2, 60));
                 Assert.True(listener.Last<SimpleLoaderFsm.CompleteMessage>().Success);
                 Assert.True(bundles.IsBundleLoaded("menu"));
+
+                // A missing control file ends the loader with an error message too.
+                new SimpleLoaderFsm("nosuch.txt", "menu");
+                Assert.True(TestCore.RunUntil(() => listener.All<SimpleLoaderFsm.CompleteMessage>().Count == 3, 120));
+                Assert.False(listener.Last<SimpleLoaderFsm.CompleteMessage>().Success);
+                Assert.True(listener.Last<SimpleLoaderFsm.CompleteMessage>().Error);
             }
             finally
             {

@@ -146,9 +146,15 @@ namespace BelviMex.BundleManager
                 }
                 else
                 {
-                    // On failure no next state is entered, so the machine stays here and never
-                    // sends a complete message.
+                    // On failure a complete message reporting the error is sent and the machine
+                    // finishes.
                     LgBaseClass.DebugAssert(false, "Unable to process control file");
+                    CompleteMessage message = LgJsonNode.Create<CompleteMessage>();
+                    message.BundleName = parentFsm._BundleName;
+                    message.Success = false;
+                    message.Error = true;
+                    BroadcastMessage(message);
+                    SwapState(null);
                 }
             }
         }
