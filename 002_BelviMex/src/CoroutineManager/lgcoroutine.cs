@@ -104,6 +104,10 @@ namespace BelviMex.CoroutineManager
 		
 		public void Cancel()
 		{
+			if( Complete || Cancelled )
+			{
+				return;
+			}
 			LgCoroutineMonobehavior lgcomono = GoParent.GetComponent<LgCoroutineMonobehavior>();
 			// Stops the routine before it can reach its end, so it is not also queued as complete.
 			lgcomono.StopAllCoroutines();
