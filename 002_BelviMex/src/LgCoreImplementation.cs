@@ -169,7 +169,7 @@ namespace BelviMex
                 _EngineParams = paramsData;
 
                 // Inform all managers that params need re-reading.
-                for (int iManager = 0; iManager < _ManagerList.Count; iManager++)
+                for (int iManager = 0; _ManagerList != null && iManager < _ManagerList.Count; iManager++)
                 {
                     _ManagerList[iManager].DoOnParamsUpdated();
                 }
