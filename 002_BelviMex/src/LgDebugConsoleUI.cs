@@ -98,9 +98,9 @@ namespace BelviMex {
             //Create a scroll view for the logs
             if (snapConsole)
             {
-                // When snapping, the view is pushed down by the height added during the previous
-                // frame's pass, which follows new entries.
-                scrollPosition = GUILayout.BeginScrollView(new Vector2(scrollPosition.x, scrollPosition.y + messageLabelHeight));
+                // When snapping, the view is pulled up by the height added during the previous
+                // frame's pass, toward the newest entries drawn at the top.
+                scrollPosition = GUILayout.BeginScrollView(new Vector2(scrollPosition.x, Mathf.Max(0.0f, scrollPosition.y - messageLabelHeight)));
             }
             else
             {
