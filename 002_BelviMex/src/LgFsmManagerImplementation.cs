@@ -559,22 +559,26 @@ namespace BelviMex
 			
 			//Fsms can be added via the event code we end up calling, so the keys are copied
 			//to an existing array before delivery to avoid allocations.
-			for(int i = 0; i < _TypeKeys.Length; i++) {
-				_TypeKeys[i] = null;
+			Type[] typeKeys = _TypeKeys ?? new Type[128];
+			LgFsm[] keys = _Keys ?? new LgFsm[128];
+			_TypeKeys = null;
+			_Keys = null;
+			for(int i = 0; i < typeKeys.Length; i++) {
+				typeKeys[i] = null;
 			}
-			while(_MessageReceivers.Keys.Count > _TypeKeys.Length) {
-				int expandToSize = _TypeKeys.Length * 2;
-				_TypeKeys = new Type[expandToSize];
+			while(_MessageReceivers.Keys.Count > typeKeys.Length) {
+				int expandToSize = typeKeys.Length * 2;
+				typeKeys = new Type[expandToSize];
 			}
 			
-			_MessageReceivers.Keys.CopyTo(_TypeKeys, 0);
+			_MessageReceivers.Keys.CopyTo(typeKeys, 0);
 			// The count is read once before the loop, so message types registered by a handler
 			// during this delivery are not visited until the next message.
 			for(int i = 0, count = _MessageReceivers.Keys.Count;
 			    i < count;
 			    i++)
 			{
-				Type key = _TypeKeys[i];
+				Type key = typeKeys[i];
 				Dictionary<LgFsm, MessageReceiver> receivers = _MessageReceivers[key];
 				
 				if (_HaltUpdates) break;
@@ -583,32 +587,35 @@ namespace BelviMex
 				{
 					//The code that acts on the message may enlarge the receivers dictionary
 					//(a new fsm gets subscribed as it spins up), so iterate over a copy of the keys.
-					for(int k = 0; k < _Keys.Length; k++) {
-						_Keys[k] = null;
+					for(int k = 0; k < keys.Length; k++) {
+						keys[k] = null;
 					}
-					while(receivers.Keys.Count > _Keys.Length) {
-						int expandToSize = _Keys.Length * 2;
-						_Keys = new LgFsm[expandToSize];
+					while(receivers.Keys.Count > keys.Length) {
+						int expandToSize = keys.Length * 2;
+						keys = new LgFsm[expandToSize];
 					}
 					
-					receivers.Keys.CopyTo(_Keys, 0);
+					receivers.Keys.CopyTo(keys, 0);
 					
 					for(int j = 0, count2 = receivers.Keys.Count;
 					    j < count2;
 					    j++)
 					{
-						LgFsm fsm = _Keys[j];
+						LgFsm fsm = keys[j];
 						MessageReceiver thisReceiver;
 						
 						// The lookup is repeated because an earlier handler may have unregistered
 						// this fsm after the keys were copied; such fsms are skipped, not invoked.
-						if (receivers.TryGetValue(_Keys[j], out thisReceiver))
+						if (receivers.TryGetValue(keys[j], out thisReceiver))
 						{
 							_DeliverMessageToFsm(fsm, m, thisReceiver);
 						}
 					}
 				}
 			}
+			
+			_TypeKeys = typeKeys;
+			_Keys = keys;
 		}
 		
 		internal bool _IsAnyoneListening(LgFsmMessage m)
