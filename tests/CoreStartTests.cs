@@ -43,6 +43,38 @@ namespace Tests
         }
     }
 
+    /// <summary>
+    /// An fsm whose one state relays each generic message as an instant PreloadComplete
+    /// broadcast, counts its frame updates and enters itself again at the second.
+    /// </summary>
+    public class RelayFsm : LgFsm
+    {
+        public int FrameUpdates;
+
+        public RelayFsm() : base(new RelayState()) { }
+
+        private class RelayState : LgFsmState<RelayFsm>
+        {
+            protected override void EnterState()
+            {
+                AddMessageHandler<LgFsmMessages.LgFsmMessage.GenericMessage>(Relay);
+            }
+
+            protected override void FrameUpdate()
+            {
+                if (++parentFsm.FrameUpdates == 2)
+                {
+                    SwapState(this);
+                }
+            }
+
+            private void Relay(LgFsmMessages.LgFsmMessage.GenericMessage message)
+            {
+                BroadcastMessage(LgFsmMessages.ApplicationMessages.PreloadComplete.Create(), true);
+            }
+        }
+    }
+
     [Collection("Engine")]
     public class CoreStartTests
     {
@@ -75,6 +107,44 @@ namespace Tests
             Assert.True(fsm.WasDestroyed());
             Assert.True(loaderGo.GetComponent<MonoBehaviour>() == null);
             StandInEngine.Reset();
+        }
+
+        [Fact]
+        public void AnInstantBroadcastFromAHandlerLeavesTheOuterDeliveryWhole()
+        {
+            TestCore.Start();
+            try
+            {
+                // The relay's instant broadcast comes amid the delivery to the fsms registered after it.
+                new RelayFsm();
+                TestMainFsm later = new TestMainFsm();
+                MessageListenerFsm listener = new MessageListenerFsm();
+                StandInEngine.Frame();
+                LgCoreLoader.GetCore().GetManager<ILgFsmManager>().BroadcastMessage(LgFsmMessages.LgFsmMessage.GenericMessage.Create(7), false);
+                StandInEngine.Frame();
+                Assert.Equal(new[] { 7 }, later.ReceivedIds);
+                Assert.NotNull(listener.Last<LgFsmMessages.ApplicationMessages.PreloadComplete>());
+            }
+            finally
+            {
+                TestCore.Stop();
+            }
+        }
+
+        [Fact]
+        public void AStateThatEntersItselfAgainKeepsItsFrameUpdates()
+        {
+            TestCore.Start();
+            try
+            {
+                RelayFsm relay = new RelayFsm();
+                StandInEngine.RunFrames(10);
+                Assert.True(relay.FrameUpdates > 4, "frame updates: " + relay.FrameUpdates);
+            }
+            finally
+            {
+                TestCore.Stop();
+            }
         }
     }
 }

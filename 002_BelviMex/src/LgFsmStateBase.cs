@@ -309,6 +309,9 @@ namespace BelviMex
 			// unregister its own handlers.
 			ExitState();
 			LgBaseClass.FsmManagerImplementation._ClearAllUpdates(_parentFsm);
+			_FrameUpdateHandler = null;
+			_HighFrequencyUpdateHandler = null;
+			_UnityGuiUpdateHandler = null;
 			_SetStateContext();
 		}
 
