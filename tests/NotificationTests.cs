@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using BbhGame;
+using BelviMex;
+using LgPrime31Manager;
 using LocalFacebook;
 using Prime31;
 using Xunit;
@@ -40,6 +42,10 @@ namespace Tests
                 // Sent one request each, so they may reach the server in any order.
                 Assert.Equal(local.Select(n => n.secondsFromNow.ToString()).OrderBy(t => t), facebook.Select(n => (string)n["tick"]).OrderBy(t => t));
                 Assert.Equal(local[13].title + " " + local[13].subtitle, (string)facebook.Single(n => (string)n["tick"] == (day * 60).ToString())["template"]);
+
+                // A link opened through the same manager reaches the engine as it is.
+                LgCoreLoader.GetCore().GetManager<LgPrime31ManagerImpl>().OpenUrl("http://127.0.0.1/x?a=b");
+                Assert.Equal("http://127.0.0.1/x?a=b", UnityEngine.StandInEngine.OpenedUrls.Last());
             }
             finally
             {

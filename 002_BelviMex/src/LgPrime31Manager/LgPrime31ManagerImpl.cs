@@ -162,7 +162,7 @@ namespace LgPrime31Manager
 		
 		public override void OpenUrl(string url)
 		{
-			Application.OpenURL(WWW.EscapeURL(url));
+			Application.OpenURL(url);
 		}
 
 		/// <summary>
