@@ -533,16 +533,16 @@ namespace LgPrime31Manager
 		private void didCacheInterstitialEvent(string location)
 		{
 			LgBaseClass.Log("didCacheInterstitialEvent: " + location);
-			// Interstitial, more-apps and rewarded-video cache results all use the same
-			// CacheEvents message. Only the location tells receivers which ad type it was.
+			// Interstitial, more-apps and rewarded-video cache results each build their own
+			// CacheEvents message type, so receivers tell the ad type by the message.
 			BroadcastMessage(LgPrime31ManagerMessages.CacheEvents.Create(location), false);
 		}
 		
 		private void didFailToCacheInterstitialEvent(string location, string error)
 		{
 			LgBaseClass.Log("didFailToCacheInterstitialEvent: " + location + ", error: " + error);
-			// Failures use CreateWithError on the same message type, so receivers tell success
-			// from failure by the error and not by the message type.
+			// Failures use CreateWithError of the same ad type, so receivers tell success from
+			// failure by the error and not by the message type.
 			BroadcastMessage(LgPrime31ManagerMessages.CacheEvents.CreateWithError(location, error), false);
 		}
 		
@@ -557,13 +557,13 @@ namespace LgPrime31Manager
 		private void didCacheMoreAppsEvent(string location)
 		{
 			LgBaseClass.Log("didCacheMoreAppsEvent: " + location);
-			BroadcastMessage(LgPrime31ManagerMessages.CacheEvents.Create(location), false);
+			BroadcastMessage(LgPrime31ManagerMessages.CacheMoreApps.Create(location), false);
 		}
 		
 		private void didFailToCacheMoreAppsEvent(string location, string error)
 		{
 			LgBaseClass.Log("didFailToCacheMoreAppsEvent: " + location + ", error: " + error);
-			BroadcastMessage(LgPrime31ManagerMessages.CacheEvents.CreateWithError(location, error), false);
+			BroadcastMessage(LgPrime31ManagerMessages.CacheMoreApps.CreateWithError(location, error), false);
 		}
 		
 		private void didFinishMoreAppsEvent(string location, string reason)
@@ -575,14 +575,14 @@ namespace LgPrime31Manager
 		private void didCacheRewardedVideoEvent(string location)
 		{
 			LgBaseClass.Log("didCacheRewardedVideoEvent: " + location);
-			BroadcastMessage(LgPrime31ManagerMessages.CacheEvents.Create(location), false);
+			BroadcastMessage(LgPrime31ManagerMessages.CacheRewardedVideo.Create(location), false);
 
 		}
 		
 		private void didFailToLoadRewardedVideoEvent(string location, string error)
 		{
 			LgBaseClass.Log("didFailToLoadRewardedVideoEvent: " + location + ", error: " + error);
-			BroadcastMessage(LgPrime31ManagerMessages.CacheEvents.CreateWithError(location, error), false);
+			BroadcastMessage(LgPrime31ManagerMessages.CacheRewardedVideo.CreateWithError(location, error), false);
 		}
 		
 		private void didFinishRewardedVideoEvent(string location, string reason)

@@ -192,8 +192,8 @@ namespace LgPrime31Manager
       /// <param name="location">Location.</param>
       public static CacheEvents Create(string location)
       {
-        // Always builds a CacheInterstitial, whichever subclass name the call goes through,
-        // because static methods are not virtual.
+        // Builds a CacheInterstitial; CacheMoreApps and CacheRewardedVideo hide this with
+        // factories of their own, because static methods are not virtual.
         var message = CreateMessage<CacheInterstitial>();
         message.DidCache = true;
         message.Location = location;
@@ -227,10 +227,46 @@ namespace LgPrime31Manager
     
     public class CacheMoreApps : CacheEvents
     {
+      public static new CacheMoreApps Create(string location)
+      {
+        var message = CreateMessage<CacheMoreApps>();
+        message.DidCache = true;
+        message.Location = location;
+        
+        return message;
+      }
+      
+      public static new CacheMoreApps CreateWithError(string location, string error)
+      {
+        var message = CreateMessage<CacheMoreApps>();
+        message.DidCache = false;
+        message.Location = location;
+        message.Error = error;
+        
+        return message;
+      }
     }
     
     public class CacheRewardedVideo : CacheEvents
     {
+      public static new CacheRewardedVideo Create(string location)
+      {
+        var message = CreateMessage<CacheRewardedVideo>();
+        message.DidCache = true;
+        message.Location = location;
+        
+        return message;
+      }
+      
+      public static new CacheRewardedVideo CreateWithError(string location, string error)
+      {
+        var message = CreateMessage<CacheRewardedVideo>();
+        message.DidCache = false;
+        message.Location = location;
+        message.Error = error;
+        
+        return message;
+      }
     }
   }
 }
