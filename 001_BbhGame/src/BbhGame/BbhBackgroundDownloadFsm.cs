@@ -39,11 +39,11 @@ namespace BbhGame {
         uint size = BundleManager.GetBundleSize(_BundlesToPreload[i].bundleName);
         totalSize += size;
 
-        int total = 0, pro = 0;
+        int downloaded = 0, downloadSize = 0;
         if(BundleManager.IsBundleLoaded(_BundlesToPreload[i].bundleName)) {
           progress += size;
-        } else if(BundleManager.GetCurrentBundleDownloadedProgress(out total, out pro) == _BundlesToPreload[i].bundleName) {
-          progress += (uint)total;
+        } else if(BundleManager.GetCurrentBundleDownloadedProgress(out downloaded, out downloadSize) == _BundlesToPreload[i].bundleName) {
+          progress += (uint)downloaded;
         }
 
         if(_BundlesToPreload[i].bundleName == name) {

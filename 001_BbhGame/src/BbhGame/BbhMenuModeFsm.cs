@@ -174,22 +174,22 @@ namespace BbhGame
 
             protected override void FrameUpdate()
             {
-                uint bytesLoaded;
-                uint bytesToDownload;
+                uint totalSize;
+                uint totalDownloaded;
 
-                Bbh.BackgroundDownloader.GetProgressToBundle("LodgeBundle", out bytesLoaded, out bytesToDownload);
+                Bbh.BackgroundDownloader.GetProgressToBundle("LodgeBundle", out totalSize, out totalDownloaded);
 
                 // Set start size (minus anything downloaded earlier)
                 if (_StartSize == 0)
                 {
-                    // The first nonzero remaining size is kept as the baseline for this visit.
+                    // The first nonzero downloaded total is kept as the baseline for this visit.
                     // While the downloader reports zero, the check repeats every frame, so the
-                    // baseline is taken from the first frame that shows bytes still to fetch.
-                    _StartSize = bytesToDownload;
+                    // baseline is taken from the first frame that shows bytes already fetched.
+                    _StartSize = totalDownloaded;
                 }
 
                 // calculate progress
-                BbhBoardTransitionFsm._CurrentProgress = (float)(bytesToDownload - _StartSize)/(float)(bytesLoaded - _StartSize);
+                BbhBoardTransitionFsm._CurrentProgress = (float)(totalDownloaded - _StartSize)/(float)(totalSize - _StartSize);
                 // The lodge opens only once the bundle reports loaded. Progress alone does not
                 // decide it, so the transition stays up however the numbers read.
                 if (BundleManager.IsBundleLoaded("LodgeBundle"))
@@ -294,21 +294,21 @@ namespace BbhGame
             {
                 base.FrameUpdate();
 
-                uint bytesLoaded;
-                uint bytesToDownload;
+                uint totalSize;
+                uint totalDownloaded;
 
-                Bbh.BackgroundDownloader.GetProgressToBundle("AnimalsBundle", out bytesLoaded, out bytesToDownload);
+                Bbh.BackgroundDownloader.GetProgressToBundle("AnimalsBundle", out totalSize, out totalDownloaded);
 
                 // Set start size (minus anything downloaded earlier)
                 if (_StartSize == 0)
                 {
-                    // Same baseline rule as the lodge: the first nonzero remaining size is latched
-                    // and kept for the rest of this state.
-                    _StartSize = bytesToDownload;
+                    // Same baseline rule as the lodge: the first nonzero downloaded total is
+                    // latched and kept for the rest of this state.
+                    _StartSize = totalDownloaded;
                 }
 
                 // calculate progress
-                BbhBoardTransitionFsm._CurrentProgress = (float)(bytesToDownload - _StartSize)/(float)(bytesLoaded - _StartSize);
+                BbhBoardTransitionFsm._CurrentProgress = (float)(totalDownloaded - _StartSize)/(float)(totalSize - _StartSize);
                 if (BundleManager.IsBundleLoaded("AnimalsBundle"))
                 {
                     ContinueToMap();

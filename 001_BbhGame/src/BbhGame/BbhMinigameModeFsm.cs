@@ -384,11 +384,11 @@ namespace BbhGame
           }
 
           int currSize;
-          int currTotal;
-          string currBundle = BundleManager.GetCurrentBundleDownloadedProgress(out currTotal, out currSize);
+          int currDownloaded;
+          string currBundle = BundleManager.GetCurrentBundleDownloadedProgress(out currDownloaded, out currSize);
           if (currBundle == parentFsm._MiniGameBundleName)
           {
-              downloadedSoFar += (uint)currTotal;
+              downloadedSoFar += (uint)currDownloaded;
           }
 
           BbhBoardTransitionFsm._CurrentProgress = (float)(downloadedSoFar - _StartSize) / (float)(totalSize - _StartSize);

@@ -226,13 +226,13 @@ namespace BbhGame
                 else
                 {
                     uint size = BundleManager.GetBundleSize("GuiMainBundle");
-                    int progress = 0, total = 0;
-                    BundleManager.GetCurrentBundleDownloadedProgress(out total, out progress);
+                    int downloaded = 0, downloadSize = 0;
+                    BundleManager.GetCurrentBundleDownloadedProgress(out downloaded, out downloadSize);
 
                     // This is integer division, done before the value becomes a float, so any
-                    // partial progress truncates to a whole number. For example total 500 with
+                    // partial progress truncates to a whole number. For example 500 downloaded with
                     // size 1000 gives 0.
-                    float p = total / (long)size;
+                    float p = downloaded / (long)size;
 
                     // The percentage is p divided by 100 and then floored. A p of 1 therefore
                     // shows "0%".
