@@ -275,8 +275,9 @@ namespace GameServer
 				case "/playfab/leaderboards":
 					// A relative board is the slice of the board centred on the asking player.
 					List<JsonNode> ranked = Ranked(Get(form, "statName")).ToList();
-					int start = Get(form, "relative") == "True" || Get(form, "relative") == "true" ? Math.Max(0, ranked.FindIndex(e => (string)e["uid"] == user.Uid) - Int(form, "maxResults", 25) / 2) : Int(form, "startPosition");
-					return new JsonObject { ["leaderboard"] = new JsonArray(ranked.Skip(start).Take(Int(form, "maxResults", 25)).Select(e =>
+					int maxResults = Int(form, "maxResults", 25);
+					int start = Get(form, "relative") == "True" || Get(form, "relative") == "true" ? Math.Max(0, ranked.FindIndex(e => (string)e["uid"] == user.Uid) - maxResults / 2) : Int(form, "startPosition");
+					return new JsonObject { ["leaderboard"] = new JsonArray(ranked.Skip(start).Take(maxResults).Select(e =>
 					{
 						JsonObject profile = Collection("pfLeaderboards").FirstOrDefault(d => (string)d["uid"] == (string)e["uid"]);
 						return (JsonNode)new JsonObject { ["uid"] = e["uid"]?.DeepClone(), ["name"] = e["name"]?.DeepClone(), ["score"] = e["score"]?.DeepClone(), ["position"] = (int)e["rank"] - 1, ["icon"] = (string)profile?["iconName"] ?? string.Empty, ["url"] = (string)profile?["imageUrl"] ?? string.Empty };
