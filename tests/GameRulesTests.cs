@@ -101,6 +101,12 @@ namespace Tests
             Assert.Equal(3, gun.GetPartMaxLevel(GunPartType.Magazine));
             gun.UpdateStats();
             Assert.Equal(7, gun.Current_Magazine);
+            // The two clip powerups each add their own tunable, 1 and 2 by default: 3 magazine levels.
+            Bbh.CurrentPlayer.AddPowerup(PowerupData.GetPowerupByType(PowerupType.ExtendClipRifle1).UniqueId);
+            Bbh.CurrentPlayer.AddPowerup(PowerupData.GetPowerupByType(PowerupType.ExtendClipRifle2).UniqueId);
+            gun.UpdateStats();
+            Assert.Equal(pinpoint.GetMagazine(2 + 3), gun.Current_Magazine);
+            Assert.NotEqual(pinpoint.GetMagazine(2 + 2), gun.Current_Magazine);
             // Levels past the table's end read its last entry.
             Assert.Equal(154, pinpoint.GetDamage(99));
         }

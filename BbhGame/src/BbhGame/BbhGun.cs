@@ -201,7 +201,7 @@ namespace BbhGame
 						lvl += Bbh.GameTunables.GetValue<int>("PowerupValue_ExtendClip_Rifle", 1);
 					}
 					if (Bbh.CurrentPlayer.HavePowerup(PowerupData.GetPowerupByType(PowerupType.ExtendClipRifle2).UniqueId)) {
-						lvl += Bbh.GameTunables.GetValue<int>("PowerupValue_ExtendClip_Rifle", 2);
+						lvl += Bbh.GameTunables.GetValue<int>("PowerupValue_ExtendClip_Rifle2", 2);
 					}
 					if (Bbh.CurrentPlayer.HavePowerup(PowerupData.GetPowerupByType(PowerupType.RentedRifle).UniqueId)) {
 						lvl += Bbh.GameTunables.GetValue<int>("PowerupValue_RentedRifle_Increase", 4);
