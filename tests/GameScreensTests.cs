@@ -118,5 +118,25 @@ namespace Tests
             shown = BbhNewsFeedHudFsm.GetNewsToShow(1800000000);
             Assert.Equal(new[] { "News_02" }, shown.Select(n => n.UniqueId));
         }
+
+        [Fact]
+        public void AWordRebuiltOnANarrowScreenIsSqueezedTheSameEachTime()
+        {
+            Screen.SetResolution(1024, 768, true);
+            GameObject root = new GameObject("Word");
+            WiggleWordsHelper word = root.AddComponent<WiggleWordsHelper>();
+            word.Template = GameTestCore.Widget(root, "Letter", 0, typeof(UILabel));
+            word.ScaleRoot = GameTestCore.Widget(root, "Scale", 0);
+            word.Spacing = 100;
+            word.Word = "PINPOINT RIFLE!";
+            word.UpdateWord = true;
+            StandInEngine.Frame();
+            float squeeze = word.ScaleRoot.transform.localScale.x;
+            // 15 letters span 700 either side of the centre; 810 at 16:9 is about 607 at 4:3.
+            Assert.Equal(607f / 700f, squeeze, 2);
+            word.UpdateWord = true;
+            StandInEngine.Frame();
+            Assert.Equal(squeeze, word.ScaleRoot.transform.localScale.x);
+        }
     }
 }

@@ -34,9 +34,8 @@ public class WiggleWordsHelper : MonoBehaviour {
 			
 			
 			float screenAspect = (float)Screen.width / (float)Screen.height ;
-			// MaxWidth is scaled in place, so each rebuild compounds it; on a 4:3 screen 810
-			// becomes about 607, then about 456 on the next rebuild.
-			MaxWidth = MaxWidth *( screenAspect / base16_9 );
+			// MaxWidth itself stays as set; on a 4:3 screen 810 fits the word in about 607.
+			float maxWidth = MaxWidth *( screenAspect / base16_9 );
 			
 			for( int i=0; i<_Letters_List.Count; i++)
 			{
@@ -63,9 +62,9 @@ public class WiggleWordsHelper : MonoBehaviour {
 					
 					// Only the X axis shrinks, so an overlong word is squeezed horizontally to
 					// fit.
-					if( HalfW > MaxWidth )
+					if( HalfW > maxWidth )
 					{
-						ScaleRoot.transform.localScale = new Vector3(MaxWidth / HalfW, 1, 1);
+						ScaleRoot.transform.localScale = new Vector3(maxWidth / HalfW, 1, 1);
 					}
 					else
 					{
