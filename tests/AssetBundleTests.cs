@@ -94,6 +94,13 @@ namespace Tests
                 Assert.Equal("OkButton", assets.FindGameObjectByUID(4243).name);
                 Assert.Same(panel.transform.GetChild(0).gameObject, assets.FindGameObject("OkButton"));
                 Assert.Equal(4242, assets.GameObjectGetUid(panel));
+
+                // An instance that holds an atlas makes it found by its holder's name.
+                GameObject atlas = new GameObject("IconAtlas");
+                atlas.AddComponent<LgAtlasHolder>();
+                atlas.transform.parent = prefab.transform;
+                assets.InstantiatePrefab(prefab);
+                Assert.Equal("IconAtlas", ((GameObject)assets.FindAtlasByName("IconAtlas")).name);
             }
             finally
             {
@@ -174,6 +181,7 @@ namespace Tests
                 SimpleLoaderFsm.CompleteMessage failed = listener.WaitFor<SimpleLoaderFsm.CompleteMessage>();
                 Assert.Equal("gone", failed.BundleName);
                 Assert.False(failed.Success);
+                Assert.True(failed.Error);
                 Assert.False(bundles.IsBundleLoaded("gone"));
                 Assert.False(bundles.IsBusyLoading());
                 Assert.Null(listener.Last<BundleManagerMessages.BundleLoaded>());

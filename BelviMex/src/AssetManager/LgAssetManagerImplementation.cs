@@ -591,6 +591,13 @@ namespace BelviMex.AssetManager
                 ResolveObjectToLists(gos[i], _GameObjectsInSceneByName, _AmbiguousGameObjectsInScene);
             }
 
+            // An atlas is found by the name of the object that holds it.
+            LgAtlasHolder[] atlasHolders = Resources.FindObjectsOfTypeAll(typeof (LgAtlasHolder)) as LgAtlasHolder[];
+            for (int i = 0; i < atlasHolders.Length; i++)
+            {
+                _Atlases[atlasHolders[i].name] = atlasHolders[i].gameObject;
+            }
+
             bNeedsRefresh = false;
             LgBaseClass.Log("LgAssetManager Refreshed(): Materials: " + _MaterialCount + ", Textures: " + _TextureCount +
                             ", GameObjects: " + _GameObjectCount + ", Atlases: " + _Atlases.Count);

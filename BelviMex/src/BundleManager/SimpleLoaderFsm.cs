@@ -199,6 +199,7 @@ namespace BelviMex.BundleManager
 					message.BundleName = parentFsm._BundleName;
 					// A failed load also ends the wait, so success is whether the bundle is loaded.
 					message.Success = this.BundleManager.IsBundleLoaded(parentFsm._BundleName);
+					message.Error = !message.Success;
 					BroadcastMessage(message);
                     SwapState(null);// work finished! regardless of load state.
                 }
