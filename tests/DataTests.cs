@@ -56,11 +56,12 @@ namespace Tests
 
         /// <summary>
         /// LgDeviceData loads its store once, when the class is first used, as at an app start;
-        /// running its type initializer again is the next start.
+        /// running its type initializer's code again is the next start (reflection's Invoke of
+        /// a type initializer that has run does nothing).
         /// </summary>
-        private static void ReloadDeviceData()
+        private static unsafe void ReloadDeviceData()
         {
-            typeof(LgDeviceData).TypeInitializer.Invoke(null, null);
+            ((delegate*<void>)typeof(LgDeviceData).TypeInitializer.MethodHandle.GetFunctionPointer())();
         }
 
         private static string Base64(string text)
@@ -112,7 +113,7 @@ namespace Tests
             {
                 ReloadDeviceData();
                 Assert.False(LgDeviceData.HasLocalData());
-                string longValue = new string('x', 400);
+                string longValue = new string('x', 400) + " José";
                 LgDeviceData.WriteValue("Name", "Jo");
                 LgDeviceData.WriteValue("Long", longValue);
                 Assert.True(LgDeviceData.IsSaveNeeded());
@@ -182,7 +183,8 @@ namespace Tests
             string strings = "{\"Contents\":["
                 + "{\"Key\":\"Greeting\",\"EnglishValue\":\"Hello\",\"SpanishValue\":\"Hola\"},"
                 + "{\"Key\":\"Bagged\",\"EnglishValue\":\"You bagged [0] buck(s) and [1] fox(es) in [2]\",\"SpanishValue\":\"\"},"
-                + "{\"Key\":\"Old\",\"EnglishValue\":\"Gone\"}]}";
+                + "{\"Key\":\"Old\",\"EnglishValue\":\"Gone\"},"
+                + "{\"Key\":\"Wanted\",\"EnglishValue\":\"Hunter(s) wanted\"}]}";
             string engine = "{\"Contents\":[{\"Key\":\"PostInterval\",\"Value\":2.5},{\"Key\":\"Enabled\",\"Value\":true},{\"Key\":\"Server\",\"Value\":\"http://127.0.0.1:1\"}]}";
             string guns = "{\"Contents\":[{\"UniqueId\":\"Gun_1\",\"Price\":10},{\"UniqueId\":\"Gun_2\",\"Price\":20},{\"UniqueId\":\"Gun_3\",\"Price\":30}]}";
             // A sheet may be base64 or plain JSON; the whole workbook is base64, then compressed.
@@ -220,6 +222,12 @@ namespace Tests
             Assert.False(LgStringsData.KeyExists("Old"));
             Assert.Equal("You bagged 1 buck and 2 foxes in Ohio", LgStringsData.Lookup("Bagged", 1, 2, "Ohio"));
             Assert.Equal("You bagged 3 bucks and 1 fox in Ohio", LgStringsData.Lookup("Bagged", 3, 1, "Ohio"));
+            Assert.Equal("Hunters wanted", LgStringsData.Lookup("Wanted"));
+            Assert.Equal("1,234.3333333333333", LgStringsData.AddCommas(1234 + 1.0 / 3));
+
+            // A strings sheet without rows leaves the table as it was.
+            LgStringsData.Init(new LgSerializedXls("{\"Contents\":[{\"Class\":\"Strings\",\"SerializedData\":\"\"}]}"), stringOverrides);
+            Assert.Equal("Howdy", LgStringsData.Lookup("Greeting"));
 
             // The language follows the device's; a missing translation falls back to English.
             StandInEngine.SystemLanguage = SystemLanguage.Spanish;
@@ -249,6 +257,13 @@ namespace Tests
                 Assert.True(writer.Open(path, true));
                 writer.WriteBytes(new byte[] { (byte)'c', (byte)'d' });
                 writer.Close();
+                string rawPath = path + ".raw";
+                Assert.True(writer.Open(rawPath, false));
+                writer.Write("e");
+                writer.WriteBytes(new byte[] { 0xE9, 0xFF });
+                writer.Close();
+                // Bytes are written as they are, after the text's UTF-8 mark and text.
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF, (byte)'e', 0xE9, 0xFF }, File.ReadAllBytes(rawPath));
 
                 LgTxtFileReader reader = new LgTxtFileReader();
                 Assert.True(reader.Open(path));

@@ -46,8 +46,7 @@ namespace BelviMex.CoreClasses
         /// <param name="outputCompressed">Compressed string data (if feasible)</param>
         public static void CompressString(string inputUncompressed, out string outputCompressed)
         {
-            // Only ASCII text comes back unchanged after compressing and decompressing.
-            ASCIIEncoding enc = new ASCIIEncoding();
+            UTF8Encoding enc = new UTF8Encoding();
             byte[] uncompressedData = enc.GetBytes(inputUncompressed);
 
             byte[] compressedData = null;
@@ -73,7 +72,7 @@ namespace BelviMex.CoreClasses
                 inputCompressed = inputCompressed.Trim();
                 // A 24-character input keeps the 4 characters that start at index 19.
                 inputCompressed = inputCompressed.Substring(_CLZF2PREFIX.Length, inputCompressed.Length - _CLZF2PREFIX.Length - _CLZF2SUFFIX.Length);
-                ASCIIEncoding enc = new ASCIIEncoding();
+                UTF8Encoding enc = new UTF8Encoding();
 
                 //decompress data.
                 byte[] uncompressedData = null;

@@ -75,9 +75,9 @@ namespace BelviMex.CoreClasses {
     }
 
     public void WriteBytes(byte[] bytes) {
-      // Each byte becomes a char from 0 to 255, which is then UTF-8 encoded. For example, byte
-      // 0xE9 lands in the file as two bytes.
-      sw.Write(Array.ConvertAll(bytes, b => Convert.ToChar(b)), 0, bytes.Length);
+      // The text written so far goes out first; the bytes then land in the file as they are.
+      sw.Flush();
+      fs.Write(bytes, 0, bytes.Length);
     }
   }
 }

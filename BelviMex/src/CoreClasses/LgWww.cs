@@ -804,7 +804,6 @@ namespace BelviMex.CoreClasses
             if ( xlsdata.IsSheet("Strings"))
             {
                 LgSerializedXls.DictionarySheet stringsSheet = xlsdata.GetDictionarySheet("Strings", "Key");
-                xlsdata.MergeOverridesToSheet( stringsSheet, overrides);
 
                 if ( stringsSheet == null)
                 {
@@ -812,6 +811,7 @@ namespace BelviMex.CoreClasses
                 }
                 else
                 {
+                    xlsdata.MergeOverridesToSheet( stringsSheet, overrides);
                     _LocalizedStrings = new Dictionary<string, LocalizedString>();
 
                     string[] keys = stringsSheet.GetKeys();
@@ -929,13 +929,13 @@ namespace BelviMex.CoreClasses
             while ( startingString.Contains("("+subString+")") )
             {
                 string[] segments = startingString.Split(' ');
-                for (int i = 1; i < segments.Length; i++)
+                for (int i = 0; i < segments.Length; i++)
                 {
                     
                     if (segments[i].Contains("("+subString+")"))
                     {
                         int numParsed = 0;
-                        if (Int32.TryParse(segments[i-1], out numParsed))
+                        if (i > 0 && Int32.TryParse(segments[i-1], out numParsed))
                         {
                             if ( numParsed != 1  )
                             {
@@ -985,7 +985,7 @@ namespace BelviMex.CoreClasses
                 string[] vlSplit = displayValue.Split('.');
                 displayValue = vlSplit[0];
                 // A fractional part is kept only when its digits parse to more than zero.
-                if (System.Convert.ToInt32(vlSplit[1].ToString())>0)
+                if (System.Convert.ToInt64(vlSplit[1].ToString())>0)
                 {
                     dec = "."+vlSplit[1];
                 }
