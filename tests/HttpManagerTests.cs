@@ -39,6 +39,7 @@ namespace Tests
                     int getId = http.ServiceRequest(catcher.InstanceId, http.CreateRequest("/hello"), 10);
 
                     LgWww post = http.CreateRequest(server.Url + "/echo", WwwVerb.POST);
+                    Assert.True(post.CreateRequest(server.Url + "/echo", WwwVerb.POST));
                     post.AddField("name", "A b");
                     post.AddField("count", 3);
                     int postId = http.ServiceRequest(catcher.InstanceId, post, 10);

@@ -83,6 +83,24 @@ namespace Tests
                 catcher.WaitNode(node.MongoOperationUpdate(catcher.InstanceId, "people", new Dictionary<string, object> { { "name", "Bo" } }, new Dictionary<string, object> { { "pfid", "p2" } }, null));
                 Assert.Equal(2, server.Data.Collections["people"].Count);
 
+                // An empty query updates every record; numbers keep their point and a null stays
+                // null whatever the device's language.
+                System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    catcher.WaitNode(node.MongoOperationUpdate(catcher.InstanceId, "people", new Dictionary<string, object> { { "score", 1.5f }, { "imageUrl", null } }, new Dictionary<string, object>(), null));
+                }
+                finally
+                {
+                    System.Globalization.CultureInfo.CurrentCulture = culture;
+                }
+                Assert.All(server.Data.Collections["people"], p =>
+                {
+                    Assert.Equal(1.5, (double)p["score"]);
+                    Assert.True(p.ContainsKey("imageUrl") && p["imageUrl"] == null);
+                });
+
                 // The game's "IN" query form.
                 Dictionary<string, object> query = new Dictionary<string, object> { { "pfid", new Dictionary<string, object> { { "$in", new[] { "p1", "p2" } } } } };
                 LgFsmMessages.NodeServerManagerMessages.RequestComplete found = catcher.WaitNode(node.MongoOperationFind(catcher.InstanceId, "people", query, new Dictionary<string, object> { { "uid", true } }));

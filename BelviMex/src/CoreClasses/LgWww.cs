@@ -136,7 +136,7 @@ namespace BelviMex.CoreClasses
                     _Url = "http://" + _Url;
                 }
 
-                _bCreated = false;
+                _bCreated = true;
             }
 
             return _bCreated;
@@ -223,12 +223,12 @@ namespace BelviMex.CoreClasses
         }
 
         /// <summary>
-        /// The error string is not cleared here, so IsError still sees error text left over from a
-        /// previous run.
+        /// Error text left over from a previous run is cleared, so IsError sees this run alone.
         /// </summary>
         protected void HandleSuccess(int statusCode, string text, UnityEngine.Texture2D texture, Dictionary<string, string> responseHeaders)
         {
             _bServiced = true;
+            _ErrorString = null;
             _TextResultString = text;
             _StatusCode = statusCode;
             _Texture = texture;

@@ -399,11 +399,11 @@ namespace BelviMex.NodeServerManager
 				}
 				else
 				{
-					queryAsString += item.Value.ToString();
+					queryAsString += (item.Value == null ? "null" : System.Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture));
 				}
 				queryAsString += ", ";
 			}
-			queryAsString = queryAsString.Substring(0, queryAsString.Length - 2);
+			queryAsString = queryAsString.Substring(0, System.Math.Max(1, queryAsString.Length - 2));
 			queryAsString += "}";
 			
 			string dataAsString = "{";
@@ -420,11 +420,11 @@ namespace BelviMex.NodeServerManager
 				}
 				else
 				{
-					dataAsString += item.Value.ToString();
+					dataAsString += (item.Value == null ? "null" : System.Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture));
 				}
 				dataAsString += ", ";
 			}
-			dataAsString = dataAsString.Substring(0, dataAsString.Length - 2);
+			dataAsString = dataAsString.Substring(0, System.Math.Max(1, dataAsString.Length - 2));
 			dataAsString += "}";
 
 			Dictionary<string,object> dataPayload = new Dictionary<string, object>();
@@ -451,7 +451,7 @@ namespace BelviMex.NodeServerManager
 					}
 					else
 					{
-						optionsString += item.Value.ToString();
+						optionsString += (item.Value == null ? "null" : System.Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture));
 					}
 					optionsString += ", ";
 				}
